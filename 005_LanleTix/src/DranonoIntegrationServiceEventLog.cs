@@ -1,0 +1,23 @@
+using System.Diagnostics;
+
+namespace LanleTix {
+	public class DranonoIntegrationServiceEventLog : EventLog {
+		public DranonoIntegrationServiceEventLog() {
+			// The source is registered to this log only once; later runs find it and skip
+			// creation.
+			if (!EventLog.SourceExists("Transaction Manager Integration Services")) {
+				EventLog.CreateEventSource("Transaction Manager Integration Services", "Transaction Manager On-Line Integration Services");
+			}
+
+			this.Source = "Transaction Manager Integration Services";
+			this.Log = "Transaction Manager On-Line Integration Services";
+			// Size and overflow limits are best effort; any failure applying them is swallowed so
+			// the log object is still constructed.
+			try {
+				this.MaximumKilobytes = 2048;
+				this.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 7);
+			} catch {
+			}
+		}
+	}
+}
