@@ -826,8 +826,8 @@ namespace Obdalia.Pub.Map
                             //Make sure that this data is valid by finding the MFID
                             XmlNode MfidNode = this.xmlSpjDocument.SelectSingleNode("//MFID[.='" + sSection + "']");
                             //Check file version
-                            if (MfidNode != null && MfidNode["FileVersion"] != null &&
-                                string.Compare(MfidNode["FileVersion"].InnerText, "03.01.00.00") > 0)
+                            if (MfidNode != null && MfidNode.ParentNode["FileVersion"] != null &&
+                                string.Compare(MfidNode.ParentNode["FileVersion"].InnerText, "03.01.00.00") > 0)
                             {
                                 _bNextGenFormat = true;
                             }

@@ -433,7 +433,12 @@ namespace Obdalia.Pub.Map
         [EnumMember] DateTimeMMDDHHMM = 8,
         [EnumMember] DateTimeYYMMDDHHMM = 9,
         [EnumMember] DateTimeYYMMDDHHMMSS = 10,
-        [EnumMember] DateTimeYYMMDDHHMMZHHMM = 11
+        [EnumMember] DateTimeYYMMDDHHMMZHHMM = 11,
+        /// <summary>
+        /// No subtype, read as zero decimal places by the numeric formats. Not an EnumMember, so
+        /// the data contract keeps its names for 0.
+        /// </summary>
+        Zero = 0
     }
 
     /// <summary>
