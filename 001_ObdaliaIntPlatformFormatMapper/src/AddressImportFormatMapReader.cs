@@ -87,11 +87,11 @@ namespace Obdalia.Int.Platform.FormatMapper
                 newCol.ItemLevel = Convert.ToBoolean(xmlNode2.Attributes["ItemLevel"].InnerText);
                 // Attributes appear by file format version: IsAttribute from 19, the attribute
                 // name and value fields from 21, so older files must not be asked for them.
-                if (oFormats.BSPFileFormatVersion >= 19)
+                if ((int)oFormats.BSPFileFormatVersion >= 19)
                 {
                     newCol.IsAttribute = Convert.ToBoolean(xmlNode2.Attributes["IsAttribute"].InnerText);
                 }
-                if (oFormats.BSPFileFormatVersion >= 21)
+                if ((int)oFormats.BSPFileFormatVersion >= 21)
                 {
                     newCol.HasAttributes = Convert.ToBoolean(xmlNode2.Attributes["HasAttributes"].InnerText);
                     newCol.AttributeName = xmlNode2.Attributes["AttributeName"].InnerText;
@@ -116,12 +116,12 @@ namespace Obdalia.Int.Platform.FormatMapper
                 newRow.DefaultLoopID = newRow.LoopID;
                 newRow.ParentLoopID = Convert.ToInt32(xmlNode3.Attributes["ParentLoopID"].InnerText);
                 // Loop id tokens exist only from version 13, and ChildOf only from version 19.
-                if (oFormats.BSPFileFormatVersion >= 13)
+                if ((int)oFormats.BSPFileFormatVersion >= 13)
                 {
                     newRow.LoopIDToken = Convert.ToInt32(xmlNode3.Attributes["LoopIDToken"].InnerText);
                     newRow.ParentLoopIDToken = Convert.ToInt32(xmlNode3.Attributes["ParentLoopIDToken"].InnerText);
                 }
-                if (oFormats.BSPFileFormatVersion >= 19)
+                if ((int)oFormats.BSPFileFormatVersion >= 19)
                 {
                     newRow.ChildOf = Convert.ToInt32(xmlNode3.Attributes["ChildOf"].InnerText);
                 }
@@ -133,11 +133,11 @@ namespace Obdalia.Int.Platform.FormatMapper
                     newCol.DataType = Convert.ToInt32(xmlNode4.Attributes["DataType"].InnerText);
                     newCol.SubType = Convert.ToInt32(xmlNode4.Attributes["SubType"].InnerText);
                     newCol.Size = Convert.ToInt32(xmlNode4.Attributes["Size"].InnerText);
-                    if (oFormats.BSPFileFormatVersion >= 19)
+                    if ((int)oFormats.BSPFileFormatVersion >= 19)
                     {
                         newCol.IsAttribute = Convert.ToBoolean(xmlNode4.Attributes["IsAttribute"].InnerText);
                     }
-                    if (oFormats.BSPFileFormatVersion >= 21)
+                    if ((int)oFormats.BSPFileFormatVersion >= 21)
                     {
                         newCol.HasAttributes = Convert.ToBoolean(xmlNode4.Attributes["HasAttributes"].InnerText);
                         newCol.AttributeName = xmlNode4.Attributes["AttributeName"].InnerText;
@@ -152,7 +152,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                 // Row identifiers are read only when the version is above 3. They are sorted by
                 // position before the identifier string is built, so the string does not depend on
                 // file order.
-                if (oFormats.BSPFileFormatVersion > 3)
+                if ((int)oFormats.BSPFileFormatVersion > 3)
                 {
                     foreach (System.Xml.XmlNode xmlNode5 in xmlNode3.SelectNodes("RowIDs/RowID"))
                     {
@@ -170,7 +170,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
             // From version 32 no parameter list is stored; parameters are rebuilt from calculation
             // strings through the parser instead.
-            if (oFormats.BSPFileFormatVersion < 32)
+            if ((int)oFormats.BSPFileFormatVersion < 32)
             {
                 foreach (System.Xml.XmlNode xmlNode6 in oFormatRoot.SelectNodes("Parameters/Parameter"))
                 {
@@ -182,12 +182,12 @@ namespace Obdalia.Int.Platform.FormatMapper
                     // Before version 23 each parameter holds numeric indexes. Versions below 10
                     // store only three, so the fourth and fifth are set to -1. From 23 on, one
                     // index string replaces them.
-                    if (oFormats.BSPFileFormatVersion < 23)
+                    if ((int)oFormats.BSPFileFormatVersion < 23)
                     {
                         newParam.ParamIndex1 = Convert.ToInt32(xmlNode6.Attributes["ParamIndex1"].InnerText);
                         newParam.ParamIndex2 = Convert.ToInt32(xmlNode6.Attributes["ParamIndex2"].InnerText);
                         newParam.ParamIndex3 = Convert.ToInt32(xmlNode6.Attributes["ParamIndex3"].InnerText);
-                        if (oFormats.BSPFileFormatVersion >= 10)
+                        if ((int)oFormats.BSPFileFormatVersion >= 10)
                         {
                             newParam.ParamIndex4 = Convert.ToInt32(xmlNode6.Attributes["ParamIndex4"].InnerText);
                             newParam.ParamIndex5 = Convert.ToInt32(xmlNode6.Attributes["ParamIndex5"].InnerText);
@@ -212,7 +212,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                 // Before version 32 the parameter index is read from the file. From 32 on it is
                 // computed from CalcStr, so the parser must already hold the parameters this
                 // format needs.
-                if (oFormats.BSPFileFormatVersion < 32)
+                if ((int)oFormats.BSPFileFormatVersion < 32)
                 {
                     newValue.ParamIndex = Convert.ToInt32(xmlNode7.Attributes["ParamIndex"].InnerText);
                 } else
@@ -268,7 +268,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                     newAddress.ColName[iAddressIndex] = xmlNode9.Attributes["ColName"].InnerText;
                     // From version 32 the slot's column name is parsed as a calculation to get the
                     // index, so ColName must be set before this step.
-                    if (oFormats.BSPFileFormatVersion < 32)
+                    if ((int)oFormats.BSPFileFormatVersion < 32)
                     {
                         newAddress.ParamIndex[iAddressIndex] = Convert.ToInt32(xmlNode9.Attributes["ParamIndex"].InnerText);
                     } else

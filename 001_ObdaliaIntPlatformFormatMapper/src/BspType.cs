@@ -53,7 +53,20 @@ namespace Obdalia.Int.Platform.FormatMapper
 		NextGen_4_1b = 23,
 		NextGen_5_0 = 32,
 		NextGen_6_7 = 33,
-        NextGen_8_9 = 34
+        NextGen_8_9 = 34,
+		// Names of the versions that introduced a header or format field.
+		Urgency = Standard,
+		TranslatorSession = Launch,
+		CommonSecondFormat = SecondLink,
+		UseUpdatedLoopKeyLogic = NextGen_1_0,
+		FrameworkIntegrations = NextGen_1_3,
+		XmlChildRecords = NextGen_2_0,
+		MultipleStoreLinkbacks = NextGen_2_1,
+		DalisMigration4 = NextGen_4_1,
+		LinkPartnerIDToParameter = NextGen_4_1b,
+		Version27 = 27,
+		IntegratedTxnID = NextGen_5_0,
+		UpdatedLinkTransIDColRef = NextGen_5_0
 	}
 
 

@@ -123,8 +123,8 @@ namespace Obdalia.Int.Platform.FormatMapper
 
                     switch (eFunctType)
                     {
-                        case ParameterFunctionTypes.NSum:
-                        case ParameterFunctionTypes.NSumItem://   SUM[name.columnname]
+                        case ParameterFunctionTypes.TxnSum:
+                        case ParameterFunctionTypes.FileSum://   SUM[name.columnname]
 
                             iSrcCol = iEnd2 + 1;
                             // The column number ends at the first space after the dot, so the
@@ -159,8 +159,8 @@ namespace Obdalia.Int.Platform.FormatMapper
                                 Owner.oFile.Row[destRow].SetCellValue(iDestCol, dCalcSum.ToString());
                             }
                             break;
-                        case ParameterFunctionTypes.NCount:
-                        case ParameterFunctionTypes.NCountItem:
+                        case ParameterFunctionTypes.TxnCount:
+                        case ParameterFunctionTypes.FileCount:
 
                             ilDestRowIndex = new List<int>();
                             var fcCount = 0;
@@ -1210,7 +1210,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
                         for (int i = 0; i < Rows.Count; i++)
                         {
-                            if (Rows[i].RowType == RowTypes.BeforeMainHeader)
+                            if (Rows[i].RowType == RowTypes.StartOfFile)
                             {
                                 return (Rows[i].CurrentFileRow - iStart).ToString();
                             }
@@ -2670,7 +2670,7 @@ namespace Obdalia.Int.Platform.FormatMapper
             for (int j = 0; j < Rows.Count; j++)
             {
                 FormatRow = Rows[j];
-                if (FormatRow.RowType == RowTypes.BeforeMainHeader)
+                if (FormatRow.RowType == RowTypes.StartOfFile)
                 {
                     AddAndFillRow(FormatRow, false);
                 }

@@ -1,4 +1,3 @@
-using Obdalia.Int.Pub.Integration;
 using System.Xml;
 using System.Linq;
 using System.Collections.Generic;
@@ -22,15 +21,15 @@ namespace Obdalia.Int.Platform.FormatMapper
             XmlAttribute xml_attr;
             Column oCol;
             Param oParam;
-            Rows oRws;
+            ColumnList oRws;
             Columns oRw;
-            Docs oDocs;
+            List<string> oDocs;
             Addresses oAddresses;
             Columns oCols;
             PartnerFormula ptnrFormula;
             Address oAdr;
-            ExtraRows oExt;
-            ConvertHeaders oConv;
+            ValuesList oExt;
+            ValuesList oConv;
             Values oVals;
             Values oVals2;
             Value oVal;
@@ -306,7 +305,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                 {
                     // Older versions have no per-column loop token, so it is derived from
                     // ItemLevel: item-level columns get AshUom and all others get DivCoCode.
-                    oCol.LoopIdToken = (oCol.ItemLevel ? LoopIdTokens.AshUom : LoopIdTokens.DivCoCode);
+                    oCol.LoopIdToken = (oCol.ItemLevel ? LoopIdTokens.Item : LoopIdTokens.Header);
                     oCol.LoopKey = false;
                 }
                 // Any occurrence of the marker text anywhere in the calc string sets the flag. The
@@ -474,7 +473,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                     }
                     else
                     {
-                        oCol.LoopIdToken = (oCol.ItemLevel ? LoopIdTokens.AshUom : LoopIdTokens.DivCoCode);
+                        oCol.LoopIdToken = (oCol.ItemLevel ? LoopIdTokens.Item : LoopIdTokens.Header);
                         oCol.LoopKey = false;
                     }
                     oCol.HasFileRowCount |= (oCol.CalcStr.IndexOf("I:Row Count - File") != -1);

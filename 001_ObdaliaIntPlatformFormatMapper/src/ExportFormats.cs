@@ -187,7 +187,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                 }
 
                 int iDotIndex;
-                if ((oCurrFormat.FormatType == FormatType.XPathSpreadsheet) && (oCurrFormat.SplitFile))
+                if ((oCurrFormat.FormatType == FormatType.ColumnBased) && (oCurrFormat.SplitFile))
                 {
                     // The split detail file name inserts "_detail" before the last dot, for
                     // example "out.csv" → "out_detail.csv". A name without a dot gets the suffix

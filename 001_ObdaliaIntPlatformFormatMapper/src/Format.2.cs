@@ -3,20 +3,15 @@ using System.Xml;
 using System.IO;
 using Obdalia.Pub.Map;
 using System.Text;
-using Obdalia.Int.Platform.FormatMapper;
 using Obdalia.Pub.Utils;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Xml.Serialization;
 using System.Collections.Generic;
 using Wmhelp.XPath2;
-using Obdalia.Pub.Integration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Obdalia.Pub.Map.Exceptions;
-using Obdalia.Int.Exceptions;
 using System.Diagnostics;
-using Obdalia.Int.Platform.BSPPlugin;
 using System.Xml.Linq;
 
 namespace Obdalia.Int.Platform.FormatMapper
@@ -4881,7 +4876,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                 // was found before, or a found document must be re-initialised. The last keys are
                 // stored in every case.
                 if (sLastLinkTransID != transID || sLastLinkStoreNum != storeNum || sLastLinkPartnerID != partnerID
-                    || oeLinkBackStatus == LinkBackStatus.NotInitialized || (oeLinkBackStatus == LinkBackStatus.Found && InitializeMapper != false))
+                    || oeLinkBackStatus == LinkBackStatus.Unchecked || (oeLinkBackStatus == LinkBackStatus.Found && InitializeMapper != false))
                 {
                     RequestLinkBackDocument(oArgs);
                     if (!string.IsNullOrEmpty(oArgs.Response))

@@ -7,11 +7,7 @@ using System.Timers;
 using System.Xml;
 using System.Xml.XPath;
 using Newtonsoft.Json;
-using Obdalia.Int.Pub.Integration;
-using Obdalia.Int.Pub.Integration.SchemaTree;
 using Obdalia.Pub.Map;
-using Obdalia.Pub.Map.Common;
-using Obdalia.Pub.Utils;
 
 namespace Obdalia.Int.Platform.FormatMapper
 {

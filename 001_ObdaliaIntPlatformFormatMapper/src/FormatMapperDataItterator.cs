@@ -102,7 +102,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                 for (i = 0; i < oFormat.Rows.Count; i++)
                 {
                     var r = oFormat.Rows[i];
-                    if (r.RowType != RowTypes.None && r.RowType != RowTypes.EndOfFile)
+                    if (r.RowType != RowTypes.StartOfFile && r.RowType != RowTypes.EndOfFile)
                     {
                         r.LoopID = r.DefaultLoopID;
                         r.CurrentFileRow = -1;
@@ -324,7 +324,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                 for (i = 0; i < oFormat.Rows.Count; i++)
                 {
                     oFmt = oFormat.Rows[i];
-                    if (oFmt.RowType != RowTypes.None && oFmt.RowType != RowTypes.EndOfFile)
+                    if (oFmt.RowType != RowTypes.StartOfFile && oFmt.RowType != RowTypes.EndOfFile)
                     {
                         oFmt.LoopID = oFmt.DefaultLoopID;
                         oFmt.CurrentFileRow = -1;

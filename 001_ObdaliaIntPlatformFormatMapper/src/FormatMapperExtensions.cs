@@ -15,11 +15,11 @@ namespace Obdalia.Int.Platform.FormatMapper
         /// sub-loops and children, so a new loop record does not inherit file-row links from a
         /// sibling loop.
         /// </summary>
-        public static void ResetSiblingRows(this Engines.Format_Mapping.Format oFormat, int iStartFormatRowIndex)
+        public static void ResetSiblingRows(this Format oFormat, int iStartFormatRowIndex)
         {
             for (int iCurrentFormatRowIndex = 0; iCurrentFormatRowIndex < oFormat.Rows.Count; iCurrentFormatRowIndex++)
             {
-                if (iCurrentFormatRowIndex != iStartFormatRowIndex && oFormat.Rows[iCurrentFormatRowIndex].RowType == Engines.Format_Mapping.RowTypes.Loop && oFormat.Rows[iStartFormatRowIndex].LoopIDToken == oFormat.Rows[iCurrentFormatRowIndex].LoopIDToken)
+                if (iCurrentFormatRowIndex != iStartFormatRowIndex && oFormat.Rows[iCurrentFormatRowIndex].RowType == RowTypes.Loop && oFormat.Rows[iStartFormatRowIndex].LoopIDToken == oFormat.Rows[iCurrentFormatRowIndex].LoopIDToken)
                 {
                     oFormat.Rows[iCurrentFormatRowIndex].CurrentFileRow = -1;
 
@@ -33,11 +33,11 @@ namespace Obdalia.Int.Platform.FormatMapper
 
         #region ResetSubRows
 
-        public static void ResetSubRows(this Engines.Format_Mapping.Format oFormat, int iStartFormatRowIndex)
+        public static void ResetSubRows(this Format oFormat, int iStartFormatRowIndex)
         {
             // SubLoop rows must directly follow their Loop row; the first row of any other type
             // ends the run.
-            for (int iCurrentFormatRowIndex = iStartFormatRowIndex + 1; iCurrentFormatRowIndex < oFormat.Rows.Count && oFormat.Rows[iCurrentFormatRowIndex].RowType == Engines.Format_Mapping.RowTypes.SubLoop; iCurrentFormatRowIndex++)
+            for (int iCurrentFormatRowIndex = iStartFormatRowIndex + 1; iCurrentFormatRowIndex < oFormat.Rows.Count && oFormat.Rows[iCurrentFormatRowIndex].RowType == RowTypes.SubLoop; iCurrentFormatRowIndex++)
             {
                 oFormat.Rows[iCurrentFormatRowIndex].CurrentFileRow = -1;
                 oFormat.ResetChildRows(iCurrentFormatRowIndex);
@@ -53,7 +53,7 @@ namespace Obdalia.Int.Platform.FormatMapper
         /// children. The parent index must be valid, and the ChildOf chains must be acyclic or the
         /// recursion never ends.
         /// </summary>
-        public static void ResetChildRows(this Engines.Format_Mapping.Format oFormat, int ParentRowIndex)
+        public static void ResetChildRows(this Format oFormat, int ParentRowIndex)
         {
             int i = ParentRowIndex + 1;
 
@@ -67,18 +67,18 @@ namespace Obdalia.Int.Platform.FormatMapper
 
                     switch (oFormat.Rows[i].RowType)
                     {
-                        case Engines.Format_Mapping.RowTypes.Loop:
+                        case RowTypes.Loop:
                             oFormat.ResetSubRows(i);
                             oFormat.ResetChildRows(i);
                             break;
-                        case Engines.Format_Mapping.RowTypes.Child:
+                        case RowTypes.Child:
                             oFormat.ResetChildRows(i);
                             break;
                     }
                 }
             }
 
-            if (oFormat.Rows[ParentRowIndex].RowType == Engines.Format_Mapping.RowTypes.Loop)
+            if (oFormat.Rows[ParentRowIndex].RowType == RowTypes.Loop)
             {
                 // For a Loop parent, children of the SubLoop rows that follow it are cleared too;
                 // Child rows between them are passed over, and any other type ends the block.
@@ -86,9 +86,9 @@ namespace Obdalia.Int.Platform.FormatMapper
 
                 for (; i < oFormat.Rows.Count; i++)
                 {
-                    if (oFormat.Rows[i].RowType == Engines.Format_Mapping.RowTypes.SubLoop)
+                    if (oFormat.Rows[i].RowType == RowTypes.SubLoop)
                         oFormat.ResetChildRows(i);
-                    else if (oFormat.Rows[i].RowType == Engines.Format_Mapping.RowTypes.Child)
+                    else if (oFormat.Rows[i].RowType == RowTypes.Child)
                         continue;
                     else
                         break;
@@ -100,7 +100,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
         #region ResetChildLoops
 
-        public static void ResetChildLoops(this Engines.Format_Mapping.Format oFormat, ILoopTableEntry parentLoop)
+        public static void ResetChildLoops(this Format oFormat, ILoopTableEntry parentLoop)
         {
             List<ILoopTableEntry> resetLoops = new List<ILoopTableEntry>();
 
@@ -111,7 +111,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                 if (loop != parentLoop && loop.Path.StartsWith(parentLoop.Path))
                 {
                     if ((from fmtRows in oFormat.Rows.Columns
-                         where fmtRows.LoopID == loop.Id && fmtRows.RowType == Engines.Format_Mapping.RowTypes.Loop
+                         where fmtRows.LoopID == loop.Id && fmtRows.RowType == RowTypes.Loop
                          select fmtRows).Any())
                     {
                         resetLoops.Add(loop);
@@ -123,7 +123,7 @@ namespace Obdalia.Int.Platform.FormatMapper
             {
                 for (int i = 0; i < oFormat.Rows.Count; i++)
                 {
-                    if (oFormat.Rows[i].RowType == Engines.Format_Mapping.RowTypes.Loop && oFormat.Rows[i].LoopID == loop.Id)
+                    if (oFormat.Rows[i].RowType == RowTypes.Loop && oFormat.Rows[i].LoopID == loop.Id)
                     {
                         oFormat.ResetSubRows(i);
                         oFormat.ResetChildRows(i);
@@ -141,16 +141,16 @@ namespace Obdalia.Int.Platform.FormatMapper
         /// start-of-transaction row. An out-of-range index, an unmatched row or a non-StartOfFile
         /// row leaves everything unchanged.
         /// </summary>
-        public static void LinkStartOfFileRows(this Engines.Format_Mapping.Format oFormat, int iStartOfFileRow)
+        public static void LinkStartOfFileRows(this Format oFormat, int iStartOfFileRow)
         {
             List<Row> oFile = oFormat.Owner.oFile.Row;
-            Engines.Format_Mapping.Columns oFormatRow, oStartOfFileRow;
+            Columns oFormatRow, oStartOfFileRow;
 
             if (iStartOfFileRow < 0 || iStartOfFileRow >= oFile.Count)
                 return;
             if (oFile[iStartOfFileRow].FormatRowIndex == -1)
                 return;
-            if (oFormat.Rows[oFile[iStartOfFileRow].FormatRowIndex].RowType != Engines.Format_Mapping.RowTypes.StartOfFile)
+            if (oFormat.Rows[oFile[iStartOfFileRow].FormatRowIndex].RowType != RowTypes.StartOfFile)
                 return;
 
             oStartOfFileRow = oFormat.Rows[oFile[iStartOfFileRow].FormatRowIndex];
@@ -162,7 +162,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                 {
                     oFormatRow = oFormat.Rows[oFile[i].FormatRowIndex];
 
-                    if (oFormatRow.RowType == Engines.Format_Mapping.RowTypes.StartOfTransaction)
+                    if (oFormatRow.RowType == RowTypes.StartOfTransaction)
                         break;
 
                     if (oFormatRow.ChildOf == oStartOfFileRow.Index)
@@ -180,14 +180,14 @@ namespace Obdalia.Int.Platform.FormatMapper
 
         #region LinkChildRows
 
-        public static void LinkChildRows(this Engines.Format_Mapping.Format oFormat, int iParentFileRow)
+        public static void LinkChildRows(this Format oFormat, int iParentFileRow)
         {
-            List<Engines.Format_Mapping.Columns> oNestedRows = new List<Engines.Format_Mapping.Columns>();
+            List<Columns> oNestedRows = new List<Columns>();
             Row oRow;
             int iParentFormatRowIndex = oFormat.Owner.oFile[iParentFileRow].FormatRowIndex;
             int iStart;
 
-            foreach (Engines.Format_Mapping.Columns oColumn in oFormat.Rows.Columns)
+            foreach (Columns oColumn in oFormat.Rows.Columns)
             {
                 if (oColumn != oFormat.Rows[iParentFormatRowIndex] && oFormat.CanMatchLoopKey(oFormat.Rows[iParentFormatRowIndex], oColumn))
                     oNestedRows.Add(oColumn);
@@ -226,7 +226,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                 else if (oRow.FormatRowIndex == iParentFormatRowIndex)
                     break;
 
-                if (oFormat.Rows[oRow.FormatRowIndex].RowType != Engines.Format_Mapping.RowTypes.Child)
+                if (oFormat.Rows[oRow.FormatRowIndex].RowType != RowTypes.Child)
                     continue;
 
                 if (!oFormat.ParentRowIsMapped(oRow.FormatRowIndex))
@@ -251,14 +251,14 @@ namespace Obdalia.Int.Platform.FormatMapper
 
         #region LinkSubLoopRows
 
-        public static void LinkSubLoopRows(this Engines.Format_Mapping.Format oFormat, int iParentFileRow)
+        public static void LinkSubLoopRows(this Format oFormat, int iParentFileRow)
         {
-            List<Engines.Format_Mapping.Columns> oNestedRows = new List<Engines.Format_Mapping.Columns>();
+            List<Columns> oNestedRows = new List<Columns>();
             Row oRow;
             int iParentFormatRowIndex = oFormat.Owner.oFile[iParentFileRow].FormatRowIndex;
             int iStart;
 
-            foreach (Engines.Format_Mapping.Columns oColumn in oFormat.Rows.Columns)
+            foreach (Columns oColumn in oFormat.Rows.Columns)
             {
                 if (oColumn != oFormat.Rows[iParentFormatRowIndex] && oFormat.CanMatchLoopKey(oFormat.Rows[iParentFormatRowIndex], oColumn))
                     oNestedRows.Add(oColumn);
@@ -286,7 +286,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
                 switch (oFormat.Rows[oRow.FormatRowIndex].RowType)
                 {
-                    case Engines.Format_Mapping.RowTypes.Loop:
+                    case RowTypes.Loop:
                         // A Loop row that is not key-matched to the parent starts the next loop
                         // record, so sub-loop linking ends there.
                         if (!oFormat.ProcessNestedLoops || !oNestedRows.Contains(oFormat.Rows[oRow.FormatRowIndex]))
@@ -294,7 +294,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                             return;
                         }
                         break;
-                    case Engines.Format_Mapping.RowTypes.SubLoop:
+                    case RowTypes.SubLoop:
                         if (oFormat.ProcessNestedLoops && oNestedRows.Contains(oFormat.Rows[oRow.FormatRowIndex]))
                         {
                             if (!oFormat.CheckLoopKey(oFormat.Owner.oFile[iParentFileRow], oFormat.Owner.oFile[i]))
@@ -318,46 +318,46 @@ namespace Obdalia.Int.Platform.FormatMapper
         /// Returns whether the row that encloses this format row is currently bound to a file row;
         /// each row type looks back for its own kind of enclosing row.
         /// </summary>
-        public static bool ParentRowIsMapped(this Engines.Format_Mapping.Format oFormat, int ThisFormatRowIndex)
+        public static bool ParentRowIsMapped(this Format oFormat, int ThisFormatRowIndex)
         {
-            Engines.Format_Mapping.Columns oRow = oFormat.Rows[ThisFormatRowIndex];
+            Columns oRow = oFormat.Rows[ThisFormatRowIndex];
             int i;
 
             switch (oRow.RowType)
             {
-                case Engines.Format_Mapping.RowTypes.StartOfFile:
+                case RowTypes.StartOfFile:
                     return true;
-                case Engines.Format_Mapping.RowTypes.StartOfTransaction:
-                case Engines.Format_Mapping.RowTypes.EndOfFile:
+                case RowTypes.StartOfTransaction:
+                case RowTypes.EndOfFile:
                     for (i = ThisFormatRowIndex - 1; i >= 0; i--)
                     {
-                        if (oFormat.Rows[i].RowType == Engines.Format_Mapping.RowTypes.StartOfFile)
+                        if (oFormat.Rows[i].RowType == RowTypes.StartOfFile)
                             return oFormat.Rows[i].CurrentFileRow != -1;
                     }
                     // With no start-of-file row defined, transaction and end-of-file rows count as
                     // mapped.
                     return true;
-                case Engines.Format_Mapping.RowTypes.EndOfTransaction:
-                case Engines.Format_Mapping.RowTypes.SubHeader:
+                case RowTypes.EndOfTransaction:
+                case RowTypes.SubHeader:
                     for (i = ThisFormatRowIndex-1; i >= 0; i--)
                     {
-                        if (oFormat.Rows[i].RowType == Engines.Format_Mapping.RowTypes.StartOfTransaction)
+                        if (oFormat.Rows[i].RowType == RowTypes.StartOfTransaction)
                             return oFormat.Rows[i].CurrentFileRow != -1;
                     }
                     return false;
-                case Engines.Format_Mapping.RowTypes.Child:
+                case RowTypes.Child:
                     // A Child row is mapped exactly when its ChildOf row holds a file row; ChildOf
                     // must index a valid row here, which FixInvalidChildOfProperties ensures by
                     // clamping out-of-range values to -1, though -1 itself would still throw.
                     return oFormat.Rows[oRow.ChildOf].CurrentFileRow != -1;
-                case Engines.Format_Mapping.RowTypes.Loop:
+                case RowTypes.Loop:
                     // A ParentLoopID of 0 marks a top-level loop, which hangs off the transaction;
                     // other loops need their parent loop row bound.
                     if (oRow.ParentLoopID == 0)
                     {
                         for (i = ThisFormatRowIndex - 1; i >= 0; i--)
                         {
-                            if (oFormat.Rows[i].RowType == Engines.Format_Mapping.RowTypes.StartOfTransaction)
+                            if (oFormat.Rows[i].RowType == RowTypes.StartOfTransaction)
                                 return oFormat.Rows[i].CurrentFileRow != -1;
                         }
                     }
@@ -365,15 +365,15 @@ namespace Obdalia.Int.Platform.FormatMapper
                     {
                         for (i = ThisFormatRowIndex - 1; i >= 0; i--)
                         {
-                            if (oFormat.Rows[i].RowType == Engines.Format_Mapping.RowTypes.Loop && oFormat.Rows[i].LoopID == oRow.ParentLoopID)
+                            if (oFormat.Rows[i].RowType == RowTypes.Loop && oFormat.Rows[i].LoopID == oRow.ParentLoopID)
                                 return oFormat.Rows[i].CurrentFileRow != -1;
                         }
                     }
                     return false;
-                case Engines.Format_Mapping.RowTypes.SubLoop:
+                case RowTypes.SubLoop:
                     for (i = ThisFormatRowIndex - 1; i >= 0; i--)
                     {
-                        if (oFormat.Rows[i].RowType == Engines.Format_Mapping.RowTypes.Loop)
+                        if (oFormat.Rows[i].RowType == RowTypes.Loop)
                             return oFormat.Rows[i].CurrentFileRow != -1;
                     }
                     return false;
@@ -389,7 +389,7 @@ namespace Obdalia.Int.Platform.FormatMapper
         /// <summary>
         /// Builds one key per loop id from the file row; duplicate loop ids keep the first key.
         /// </summary>
-        public static Dictionary<int, string> BuildLoopKeyList_CB(this Engines.Format_Mapping.Format oFormat, int iFileRow)
+        public static Dictionary<int, string> BuildLoopKeyList_CB(this Format oFormat, int iFileRow)
         {
             Dictionary<int, string> oLoopKeyList = new Dictionary<int, string>();
 
@@ -404,14 +404,14 @@ namespace Obdalia.Int.Platform.FormatMapper
 
         #endregion
 
-        public static void CheckForLoopKeys(this Engines.Format_Mapping.Format oFormat)
+        public static void CheckForLoopKeys(this Format oFormat)
         {
             // Resets the flags first so that a format whose key columns were removed stops using
             // nested-loop matching.
             oFormat.bProcessNestedLoops = false;
             oFormat.oLoopsToFill.Clear();
 
-            if (oFormat.FormatType == Engines.Format_Mapping.FormatTypes.File)
+            if (oFormat.FormatType == FormatType.ColumnBased)
                 oFormat.CheckForLoopKeyColumns(oFormat.Columns);
             else
             {
@@ -420,19 +420,19 @@ namespace Obdalia.Int.Platform.FormatMapper
             }
         }
 
-        public static void CheckForLoopKeyColumns(this Engines.Format_Mapping.Format oFormat, Engines.Format_Mapping.Columns columns)
+        public static void CheckForLoopKeyColumns(this Format oFormat, Columns columns)
         {
             int iLoopId;
 
-            foreach (Engines.Format_Mapping.Column oColumn in columns.Col)
+            foreach (Column oColumn in columns.Col)
             {
                 if (oColumn.LoopKey)
                     oFormat.bProcessNestedLoops = true;
 
                 switch (oColumn.LoopIdToken)
                 {
-                    case LoopIdTokens.None:
-                    case LoopIdTokens.Transaction:
+                    case LoopIdTokens.Undefined:
+                    case LoopIdTokens.Header:
                         oColumn.LoopId = 0;
                         break;
                     case LoopIdTokens.Item:
@@ -465,11 +465,11 @@ namespace Obdalia.Int.Platform.FormatMapper
         /// Joins the key cells for the given loop, each followed by '~'; with no key columns the
         /// result is empty.
         /// </summary>
-        public static string GetLoopKey(this Engines.Format_Mapping.Format oFormat, Engines.Format_Mapping.Columns FormatRow, Row DataRow, int LoopId)
+        public static string GetLoopKey(this Format oFormat, Columns FormatRow, Row DataRow, int LoopId)
         {
             StringBuilder sLoopKey = new StringBuilder();
 
-            foreach (Engines.Format_Mapping.Column oColumn in FormatRow.Col)
+            foreach (Column oColumn in FormatRow.Col)
             {
                 if (oColumn.LoopKey && oColumn.LoopId == LoopId)
                 {
@@ -481,16 +481,16 @@ namespace Obdalia.Int.Platform.FormatMapper
             return sLoopKey.ToString();
         }
 
-        public static bool CheckLoopKey(this Engines.Format_Mapping.Format oFormat, Row ParentRow, Row ChildRow)
+        public static bool CheckLoopKey(this Format oFormat, Row ParentRow, Row ChildRow)
         {
-            Engines.Format_Mapping.Columns oParentRow = oFormat.Rows[ParentRow.FormatRowIndex];
-            Engines.Format_Mapping.Columns oChildRow = oFormat.Rows[ChildRow.FormatRowIndex];
+            Columns oParentRow = oFormat.Rows[ParentRow.FormatRowIndex];
+            Columns oChildRow = oFormat.Rows[ChildRow.FormatRowIndex];
             StringBuilder oParentLoopKey = new StringBuilder();
             StringBuilder oChildLoopKey = new StringBuilder();
-            Engines.Format_Mapping.Column oColumn;
+            Column oColumn;
             bool returnValue = false;
 
-            foreach (Engines.Format_Mapping.Column colParent in oParentRow.Col)
+            foreach (Column colParent in oParentRow.Col)
             {
                 if (colParent.LoopKey)
                 {
@@ -543,13 +543,13 @@ namespace Obdalia.Int.Platform.FormatMapper
         /// <summary>
         /// True when the child row shares at least one LoopKey column title with the parent.
         /// </summary>
-        public static bool CanMatchLoopKey(this Engines.Format_Mapping.Format oFormat, Engines.Format_Mapping.Columns ParentRow, Engines.Format_Mapping.Columns ChildRow)
+        public static bool CanMatchLoopKey(this Format oFormat, Columns ParentRow, Columns ChildRow)
         {
-            foreach (Engines.Format_Mapping.Column colParent in ParentRow.Col)
+            foreach (Column colParent in ParentRow.Col)
             {
                 if (colParent.LoopKey)
                 {
-                    foreach (Engines.Format_Mapping.Column oColumn in (from cols in ChildRow.Col
+                    foreach (Column oColumn in (from cols in ChildRow.Col
                           where cols.Title == colParent.Title && cols.LoopKey == true
                           select cols))
                     {
@@ -566,7 +566,7 @@ namespace Obdalia.Int.Platform.FormatMapper
         /// are kept, headers and loops are given the nearest enclosing row, end rows are handled
         /// last, cycles are broken, and ChildRows is rebuilt.
         /// </summary>
-        public static void FixInvalidChildOfProperties(this Engines.Format_Mapping.Format oFormat)
+        public static void FixInvalidChildOfProperties(this Format oFormat)
         {
             int FileRowIndex = -1;
             int TransRowIndex = -1;
@@ -578,17 +578,17 @@ namespace Obdalia.Int.Platform.FormatMapper
             {
                 switch (oFormat.Rows[i].RowType)
                 {
-                    case Engines.Format_Mapping.RowTypes.StartOfFile:
+                    case RowTypes.StartOfFile:
                         FileRowIndex = i;
                         oFormat.Rows[i].ChildOf = -1;
                         break;
-                    case Engines.Format_Mapping.RowTypes.StartOfTransaction:
+                    case RowTypes.StartOfTransaction:
                         TransRowIndex = i;
                         break;
-                    case Engines.Format_Mapping.RowTypes.SubHeader:
-                    case Engines.Format_Mapping.RowTypes.SubLoop:
-                    case Engines.Format_Mapping.RowTypes.EndOfFile:
-                    case Engines.Format_Mapping.RowTypes.EndOfTransaction:
+                    case RowTypes.SubHeader:
+                    case RowTypes.SubLoop:
+                    case RowTypes.EndOfFile:
+                    case RowTypes.EndOfTransaction:
                         oFormat.Rows[i].ChildOf = -1;
                         break;
                 }
@@ -600,9 +600,9 @@ namespace Obdalia.Int.Platform.FormatMapper
 
                 if (!modifiedRows.Contains(i))
                 {
-                    if (oFormat.Rows[i].RowType == Engines.Format_Mapping.RowTypes.StartOfTransaction ||
-                        oFormat.Rows[i].RowType == Engines.Format_Mapping.RowTypes.Child ||
-                        oFormat.Rows[i].RowType == Engines.Format_Mapping.RowTypes.Loop)
+                    if (oFormat.Rows[i].RowType == RowTypes.StartOfTransaction ||
+                        oFormat.Rows[i].RowType == RowTypes.Child ||
+                        oFormat.Rows[i].RowType == RowTypes.Loop)
                     {
                         if (oFormat.Rows[i].ChildOf >= 0 && oFormat.Rows[i].ChildOf < oFormat.Rows.Count)
                             modifiedRows.Add(i);
@@ -612,7 +612,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
             for (int i = 0; i < oFormat.Rows.Count; i++)
             {
-                if (oFormat.Rows[i].RowType == Engines.Format_Mapping.RowTypes.Loop)
+                if (oFormat.Rows[i].RowType == RowTypes.Loop)
                 {
                     // A loop hangs off the previous tokenised loop, else the transaction, else the
                     // file header; untokenised loops never become a parent.
@@ -623,7 +623,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                     else if (FileRowIndex >= 0)
                         FirstLoopRowIndex = FileRowIndex;
 
-                    if (oFormat.Rows[i].LoopIDToken != LoopIdTokens.None)
+                    if (oFormat.Rows[i].LoopIDToken != (int)LoopIdTokens.Undefined)
                         LoopRowIndex = i;
                 }
 
@@ -631,22 +631,22 @@ namespace Obdalia.Int.Platform.FormatMapper
                 {
                     switch (oFormat.Rows[i].RowType)
                     {
-                        case Engines.Format_Mapping.RowTypes.StartOfTransaction:
+                        case RowTypes.StartOfTransaction:
                             if (FileRowIndex < 0) continue;
                             oFormat.Rows[i].ChildOf = FileRowIndex;
                             modifiedRows.Add(i);
                             break;
-                        case Engines.Format_Mapping.RowTypes.SubHeader:
+                        case RowTypes.SubHeader:
                             if (TransRowIndex < 0) continue;
                             oFormat.Rows[i].ChildOf = TransRowIndex;
                             modifiedRows.Add(i);
                             break;
-                        case Engines.Format_Mapping.RowTypes.Loop:
+                        case RowTypes.Loop:
                             if (FirstLoopRowIndex < 0) continue;
                             oFormat.Rows[i].ChildOf = FirstLoopRowIndex;
                             modifiedRows.Add(i);
                             break;
-                        case Engines.Format_Mapping.RowTypes.SubLoop:
+                        case RowTypes.SubLoop:
                             if (LoopRowIndex < 0) continue;
                             oFormat.Rows[i].ChildOf = LoopRowIndex;
                             modifiedRows.Add(i);
@@ -661,11 +661,11 @@ namespace Obdalia.Int.Platform.FormatMapper
             {
                 switch (oFormat.Rows[i].RowType)
                 {
-                    case Engines.Format_Mapping.RowTypes.StartOfFile:
+                    case RowTypes.StartOfFile:
                         if (FileRowIndex < 0)
                             FileRowIndex = i;
                         break;
-                    case Engines.Format_Mapping.RowTypes.StartOfTransaction:
+                    case RowTypes.StartOfTransaction:
                         if (TransRowIndex < 0)
                             TransRowIndex = i;
                         break;
@@ -675,12 +675,12 @@ namespace Obdalia.Int.Platform.FormatMapper
                 {
                     switch (oFormat.Rows[i].RowType)
                     {
-                        case Engines.Format_Mapping.RowTypes.EndOfFile:
+                        case RowTypes.EndOfFile:
                             if (FileRowIndex < 0) continue;
                             oFormat.Rows[i].ChildOf = FileRowIndex;
                             modifiedRows.Add(i);
                             break;
-                        case Engines.Format_Mapping.RowTypes.EndOfTransaction:
+                        case RowTypes.EndOfTransaction:
                             if (TransRowIndex < 0) continue;
                             oFormat.Rows[i].ChildOf = TransRowIndex;
                             modifiedRows.Add(i);
@@ -711,7 +711,7 @@ namespace Obdalia.Int.Platform.FormatMapper
         /// Follows the ChildOf chain from the row; revisiting any index means a cycle, so the row
         /// is reported invalid. A chain that leaves the valid range ends it as valid.
         /// </summary>
-        private static bool IsInvalidChild(Engines.Format_Mapping.Format oFormat, int iRowIndex)
+        private static bool IsInvalidChild(Format oFormat, int iRowIndex)
         {
             HashSet<int> iTestedChildren = new HashSet<int>();
             while (iRowIndex >= 0 && iRowIndex < oFormat.Rows.Count)

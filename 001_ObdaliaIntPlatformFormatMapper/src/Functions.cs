@@ -28,30 +28,30 @@ namespace Obdalia.Int.Platform.FormatMapper
             oFunctionNames.Add((int)ParameterFunctionTypes.Sum, "@SUM");
             oFunctionNames.Add((int)ParameterFunctionTypes.Num, "@NUM");
             oFunctionNames.Add((int)ParameterFunctionTypes.String, "@STRING");
-            oFunctionNames.Add((int)ParameterFunctionTypes.TrimLeft, "@TRIM_LEFT");
-            oFunctionNames.Add((int)ParameterFunctionTypes.TrimRight, "@TRIM_RIGHT");
+            oFunctionNames.Add((int)ParameterFunctionTypes.LTrim, "@TRIM_LEFT");
+            oFunctionNames.Add((int)ParameterFunctionTypes.RTrim, "@TRIM_RIGHT");
             oFunctionNames.Add((int)ParameterFunctionTypes.Trim, "@TRIM");
             oFunctionNames.Add((int)ParameterFunctionTypes.Switch, "@SWITCH");
             oFunctionNames.Add((int)ParameterFunctionTypes.Copy, "@COPY");
             oFunctionNames.Add((int)ParameterFunctionTypes.DateAdd, "@DATEADD");
             oFunctionNames.Add((int)ParameterFunctionTypes.Int, "@INT");
             oFunctionNames.Add((int)ParameterFunctionTypes.Sign, "@SIGN");
-            oFunctionNames.Add((int)ParameterFunctionTypes.InStr, "@INSTR");
-            oFunctionNames.Add((int)ParameterFunctionTypes.Length, "@LEN");
-            oFunctionNames.Add((int)ParameterFunctionTypes.Absolute, "@ABS");
+            oFunctionNames.Add((int)ParameterFunctionTypes.Instr, "@INSTR");
+            oFunctionNames.Add((int)ParameterFunctionTypes.Len, "@LEN");
+            oFunctionNames.Add((int)ParameterFunctionTypes.Abs, "@ABS");
             oFunctionNames.Add((int)ParameterFunctionTypes.StripChars, "@STRIP_CHARS");
             oFunctionNames.Add((int)ParameterFunctionTypes.Unescape, "@UNESCAPE");
             oFunctionNames.Add((int)ParameterFunctionTypes.ReplaceString, "@REPLACE_STRING");
             oFunctionNames.Add((int)ParameterFunctionTypes.UpperCase, "@UPPER_CASE");
             oFunctionNames.Add((int)ParameterFunctionTypes.LowerCase, "@LOWER_CASE");
-            oFunctionNames.Add((int)ParameterFunctionTypes.Ucc128_Parse, "@UCC128_PARSE");
-            oFunctionNames.Add((int)ParameterFunctionTypes.Round, "@REAL_ROUND");
-            oFunctionNames.Add((int)ParameterFunctionTypes.Truncate, "@REAL_TRUNCATE");
-            oFunctionNames.Add((int)ParameterFunctionTypes.If_Then_Else, "@IF_THEN_ELSE");
+            oFunctionNames.Add((int)ParameterFunctionTypes.Ucc128Parse, "@UCC128_PARSE");
+            oFunctionNames.Add((int)ParameterFunctionTypes.RoundReal, "@REAL_ROUND");
+            oFunctionNames.Add((int)ParameterFunctionTypes.TruncateReal, "@REAL_TRUNCATE");
+            oFunctionNames.Add((int)ParameterFunctionTypes.IfThenElse, "@IF_THEN_ELSE");
 
             // The OR/AND conditional forms exist only from Version3 onward, and IS_NUMERIC only
             // from Version27. Earlier versions must not list them.
-            if (Version >= BspVersion.Version3 )
+            if (Version >= BspVersion.UnknownVersion3 )
             {
                 oFunctionNames.Add((int)ParameterFunctionTypes.IfOrThenElse, "@IF_OR_THEN_ELSE");
                 oFunctionNames.Add((int)ParameterFunctionTypes.IfAndThenElse, "@IF_AND_THEN_ELSE");
@@ -62,14 +62,14 @@ namespace Obdalia.Int.Platform.FormatMapper
                 oFunctionNames.Add((int)ParameterFunctionTypes.IsNumeric, "@IS_NUMERIC");
             }
 
-            oFunctionNames.Add((int)ParameterFunctionTypes.StrEqual_wNull, "@STR_EQUAL");
-            oFunctionNames.Add((int)ParameterFunctionTypes.InStr_CaseSensitive, "@INSTR_CS");
-            oFunctionNames.Add((int)ParameterFunctionTypes.StrEqual_Case_Sensitive_wNull, "@STR_EQUAL_CS");
+            oFunctionNames.Add((int)ParameterFunctionTypes.StrEqual, "@STR_EQUAL");
+            oFunctionNames.Add((int)ParameterFunctionTypes.InstrCS, "@INSTR_CS");
+            oFunctionNames.Add((int)ParameterFunctionTypes.StrEqualCS, "@STR_EQUAL_CS");
 
-            oFunctionNames.Add((int)ParameterFunctionTypes.Is_ParamFunctionTypesrID, "@IS_CHILD");
+            oFunctionNames.Add((int)ParameterFunctionTypes.IsChildToken, "@IS_CHILD");
 
             oFunctionNames.Add((int)ParameterFunctionTypes.Case, "@CASE");
-            oFunctionNames.Add((int)ParameterFunctionTypes.Is_Translatable, "@IS_TRANSLATABLE");
+            oFunctionNames.Add((int)ParameterFunctionTypes.IsTranslatable, "@IS_TRANSLATABLE");
             oFunctionNames.Add((int)ParameterFunctionTypes.IndexValue, "@INDEXVALUE");
             oFunctionNames.Add((int)ParameterFunctionTypes.FirstValue, "@FIRSTVALUE");
             oFunctionNames.Add((int)ParameterFunctionTypes.LastValue, "@LASTVALUE");

@@ -2,7 +2,6 @@
 
 using System;
 using System.Xml;
-using BSPPlugin;
 
 #endregion
 
@@ -81,7 +80,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
             // Files older than version 7 carry no split-file settings, so split handling is
             // switched off and the ID and count columns are zeroed.
-            if (oFormats.BSPFileFormatVersion >= 7)
+            if ((int)oFormats.BSPFileFormatVersion >= 7)
             {
                 oFormat.SplitFile = Convert.ToBoolean(oFormatRoot["SplitFile"].InnerText);
                 oFormat.HeaderFile_IDCol = Convert.ToInt32(oFormatRoot["HeaderFileIDCol"].InnerText);
@@ -103,7 +102,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
             // From here on, oFormat is cast to ImportFormat. Passing any other Format subtype
             // throws InvalidCastException at the first cast that runs.
-            if (oFormats.BSPFileFormatVersion >= 33)
+            if ((int)oFormats.BSPFileFormatVersion >= 33)
             {
                 ((ImportFormat)oFormat).CompanyIDColStr = oFormatRoot["CompanyIDColStr"].InnerText;
                 ((ImportFormat)oFormat).CompanyIDParamIndex = paramParser.ConvertCalculationToParams(((ImportFormat)oFormat).CompanyIDColStr);
@@ -123,7 +122,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
             // Every element in this block is optional. A missing element leaves the matching
             // property at its current value rather than resetting it.
-            if (oFormats.BSPFileFormatVersion >= 32)
+            if ((int)oFormats.BSPFileFormatVersion >= 32)
             {
                 XmlNode node;
                 if ((node = oFormatRoot["DocIDRow"]) != null) { oFormat.DocIDRow = Convert.ToInt32(node.InnerText); }
@@ -140,7 +139,7 @@ namespace Obdalia.Int.Platform.FormatMapper
             // Before version 32 the stored parameter index is trusted as written. From 32 on, it
             // is recomputed from the formula string, so any stored index is ignored. The same rule
             // repeats for each index below.
-            if (oFormats.BSPFileFormatVersion < 32)
+            if ((int)oFormats.BSPFileFormatVersion < 32)
             {
                 ((ImportFormat)oFormat).AccountIDParamIndex = Convert.ToInt32(oFormatRoot["AccountIDParamIndex"].InnerText);
             }
@@ -152,7 +151,7 @@ namespace Obdalia.Int.Platform.FormatMapper
             oFormat.ItemIDCol = Convert.ToInt32(oFormatRoot["ItemIDCol"].InnerText);
             oFormat.ItemIDRow = Convert.ToInt32(oFormatRoot["ItemIDRow"].InnerText);
 
-            if (oFormats.BSPFileFormatVersion < 32)
+            if ((int)oFormats.BSPFileFormatVersion < 32)
             {
                 oFormat.ItemIDParamIndex = Convert.ToInt32(oFormatRoot["ItemIDParamIndex"].InnerText);
             }
@@ -163,7 +162,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
             // Versions 1 and 2 have no sequential or item-count settings, and these properties
             // keep their prior values.
-            if (oFormats.BSPFileFormatVersion > 2)
+            if ((int)oFormats.BSPFileFormatVersion > 2)
             {
                 oFormat.Sequential = Convert.ToBoolean(oFormatRoot["Sequential"].InnerText);
                 oFormat.ItemCountRow = Convert.ToInt32(oFormatRoot["ItemCountRow"].InnerText);
@@ -172,23 +171,23 @@ namespace Obdalia.Int.Platform.FormatMapper
 
             // The terms column names are read in every version. From version 32 on, they double as
             // the formula text that the parameter indices are parsed from.
-            oFormat.Terms.ColName[(int)Terms.Descr] = oFormatRoot["TermsDescriptionColName"].InnerText;
-            oFormat.Terms.ColName[(int)Terms.StartDate] = oFormatRoot["TermsStartDateColName"].InnerText;
+            oFormat.Terms.ColName[Term.TERMS_DESCRIPTION] = oFormatRoot["TermsDescriptionColName"].InnerText;
+            oFormat.Terms.ColName[Term.TERMS_START_DATE] = oFormatRoot["TermsStartDateColName"].InnerText;
 
-            if (oFormats.BSPFileFormatVersion < 32)
+            if ((int)oFormats.BSPFileFormatVersion < 32)
             {
-                oFormat.Terms.ParamIndex[(int)Terms.Descr] = Convert.ToInt32(oFormatRoot["TermsDescriptionParamIndex"].InnerText);
-                oFormat.Terms.ParamIndex[(int)Terms.StartDate] = Convert.ToInt32(oFormatRoot["TermsStartDateParamIndex"].InnerText);
+                oFormat.Terms.ParamIndex[Term.TERMS_DESCRIPTION] = Convert.ToInt32(oFormatRoot["TermsDescriptionParamIndex"].InnerText);
+                oFormat.Terms.ParamIndex[Term.TERMS_START_DATE] = Convert.ToInt32(oFormatRoot["TermsStartDateParamIndex"].InnerText);
             }
             else
             {
-                oFormat.Terms.ParamIndex[(int)Terms.Descr] = paramParser.ConvertCalculationToParams(oFormat.Terms.ColName[(int)Terms.Descr]);
-                oFormat.Terms.ParamIndex[(int)Terms.StartDate] = paramParser.ConvertCalculationToParams(oFormat.Terms.ColName[(int)Terms.StartDate]);
+                oFormat.Terms.ParamIndex[Term.TERMS_DESCRIPTION] = paramParser.ConvertCalculationToParams(oFormat.Terms.ColName[Term.TERMS_DESCRIPTION]);
+                oFormat.Terms.ParamIndex[Term.TERMS_START_DATE] = paramParser.ConvertCalculationToParams(oFormat.Terms.ColName[Term.TERMS_START_DATE]);
             }
 
             ((ImportFormat)oFormat).UserChargeAmountCalcStr = oFormatRoot["UserChargeAmountCalcStr"].InnerText;
 
-            if (oFormats.BSPFileFormatVersion < 32)
+            if ((int)oFormats.BSPFileFormatVersion < 32)
             {
                 ((ImportFormat) oFormat).UserChargeAmountParam = Convert.ToInt32(oFormatRoot["UserChargeAmountParam"].InnerText);
             }
@@ -221,7 +220,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                     if (addressParam != null)
                     {
                         oAddress.ColName[parameterIndex] = addressParam.Attributes["ColName"].InnerText;
-                        if (oFormats.BSPFileFormatVersion < 32)
+                        if ((int)oFormats.BSPFileFormatVersion < 32)
                         {
                             oAddress.ParamIndex[parameterIndex] = Convert.ToInt32(addressParam.Attributes["ParamIndex"].InnerText);
                         }
@@ -245,12 +244,12 @@ namespace Obdalia.Int.Platform.FormatMapper
 
                 // IsAttribute is read from version 19 on. From version 21 on, attribute settings
                 // and an optional XPathQuery are read as well.
-                if (oFormats.BSPFileFormatVersion >= 19)
+                if ((int)oFormats.BSPFileFormatVersion >= 19)
                 {
                     oColumn.IsAttribute = Convert.ToBoolean(node.Attributes["IsAttribute"].InnerText);
                 }
 
-                if (oFormats.BSPFileFormatVersion >= 21)
+                if ((int)oFormats.BSPFileFormatVersion >= 21)
                 {
                     oColumn.HasAttributes = Convert.ToBoolean(node.Attributes["HasAttributes"].InnerText);
                     oColumn.AttributeName = node.Attributes["AttributeName"].InnerText;
@@ -262,7 +261,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                     }
                 }
 
-                if (oFormats.BSPFileFormatVersion >= 32)
+                if ((int)oFormats.BSPFileFormatVersion >= 32)
                 {
                     // Both loop attributes are optional from version 32 on. Absent ones leave the
                     // column's values as they were after Add.
@@ -280,7 +279,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                     // Before version 32 there is no per-column loop token. It is derived from
                     // ItemLevel: item-level columns belong to the data loop and all others to the
                     // header loop.
-                    oColumn.LoopIdToken = oColumn.ItemLevel ? LoopIdTokens.DataLoop : LoopIdTokens.HeaderLoop;
+                    oColumn.LoopIdToken = oColumn.ItemLevel ? LoopIdTokens.Item : LoopIdTokens.Header;
                     oColumn.LoopKey = false;
                 }
             }
@@ -298,13 +297,13 @@ namespace Obdalia.Int.Platform.FormatMapper
                 oRow.ParentLoopID = Convert.ToInt32(node.Attributes["ParentLoopID"].InnerText);
                 // Rows in files older than version 13 have no loop tokens, and those properties
                 // keep their prior values.
-                if (oFormats.BSPFileFormatVersion >= 13)
+                if ((int)oFormats.BSPFileFormatVersion >= 13)
                 {
                     oRow.LoopIDToken = Convert.ToInt32(node.Attributes["LoopIDToken"].InnerText);
                     oRow.ParentLoopIDToken = Convert.ToInt32(node.Attributes["ParentLoopIDToken"].InnerText);
                 }
 
-                if (oFormats.BSPFileFormatVersion >= 19)
+                if ((int)oFormats.BSPFileFormatVersion >= 19)
                 {
                     // ChildOf exists only from version 19 on.
                     oRow.ChildOf = Convert.ToInt32(node.Attributes["ChildOf"].InnerText);
@@ -318,12 +317,12 @@ namespace Obdalia.Int.Platform.FormatMapper
                     oColumn.SubType = Convert.ToInt32(node2.Attributes["SubType"].InnerText);
                     oColumn.Size = Convert.ToInt32(node2.Attributes["Size"].InnerText);
 
-                    if (oFormats.BSPFileFormatVersion >= 19)
+                    if ((int)oFormats.BSPFileFormatVersion >= 19)
                     {
                         oColumn.IsAttribute = Convert.ToBoolean(node2.Attributes["IsAttribute"].InnerText);
                     }
 
-                    if (oFormats.BSPFileFormatVersion >= 21)
+                    if ((int)oFormats.BSPFileFormatVersion >= 21)
                     {
                         oColumn.HasAttributes = Convert.ToBoolean(node2.Attributes["HasAttributes"].InnerText);
                         oColumn.AttributeName = node2.Attributes["AttributeName"].InnerText;
@@ -335,7 +334,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                         }
                     }
 
-                    if (oFormats.BSPFileFormatVersion >= 32)
+                    if ((int)oFormats.BSPFileFormatVersion >= 32)
                     {
                         if ((attribute = node2.Attributes["LoopIDToken"]) != null)
                         {
@@ -351,14 +350,14 @@ namespace Obdalia.Int.Platform.FormatMapper
                     {
                         // ItemLevel is not read for row columns, so this depends on the value the
                         // column has right after oRow.Add.
-                        oColumn.LoopIdToken = oColumn.ItemLevel ? LoopIdTokens.DataLoop : LoopIdTokens.HeaderLoop;
+                        oColumn.LoopIdToken = oColumn.ItemLevel ? LoopIdTokens.Item : LoopIdTokens.Header;
                         oColumn.LoopKey = false;
                     }
                 }
 
                 // Row identifiers exist only from version 4 on. Older rows get no RowIDList
                 // entries and no row ID string.
-                if (oFormats.BSPFileFormatVersion > 3)
+                if ((int)oFormats.BSPFileFormatVersion > 3)
                 {
                     foreach (XmlNode node3 in node.SelectNodes("RowIDs/RowID"))
                     {
@@ -376,7 +375,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
             // Stored parameter tables are read only before version 32. Later files have the parser
             // build parameters from formula text instead, and any Parameters element is ignored.
-            if (oFormats.BSPFileFormatVersion < 32)
+            if ((int)oFormats.BSPFileFormatVersion < 32)
             {
                 foreach (XmlNode node in oFormatRoot.SelectNodes("Parameters/Parameter"))
                 {
@@ -388,13 +387,13 @@ namespace Obdalia.Int.Platform.FormatMapper
 
                     // Versions 23 to 31 store the parameter indices as one string instead of
                     // separate numbered attributes.
-                    if (oFormats.BSPFileFormatVersion < 23)
+                    if ((int)oFormats.BSPFileFormatVersion < 23)
                     {
                         oParam.ParamIndex1 = Convert.ToInt32(node.Attributes["ParamIndex1"].InnerText);
                         oParam.ParamIndex2 = Convert.ToInt32(node.Attributes["ParamIndex2"].InnerText);
                         oParam.ParamIndex3 = Convert.ToInt32(node.Attributes["ParamIndex3"].InnerText);
 
-                        if (oFormats.BSPFileFormatVersion >= 10)
+                        if ((int)oFormats.BSPFileFormatVersion >= 10)
                         {
                             oParam.ParamIndex4 = Convert.ToInt32(node.Attributes["ParamIndex4"].InnerText);
                             oParam.ParamIndex5 = Convert.ToInt32(node.Attributes["ParamIndex5"].InnerText);
@@ -419,7 +418,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                 var oParam = oFormat.Values.Add();
                 oParam.CalcStr = node.Attributes["CalcStr"].InnerText;
                 oParam.ID = Convert.ToInt32(node.Attributes["ID"].InnerText);
-                if (oFormats.BSPFileFormatVersion < 32)
+                if ((int)oFormats.BSPFileFormatVersion < 32)
                 {
                     oParam.ParamIndex = Convert.ToInt32(node.Attributes["ParamIndex"].InnerText);
                 }
@@ -453,7 +452,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                 var oConvertItem = ((ImportFormat)oFormat).ConvertItems.Add();
                 oConvertItem.ID = Convert.ToInt32(node.Attributes["ID"].InnerText);
                 oConvertItem.CalcStr = node.Attributes["CalcStr"].InnerText;
-                if (oFormats.BSPFileFormatVersion < 32)
+                if ((int)oFormats.BSPFileFormatVersion < 32)
                 {
                     oConvertItem.ParamIndex = Convert.ToInt32(node.Attributes["ParamIndex"].InnerText);
                 }
@@ -464,7 +463,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
                 // SubLoop exists only from version 18 on. Older files leave SubLoopIndex at its
                 // value after Add.
-                if (oFormats.BSPFileFormatVersion >= 18)
+                if ((int)oFormats.BSPFileFormatVersion >= 18)
                 {
                     try
                     {
@@ -483,7 +482,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                     }
                 }
 
-                if (oFormats.BSPFileFormatVersion > 1)
+                if ((int)oFormats.BSPFileFormatVersion > 1)
                 {
                     oConvertItem.ItemLevel = Convert.ToBoolean(node.Attributes["ItemLevel"].InnerText);
                     oConvertItem.AddResult = Convert.ToBoolean(node.Attributes["AddResult"].InnerText);
@@ -506,7 +505,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                 oConvertItem.Cond2.CalcStr2 = node.Attributes["Cond2CalcStr2"].InnerText;
                 oConvertItem.Cond2.Condition = Convert.ToInt32(node.Attributes["Cond2Condition"].InnerText);
 
-                if (oFormats.BSPFileFormatVersion < 32)
+                if ((int)oFormats.BSPFileFormatVersion < 32)
                 {
                     oConvertItem.Cond1.ParamIndex1 = Convert.ToInt32(node.Attributes["Cond1ParamIndex1"].InnerText);
                     oConvertItem.Cond1.ParamIndex2 = Convert.ToInt32(node.Attributes["Cond1ParamIndex2"].InnerText);
@@ -543,7 +542,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                 oAltDoc.Cond2.CalcStr1 = node.Attributes["Cond2CalcStr1"].InnerText;
                 oAltDoc.Cond2.CalcStr2 = node.Attributes["Cond2CalcStr2"].InnerText;
                 oAltDoc.Cond2.Condition = Convert.ToInt32(node.Attributes["Cond2Condition"].InnerText);
-                if (oFormats.BSPFileFormatVersion < 32)
+                if ((int)oFormats.BSPFileFormatVersion < 32)
                 {
                     oAltDoc.Cond1.ParamIndex1 = Convert.ToInt32(node.Attributes["Cond1ParamIndex1"].InnerText);
                     oAltDoc.Cond1.ParamIndex2 = Convert.ToInt32(node.Attributes["Cond1ParamIndex2"].InnerText);
@@ -568,7 +567,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                 if (fieldConversionIndex != -1)
                 {
                     oFormat.FieldConversions.FieldConversion[fieldConversionIndex].CalcStr = node.Attributes["CalcStr"].InnerText;
-                    if (oFormats.BSPFileFormatVersion < 32)
+                    if ((int)oFormats.BSPFileFormatVersion < 32)
                     {
                         oFormat.FieldConversions.FieldConversion[fieldConversionIndex].ParamIndex = Convert.ToInt32(node.Attributes["ParamIndex"].InnerText);
                     }

@@ -6,7 +6,6 @@ using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using Obdalia.Int.Pub.Formats;
-using Obdalia.Int.Pub.Integration;
 using Obdalia.Pub.Map;
 using Obdalia.Pub.Utils;
 
@@ -192,14 +191,14 @@ namespace Obdalia.Int.Platform.FormatMapper
                     // it are counted so the search starts from the transaction's real first row.
                     // For example, a TranStartRow of 10 with 2 data rows before the identifier row
                     // searches from row 8.
-                    if (oFmt.Rows[Row.FormatRowIndex].RowType != RowTypes.DataRow)
+                    if (oFmt.Rows[Row.FormatRowIndex].RowType != RowTypes.Loop)
                     {
                         // Count the number of Data Rows
                         int iI = 0;
                         for (int iII = 0;iII < oFmt.FormatIdentifierRow;iII++)
                         {
                             Row = oFile[iII];
-                            if (oFmt.Rows[oFile[iII].FormatRowIndex].RowType == RowTypes.DataRow)
+                            if (oFmt.Rows[oFile[iII].FormatRowIndex].RowType == RowTypes.Loop)
                             {
                                 iI++;
                             }

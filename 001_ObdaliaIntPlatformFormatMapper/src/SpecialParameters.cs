@@ -17,45 +17,45 @@ namespace Obdalia.Int.Platform.FormatMapper
         public SpecialParameters()
         {
             oAccountingNames.Add((int)ParameterSpecialTypes.AccountId, "Account ID");
-            oAccountingNames.Add((int)ParameterSpecialTypes.GrossAccount, "GL Account - Income");
-            oAccountingNames.Add((int)ParameterSpecialTypes.NetAccount, "GL Account - Expense");
-            oAccountingNames.Add((int)ParameterSpecialTypes.CostOfSalesAccount, "GL Account - Cost of Sales");
-            oAccountingNames.Add((int)ParameterSpecialTypes.AccountReceivableAccount, "Accounts Receivable");
-            oAccountingNames.Add((int)ParameterSpecialTypes.AccountPayableAccount, "Accounts Payable");
-            oAccountingNames.Add((int)ParameterSpecialTypes.UserInvoiceNumber, "User Invoice Number");
+            oAccountingNames.Add((int)ParameterSpecialTypes.GlIncomeAccount, "GL Account - Income");
+            oAccountingNames.Add((int)ParameterSpecialTypes.GlExpenseAccount, "GL Account - Expense");
+            oAccountingNames.Add((int)ParameterSpecialTypes.GlCostOfSalesAccount, "GL Account - Cost of Sales");
+            oAccountingNames.Add((int)ParameterSpecialTypes.ReceivableAccount, "Accounts Receivable");
+            oAccountingNames.Add((int)ParameterSpecialTypes.PayableAccount, "Accounts Payable");
+            oAccountingNames.Add((int)ParameterSpecialTypes.InvoiceNumber, "User Invoice Number");
             oAccountingNames.Add((int)ParameterSpecialTypes.TradingPartnerName, "Trading Partner Name");
             oAccountingNames.Add((int)ParameterSpecialTypes.UserItemId, "User Item ID - export");
 
             
             oMiscNames.Add((int)ParameterSpecialTypes.RowCount, "Total Row Count");
-            oMiscNames.Add((int)ParameterSpecialTypes.Item, "Item Loop Index");
-            oMiscNames.Add((int)ParameterSpecialTypes.Transaction, "Transaction Index");
-            oMiscNames.Add((int)ParameterSpecialTypes.Package, "Pack Index");
-            oMiscNames.Add((int)ParameterSpecialTypes.PackageCount, "Pack Count");
-            oMiscNames.Add((int)ParameterSpecialTypes.Order, "Order Index");
+            oMiscNames.Add((int)ParameterSpecialTypes.ItemNumber, "Item Loop Index");
+            oMiscNames.Add((int)ParameterSpecialTypes.TransactionNumber, "Transaction Index");
+            oMiscNames.Add((int)ParameterSpecialTypes.PackIndex, "Pack Index");
+            oMiscNames.Add((int)ParameterSpecialTypes.PackCount, "Pack Count");
+            oMiscNames.Add((int)ParameterSpecialTypes.OrderIndex, "Order Index");
             oMiscNames.Add((int)ParameterSpecialTypes.OrderCount, "Order Count");
-            oMiscNames.Add((int)ParameterSpecialTypes.Load, "Tare Index");
-            oMiscNames.Add((int)ParameterSpecialTypes.LoadCount, "Tare Count");
+            oMiscNames.Add((int)ParameterSpecialTypes.TareIndex, "Tare Index");
+            oMiscNames.Add((int)ParameterSpecialTypes.TareCount, "Tare Count");
             // Trading Partner Name is in both groups. The union keeps the accounting entry because
             // accounting is copied first and duplicates are skipped.
             oMiscNames.Add((int)ParameterSpecialTypes.TradingPartnerName, "Trading Partner Name");
-            oMiscNames.Add((int)ParameterSpecialTypes.RowIndex, "Row Index - File");
-            oMiscNames.Add((int)ParameterSpecialTypes.RowIndexTxn, "Row Index - Transaction");
-            oMiscNames.Add((int)ParameterSpecialTypes.RowCountParam, "Row Count - File");
-            oMiscNames.Add((int)ParameterSpecialTypes.RowCountTxn, "Row Count - Transaction");
-            oMiscNames.Add((int)ParameterSpecialTypes.ParentIndex, "Parent Index - File");
-            oMiscNames.Add((int)ParameterSpecialTypes.ParentIndexTxn, "Parent Index - Transaction");
-            oMiscNames.Add((int)ParameterSpecialTypes.UCCName, "UCC-128");
+            oMiscNames.Add((int)ParameterSpecialTypes.FileRowIndex, "Row Index - File");
+            oMiscNames.Add((int)ParameterSpecialTypes.TransactionRowIndex, "Row Index - Transaction");
+            oMiscNames.Add((int)ParameterSpecialTypes.FileRowCount, "Row Count - File");
+            oMiscNames.Add((int)ParameterSpecialTypes.TransactionRowCount, "Row Count - Transaction");
+            oMiscNames.Add((int)ParameterSpecialTypes.ParentFileRowIndex, "Parent Index - File");
+            oMiscNames.Add((int)ParameterSpecialTypes.ParentTxnRowIndex, "Parent Index - Transaction");
+            oMiscNames.Add((int)ParameterSpecialTypes.Ucc128, "UCC-128");
             oMiscNames.Add((int)ParameterSpecialTypes.CompanyName, "Company Name");
             oMiscNames.Add((int)ParameterSpecialTypes.CustomerID, "Customer ID");
             oMiscNames.Add((int)ParameterSpecialTypes.TradingPartnerID, "Trading Partner ID");
-            oMiscNames.Add((int)ParameterSpecialTypes.DocumentIDParam, "Unique Document ID");
-            oMiscNames.Add((int)ParameterSpecialTypes.TransactionIdParam, "Integrated Transaction ID");
-            oMiscNames.Add((int)ParameterSpecialTypes.InternalCompanyParam, "Internal Company ID");
-            oMiscNames.Add((int)ParameterSpecialTypes.OrderIndexTxn, "Txn Order Index");
-            oMiscNames.Add((int)ParameterSpecialTypes.TareIndexTxn, "Txn Tare Index");
-            oMiscNames.Add((int)ParameterSpecialTypes.PackIndexTxn, "Txn Pack Index");
-            oMiscNames.Add((int)ParameterSpecialTypes.ItemIndexTxn, "Txn Item Index");
+            oMiscNames.Add((int)ParameterSpecialTypes.UniqueDocumentID, "Unique Document ID");
+            oMiscNames.Add((int)ParameterSpecialTypes.IntegratedTxnID, "Integrated Transaction ID");
+            oMiscNames.Add((int)ParameterSpecialTypes.InternalCompanyID, "Internal Company ID");
+            oMiscNames.Add((int)ParameterSpecialTypes.TxnOrderIndex, "Txn Order Index");
+            oMiscNames.Add((int)ParameterSpecialTypes.TxnTareIndex, "Txn Tare Index");
+            oMiscNames.Add((int)ParameterSpecialTypes.TxnPackIndex, "Txn Pack Index");
+            oMiscNames.Add((int)ParameterSpecialTypes.TxnItemIndex, "Txn Item Index");
             foreach (int eKey in oAccountingNames.Keys)
             {
                 oAllNames.Add(eKey, oAccountingNames[eKey]);

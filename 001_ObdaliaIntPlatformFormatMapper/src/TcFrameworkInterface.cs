@@ -13,15 +13,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
 	using Obdalia.Pub.Map;
 
-	using Obdalia.Pub.Utils;
-	using Obdalia.Pub.Indexing;
-	using Obdalia.Pub.Api.Data;
-	using Obdalia.Pub.Api.Data.Collections;
-	using Obdalia.Pub.Api.Data.Maintenance;
-	using Obdalia.Pub.Api.Data.Command;
-	using Obdalia.Pub.Exceptions;
-	using Obdalia.Pub.Interfaces;
-	using Obdalia.Pub.ExceptionHandling;
+	using static Obdalia.Int.Pub.Common.EnumPublic;
 
 	using Obdalia.Int.Pub.Integration;
 	using Obdalia.Int.Platform.BSPPlugin;
@@ -163,11 +155,11 @@ namespace Obdalia.Int.Platform.FormatMapper
 			_bConnected = false;
 			
 			oBaseFormatMapper = new Formats( this );
-			oBaseFormatMapper.OnRequestFormat    += new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestFormat );
-			oBaseFormatMapper.OnRequestConfiguration += new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestConfiguration );
-			oBaseFormatMapper.OnRequestTransactionConfiguration += new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestTransactionConfiguration );
-			oBaseFormatMapper.OnUpdateTransactionConfiguration += new FormatMapperEventArgs.FormatMapperEvtHandler( OnUpdateTransactionConfiguration );
-			oBaseFormatMapper.OnRequestNextDocumentNumber += new Obdalia.Int.Pub.Integration.IntegrationConfigurationEventArgs.IntegrationConfigurationEvtHandler(OnRequestNextDocumentNumber);
+			oBaseFormatMapper.OnRequestFormat    += OnRequestFormat;
+			oBaseFormatMapper.OnRequestConfiguration += OnRequestConfiguration;
+			oBaseFormatMapper.OnRequestTransactionConfiguration += OnRequestTransactionConfiguration;
+			oBaseFormatMapper.OnUpdateTransactionConfiguration += OnUpdateTransactionConfiguration;
+			oBaseFormatMapper.OnRequestNextDocumentNumber += OnRequestNextDocumentNumber;
 			oBaseFormatMapper.RequestFormat();
 			oBaseFormatMapper.RequestConfiguration();
 
@@ -245,8 +237,8 @@ namespace Obdalia.Int.Platform.FormatMapper
 			bool pre_connected = Connected;
 
 			ItemImportFormats FormatMapper = new ItemImportFormats( this );
-			FormatMapper.OnRequestFormat			+= new FormatMapperEventArgs.FormatMapperEvtHandler(OnRequestFormat);
-			FormatMapper.OnRequestConfiguration     += new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestConfiguration );
+			FormatMapper.OnRequestFormat			+= OnRequestFormat;
+			FormatMapper.OnRequestConfiguration     += OnRequestConfiguration;
 			FormatMapper.TokenPrefix = TokenPrefix;
 			FormatMapper.RequestFormat();
 			FormatMapper.RequestConfiguration();
@@ -287,8 +279,8 @@ namespace Obdalia.Int.Platform.FormatMapper
 			bool pre_connected = Connected;
 
 			AddressImportFormats FormatMapper = new AddressImportFormats( this );
-			FormatMapper.OnRequestFormat			+= new FormatMapperEventArgs.FormatMapperEvtHandler(OnRequestFormat);
-			FormatMapper.OnRequestConfiguration     += new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestConfiguration );
+			FormatMapper.OnRequestFormat			+= OnRequestFormat;
+			FormatMapper.OnRequestConfiguration     += OnRequestConfiguration;
 			FormatMapper.TokenPrefix = TokenPrefix;
 			FormatMapper.RequestFormat();
 			FormatMapper.RequestConfiguration();
@@ -321,8 +313,8 @@ namespace Obdalia.Int.Platform.FormatMapper
 			bool pre_connected = Connected;
 
 			PartnerImportFormats FormatMapper = new PartnerImportFormats( this );
-			FormatMapper.OnRequestFormat			+= new FormatMapperEventArgs.FormatMapperEvtHandler(OnRequestFormat);
-			FormatMapper.OnRequestConfiguration     += new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestConfiguration );
+			FormatMapper.OnRequestFormat			+= OnRequestFormat;
+			FormatMapper.OnRequestConfiguration     += OnRequestConfiguration;
 			FormatMapper.TokenPrefix = TokenPrefix;
 			FormatMapper.RequestFormat();
 			FormatMapper.RequestConfiguration();
@@ -370,8 +362,8 @@ namespace Obdalia.Int.Platform.FormatMapper
 			bool pre_connected = Connected;
 
 			Formats FormatMapper = new Formats( this );
-			FormatMapper.OnRequestFormat			+= new FormatMapperEventArgs.FormatMapperEvtHandler(OnRequestFormat);
-			FormatMapper.OnRequestConfiguration     += new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestConfiguration );
+			FormatMapper.OnRequestFormat			+= OnRequestFormat;
+			FormatMapper.OnRequestConfiguration     += OnRequestConfiguration;
 			FormatMapper.RequestFormat();
 			FormatMapper.RequestConfiguration();
 			oBaseFormatMapper = FormatMapper;
@@ -644,8 +636,8 @@ namespace Obdalia.Int.Platform.FormatMapper
 
 			ImportFormats FormatMapper = new ImportFormats( this );
 			FormatMapper.TokenMapper = TokenMapper;
-			FormatMapper.OnRequestFormat			+= new FormatMapperEventArgs.FormatMapperEvtHandler(OnRequestFormat);
-			FormatMapper.OnRequestConfiguration     += new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestConfiguration );
+			FormatMapper.OnRequestFormat			+= OnRequestFormat;
+			FormatMapper.OnRequestConfiguration     += OnRequestConfiguration;
 			FormatMapper.RequestFormat();
 			FormatMapper.RequestConfiguration();
 			oBaseFormatMapper = FormatMapper;
@@ -738,19 +730,19 @@ namespace Obdalia.Int.Platform.FormatMapper
 			{
 				FormatMapper = new ImportFormats( this );
 				FormatMapper.TokenMapper = this.TokenMapper;
-				FormatMapper.OnRequestFormat				+= new FormatMapperEventArgs.FormatMapperEvtHandler(OnRequestFormat);
-				FormatMapper.OnRequestConfiguration			+= new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestConfiguration );
-				FormatMapper.OnRequestTransactionConfiguration += new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestTransactionConfiguration );
-				FormatMapper.OnUpdateTransactionConfiguration += new FormatMapperEventArgs.FormatMapperEvtHandler( OnUpdateTransactionConfiguration );
-				FormatMapper.OnRequestAddress				+= new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestAddress );
-				FormatMapper.OnRequestFieldConversion		+= new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestFieldConversion );
-				FormatMapper.OnRequestTradingPartner		+= new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestTradingPartner );
-				FormatMapper.OnRequestSecondFileName		+= new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestSecondFileName );
-				FormatMapper.OnRequestItemTranslation		+= new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestItemTranslation );
-				FormatMapper.OnRequestLinkBackDocument		+= new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestLinkBackDocument );
+				FormatMapper.OnRequestFormat				+= OnRequestFormat;
+				FormatMapper.OnRequestConfiguration			+= OnRequestConfiguration;
+				FormatMapper.OnRequestTransactionConfiguration += OnRequestTransactionConfiguration;
+				FormatMapper.OnUpdateTransactionConfiguration += OnUpdateTransactionConfiguration;
+				FormatMapper.OnRequestAddress				+= OnRequestAddress;
+				FormatMapper.OnRequestFieldConversion		+= OnRequestFieldConversion;
+				FormatMapper.OnRequestTradingPartner		+= OnRequestTradingPartner;
+				FormatMapper.OnRequestSecondFileName		+= OnRequestSecondFileName;
+				FormatMapper.OnRequestItemTranslation		+= OnRequestItemTranslation;
+				FormatMapper.OnRequestLinkBackDocument		+= OnRequestLinkBackDocument;
 				FormatMapper.OnRequestMap					+= OnRequestMap;
-				FormatMapper.OnSaveTransaction				+= new FormatMapperEventArgs.FormatMapperEvtHandler( OnSaveTransaction );
-				FormatMapper.OnProcessError					+= new FormatMapperEventArgs.FormatMapperEvtHandler( OnProcessError );
+				FormatMapper.OnSaveTransaction				+= OnSaveTransaction;
+				FormatMapper.OnProcessError					+= OnProcessError;
 				FormatMapper.RequestFormat();
 				FormatMapper.RequestConfiguration();
 				oBaseFormatMapper = FormatMapper;
@@ -836,19 +828,19 @@ namespace Obdalia.Int.Platform.FormatMapper
 			{
 				FormatMapper = new ImportFormats( this );
 				FormatMapper.TokenMapper = this.TokenMapper;
-				FormatMapper.OnRequestFormat				+= new FormatMapperEventArgs.FormatMapperEvtHandler(OnRequestFormat);
-				FormatMapper.OnRequestConfiguration			+= new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestConfiguration );
-				FormatMapper.OnRequestTransactionConfiguration += new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestTransactionConfiguration );
-				FormatMapper.OnUpdateTransactionConfiguration += new FormatMapperEventArgs.FormatMapperEvtHandler( OnUpdateTransactionConfiguration );
-				FormatMapper.OnRequestAddress				+= new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestAddress );
-				FormatMapper.OnRequestFieldConversion		+= new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestFieldConversion );
-				FormatMapper.OnRequestTradingPartner		+= new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestTradingPartner );
-				FormatMapper.OnRequestSecondFileName		+= new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestSecondFileName );
-				FormatMapper.OnRequestItemTranslation		+= new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestItemTranslation );
-				FormatMapper.OnRequestLinkBackDocument		+= new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestLinkBackDocument );
+				FormatMapper.OnRequestFormat				+= OnRequestFormat;
+				FormatMapper.OnRequestConfiguration			+= OnRequestConfiguration;
+				FormatMapper.OnRequestTransactionConfiguration += OnRequestTransactionConfiguration;
+				FormatMapper.OnUpdateTransactionConfiguration += OnUpdateTransactionConfiguration;
+				FormatMapper.OnRequestAddress				+= OnRequestAddress;
+				FormatMapper.OnRequestFieldConversion		+= OnRequestFieldConversion;
+				FormatMapper.OnRequestTradingPartner		+= OnRequestTradingPartner;
+				FormatMapper.OnRequestSecondFileName		+= OnRequestSecondFileName;
+				FormatMapper.OnRequestItemTranslation		+= OnRequestItemTranslation;
+				FormatMapper.OnRequestLinkBackDocument		+= OnRequestLinkBackDocument;
 				FormatMapper.OnRequestMap					+= OnRequestMap;
-				FormatMapper.OnSaveTransaction				+= new FormatMapperEventArgs.FormatMapperEvtHandler( OnSaveTransaction );
-				FormatMapper.OnProcessError					+= new FormatMapperEventArgs.FormatMapperEvtHandler( OnProcessError );
+				FormatMapper.OnSaveTransaction				+= OnSaveTransaction;
+				FormatMapper.OnProcessError					+= OnProcessError;
 				FormatMapper.RequestFormat();
 				FormatMapper.RequestConfiguration();
 				oBaseFormatMapper = FormatMapper;
@@ -877,8 +869,8 @@ namespace Obdalia.Int.Platform.FormatMapper
 			bool pre_connected = Connected;
 
 			ExportFormats FormatMapper = new ExportFormats( this );
-			FormatMapper.OnRequestFormat			+= new FormatMapperEventArgs.FormatMapperEvtHandler(OnRequestFormat);
-			FormatMapper.OnRequestConfiguration     += new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestConfiguration );
+			FormatMapper.OnRequestFormat			+= OnRequestFormat;
+			FormatMapper.OnRequestConfiguration     += OnRequestConfiguration;
 			FormatMapper.RequestFormat();
 			FormatMapper.RequestConfiguration();
 			oBaseFormatMapper = FormatMapper;
@@ -929,12 +921,12 @@ namespace Obdalia.Int.Platform.FormatMapper
 			else
 			{
 				FormatMapper = new ExportFormats( this );
-				FormatMapper.OnRequestFormat			+= new FormatMapperEventArgs.FormatMapperEvtHandler(OnRequestFormat);
-				FormatMapper.OnRequestConfiguration     += new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestConfiguration );
-				FormatMapper.OnRequestNextDocumentNumber += new IntegrationConfigurationEventArgs.IntegrationConfigurationEvtHandler(OnRequestNextDocumentNumber);
-				FormatMapper.OnRequestTransactionConfiguration += new FormatMapperEventArgs.FormatMapperEvtHandler( OnRequestTransactionConfiguration );
-				FormatMapper.OnUpdateTransactionConfiguration += new FormatMapperEventArgs.FormatMapperEvtHandler( OnUpdateTransactionConfiguration );
-				FormatMapper.OnProcessError					+= new FormatMapperEventArgs.FormatMapperEvtHandler( OnProcessError );
+				FormatMapper.OnRequestFormat			+= OnRequestFormat;
+				FormatMapper.OnRequestConfiguration     += OnRequestConfiguration;
+				FormatMapper.OnRequestNextDocumentNumber += OnRequestNextDocumentNumber;
+				FormatMapper.OnRequestTransactionConfiguration += OnRequestTransactionConfiguration;
+				FormatMapper.OnUpdateTransactionConfiguration += OnUpdateTransactionConfiguration;
+				FormatMapper.OnProcessError					+= OnProcessError;
 				FormatMapper.RequestFormat();
 				FormatMapper.RequestConfiguration();
 				oBaseFormatMapper = FormatMapper;
@@ -1389,18 +1381,18 @@ namespace Obdalia.Int.Platform.FormatMapper
 		{
 			string strLogData = string.Empty;
 			// Read the data from the log file
-			if (File.Exists(this.LogFileName))
+			if (System.IO.File.Exists(this.LogFileName))
 			{
-				strLogData = File.ReadAllText(this.LogFileName);
+				strLogData = System.IO.File.ReadAllText(this.LogFileName);
 				// The file may still be in use by other components writing to the same log file, so try up to 10 times
 				for (int i = 0; i < 10; i++)
 				{
 					try
 					{
 						// Finally, delete the file. We will recreate it next time we have something to write
-						if (File.Exists(this.LogFileName))
+						if (System.IO.File.Exists(this.LogFileName))
 						{
-							File.Delete(this.LogFileName);
+							System.IO.File.Delete(this.LogFileName);
 						}
 					}
 					catch (Exception)

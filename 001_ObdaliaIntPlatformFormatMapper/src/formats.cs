@@ -669,7 +669,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                     }
                     for(int k = iRowIndex - 1; k >= 0; k--)
                     {
-                        if(XmlFormat.Rows[k].RowType == RowTypes.Header)
+                        if(XmlFormat.Rows[k].RowType == RowTypes.StartOfFile)
                         {
                             return k;
                         }

@@ -1,0 +1,73 @@
+using System.IO;
+using System.Xml.Linq;
+using Obdalia.Examples.FormatMapper;
+using Obdalia.Int.Platform.FormatMapper;
+using Xunit;
+
+namespace Obdalia.Tests.FormatMapper
+{
+    public class ExportTests
+    {
+        /// <summary>Both orders of the example's data file, each mapped into its own token mapper.</summary>
+        private static SimpleTokenMapper[] Orders()
+        {
+            ImportFormats import = new ImportFormats();
+            import.OnRequestTradingPartner += (sender, e) => e.Response = XElement.Parse(e.Request).Element("AccountingID").Value;
+            import.AddFormat(MapData.Text(MapData.Example("import-map.xml")));
+            SimpleTokenMapper[] orders = new SimpleTokenMapper[import.ReadFile(MapData.Example("orders.csv"))];
+            for (int i = 0; i < orders.Length; i++)
+            {
+                string partner = "", format = "";
+                import.GetFormatInfo(i, ref partner, ref format);
+                orders[i] = MapData.Mapper();
+                import.GetTransaction(i, orders[i], partner, "", format, "");
+            }
+            return orders;
+        }
+
+        private static ExportFormats Export(string map)
+        {
+            ExportFormats export = new ExportFormats();
+            export.AddFormat(MapData.Text(map));
+            SimpleTokenMapper[] orders = Orders();
+            for (int i = 0; i < orders.Length; i++)
+            {
+                export.SetTransaction(orders[i], 0, "txt", i);
+            }
+            return export;
+        }
+
+        [Fact]
+        public void WriteFile_WritesTheTransactionsThroughTheExportMap()
+        {
+            string file = Path.GetTempFileName();
+
+            string written = Export(MapData.Example("export-map.xml")).WriteFile(file);
+
+            Assert.Equal(file, written);
+            Assert.Equal(new[] { "Order|Customer|Item|Amount", "PO-1001|ACME|WIDGET|12.5", "PO-1001|ACME|GADGET|20", "PO-1002|GLOBEX|WIDGET|2.5" }, System.IO.File.ReadAllLines(file));
+        }
+
+        [Fact]
+        public void WriteFile_PipeName_SplitsHeaderAndDetailColumnsIntoMainAndDetailData()
+        {
+            ExportFormats export = Export(MapData.Test("split-export-map.xml"));
+
+            export.WriteFile("|orders.txt");
+
+            Assert.Equal("|orders_detail.txt", export.SecondFileName);
+            Assert.Equal("Order|Customer|\r\nPO-1001|ACME|\r\nPO-1001|ACME|\r\nPO-1002|GLOBEX|\r\n", export.MainData);
+            Assert.Equal("Item|Amount\r\nWIDGET|12.5\r\nGADGET|20\r\nWIDGET|2.5\r\n", export.DetailData);
+        }
+
+        [Fact]
+        public void WriteFile_EmptyName_WritesNothingAndStartsAFreshFile()
+        {
+            ExportFormats export = Export(MapData.Example("export-map.xml"));
+
+            Assert.Equal("", export.WriteFile(""));
+            Assert.Equal("", export.MainData);
+            Assert.Equal(0, export.NumTrans);
+        }
+    }
+}

@@ -1,0 +1,88 @@
+using System.Xml;
+using Obdalia.Int.Platform.FormatMapper;
+using Xunit;
+
+namespace Obdalia.Tests.FormatMapper
+{
+    public class PartyImportTests
+    {
+        /// <summary>A response of the stand-in: the file's list in ResponseData.</summary>
+        private static XmlElement ResponseData(string file)
+        {
+            XmlDocument list = new XmlDocument();
+            list.Load(MapData.Test("accounting/" + file));
+            return MapData.Xml("<ResponseData Mode=\"Xml\">" + list.DocumentElement.OuterXml + "</ResponseData>");
+        }
+
+        [Fact]
+        public void AddressReadFile_MapsEachCustomer()
+        {
+            AddressImportFormats addresses = new AddressImportFormats();
+            addresses.AddFormat(MapData.Header);
+
+            int count = addresses.ReadFile(MapData.Test("accounting/customers.xml"));
+            addresses.SetPartnerIndex(1);
+
+            Assert.Equal(2, count);
+            Assert.Equal("GLOBEX", addresses.GetPartnerValue(AddressImportFormats.PARTNER_ACCOUNT_ID));
+            Assert.Equal("Shelbyville", addresses.GetPartnerValue(AddressImportFormats.PARTNER_SHIPTO_CITY));
+        }
+
+        [Fact]
+        public void AddressParseFrameworkData_ListsEachAddress()
+        {
+            AddressImportFormats addresses = new AddressImportFormats();
+            addresses.AddFormat(MapData.Header);
+
+            XmlNode list = addresses.ParseFrameworkData(ResponseData("customers.xml"));
+
+            Assert.Equal(2, list.SelectNodes("Addresses").Count);
+            Assert.Equal("<Addresses><AccountID>ACME</AccountID><DisplayName>Acme Corp</DisplayName><Name>Acme Corp</Name><AddressLine1>1 Main St</AddressLine1><City>Springfield</City><State>IL</State><ZipCode>62701</ZipCode></Addresses>", list.FirstChild.OuterXml);
+        }
+
+        [Fact]
+        public void PartnerParseFrameworkData_ListsAccountAndName()
+        {
+            PartnerImportFormats partners = new PartnerImportFormats();
+            partners.AddFormat(MapData.Header);
+
+            XmlNode list = partners.ParseFrameworkData(ResponseData("customers.xml"));
+
+            Assert.Equal("<Partners><Partners><AccountID>ACME</AccountID><Name>Acme Corp</Name></Partners><Partners><AccountID>GLOBEX</AccountID><Name>Globex Inc</Name></Partners></Partners>", list.OuterXml);
+        }
+
+        [Fact]
+        public void ItemReadFile_MapsEachItem()
+        {
+            ItemImportFormats items = new ItemImportFormats();
+            items.AddFormat(MapData.Header);
+
+            int count = items.ReadFile(MapData.Test("accounting/items.xml"));
+            items.SetItemIndex(1);
+
+            Assert.Equal(2, count);
+            Assert.Equal("GADGET", items.GetItemValue(ItemImportFormats.ITEM_USER_ITEM_ID_STR));
+            Assert.Equal("Red gadget", items.GetItemValue(ItemImportFormats.ITEM_DESCRIPTION_STR));
+        }
+
+        [Fact]
+        public void ItemParseFrameworkData_NamesKnownValuesAndPrefixesTheOthers()
+        {
+            ItemImportFormats items = new ItemImportFormats();
+            items.AddFormat(MapData.Header);
+
+            XmlNode list = items.ParseFrameworkData(ResponseData("items.xml"));
+
+            Assert.Equal("<Items><UserItemID>WIDGET</UserItemID><TDescription>Blue widget</TDescription><IncomeGLAccount>4000</IncomeGLAccount></Items>", list.FirstChild.OuterXml);
+            Assert.Equal(2, list.ChildNodes.Count);
+        }
+
+        [Fact]
+        public void ParseFrameworkData_NativeMode_ReturnsTheModeValue()
+        {
+            XmlNode native = new ItemImportFormats().ParseFrameworkData(MapData.Xml("<ResponseData Mode=\"Native\"/>"));
+
+            Assert.Equal("Native", native.Value);
+        }
+    }
+}
