@@ -81,6 +81,8 @@ namespace LanleTix
             ContextMenuStrip = _notifyIcon.ContextMenuStrip;
             _notifyIcon.Visible = true;
             Disposed += (s, e) => _notifyIcon.Dispose();
+            Load += (s, e) => Status = ServiceHosts.Open(LocalHttpUrl, Port);
+            FormClosed += (s, e) => ServiceHosts.Close();
         }
 
         /// <summary>

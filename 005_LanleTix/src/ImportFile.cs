@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Obdalia.Int.Pub.Common.DataObjects;
+using dsoTransactionList = Obdalia.Int.Pub.Common.DataObjects.dsoTransactionList.dsoTransactionList;
 
 namespace LanleTix
 {

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Xml;
 using Obdalia.Int.Pub.Common.DataObjects;
+using dsoFrameworkTransactions = Obdalia.Int.Pub.Common.DataObjects.dsoFrameworkTransactions;
 using Obdalia.Int.Pub.Common.Events;
 using Obdalia.Int.Pub.Common.Wcf;
 using Obdalia.Int.Pub.Common;

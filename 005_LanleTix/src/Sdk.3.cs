@@ -8,22 +8,16 @@ using System.Xml.XPath;
 using System.ServiceModel.Web;
 using System.Windows.Forms;
 
-using DataAccess = Obdalia.Int.Pub.Integration.DataAccess;
 using Obdalia.Int.Pub.Common;
 using Obdalia.Int.Pub.Common.Wcf;
-using Obdalia.Int.Pub.Common.PlugIn;
-using Obdalia.Int.Pub.Common.Security;
 using Obdalia.Int.Pub.Common.Events;
 using Obdalia.Int.Pub.Common.DataObjects;
 using Obdalia.Int.Pub.Log;
 using Obdalia.Int.Pub.Utils;
-using Obdalia.Int.Platform.FormatMapper.FormatMapping;
 using Obdalia.Int.Pub.Integration;
-using Obdalia.Int.Pub.Integration.DataAccess.DataSets;
 
 using eds = Obdalia.Int.Pub.Common.DataObjects.dsoScheduler.dsoScheduler;
 using dts = Obdalia.Int.Pub.Common.DataObjects.dsoTransactionList.dsoTransactionList;
-using AirComm = Obdalia.Int.Pub.Integration.AirlineCommunications;
 
 using EDS = Obdalia.Int.Pub.Common.DataObjects.dsoScheduler.dsoScheduler;
 using DTS = Obdalia.Int.Pub.Common.DataObjects.dsoTransactionList.dsoTransactionList;

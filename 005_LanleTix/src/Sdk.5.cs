@@ -6,6 +6,7 @@ namespace LanleTix
     using System.Configuration;
     using System.ServiceModel;
     using System.IO;
+    using File = System.IO.File;
 
     using System.Linq;
     using System.Windows.Forms;
@@ -17,13 +18,15 @@ namespace LanleTix
     using Obdalia.Int.Platform.FormatMapper;
     using Obdalia.Int.Pub.Common;
     using Obdalia.Int.Pub.Common.DataObjects;
-    using Obdalia.Int.Pub.Common.EnumPublic;
-    using Obdalia.Int.Pub.Common.EnumSdkServices;
+    using dsoTransactionList = Obdalia.Int.Pub.Common.DataObjects.dsoTransactionList.dsoTransactionList;
+    using dsoScheduler = Obdalia.Int.Pub.Common.DataObjects.dsoScheduler;
+    using dsoExportData = Obdalia.Int.Pub.Common.DataObjects.dsoExportData;
+    using static Obdalia.Int.Pub.Common.EnumPublic;
+    using static Obdalia.Int.Pub.Common.EnumSdkServices;
     using Obdalia.Int.Pub.Common.Events;
     using Obdalia.Int.Pub.Common.Wcf;
     using Obdalia.Int.Pub.Log;
-    using Obdalia.Int.Pub.Integration.Enumerations;
-    using Obdalia.Int.Pub.Integration.Utilities;
+    using static Obdalia.Int.Pub.Integration.Enumerations;
     
     #endregion
 

@@ -6,28 +6,17 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 using Obdalia.Int.Pub.Common;
-using Obdalia.Int.Pub.Common.Custom;
 using Obdalia.Int.Pub.Common.DataObjects.dsoFrameworkTransactions;
-using Obdalia.Int.Pub.Common.EnumImport;
-using Obdalia.Int.Pub.Common.EnumPublic;
-using Obdalia.Int.Pub.Common.EnumSdkServices;
+using static Obdalia.Int.Pub.Common.EnumPublic;
+using static Obdalia.Int.Pub.Common.EnumSdkServices;
 using Obdalia.Int.Pub.Common.Events;
-using Obdalia.Int.Pub.Common.Exceptions;
-using Obdalia.Int.Pub.Common.UserControls;
 using Obdalia.Int.Pub.Common.Wcf;
 using Obdalia.Int.Pub.Integration;
-using Obdalia.Int.Pub.Log.Enums;
 using Obdalia.Int.Pub.Utils;
 using Obdalia.Int.Platform.FormatMapper;
-using Obdalia.Int.Platform.FormatMapper.Objects;
-using Obdalia.Int.Pub.Integration.Enumerations;
-using Obdalia.Int.Pub.Common.WinUI;
+using static Obdalia.Int.Pub.Integration.Enumerations;
 using System.Xml.Serialization;
 using Obdalia.Pub.Utils;
-using Obdalia.Pub.Utils.ExceptionHandling;
-using Obdalia.Int.Pub.Common.DataObjects.dsoDataObjectBase;
-using Obdalia.Int.Pub.Common.DataObjects.dsoDataObjectBase.datadefs;
-using Obdalia.Int.Platform.FormatMapper.annotation;
 
 namespace LanleTix
 {
