@@ -134,7 +134,7 @@ namespace LanleTix
                 // The helper's own config file drives the service, so a missing file throws here
                 // and skips the hosts-file step, though the message pump and timer still start.
                 config.Load(sConfigPath); // loads the App.config of DranonoIntSvcs.exe
-                config.SelectSingleNode("//appSettings/add[@key='Port']/@value");
+                ServicePort = (config.SelectSingleNode("//appSettings/add[@key='Port']/@value") as XmlAttribute)?.InnerText ?? "";
                 XmlAttribute xaPort = config.SelectSingleNode("//appSettings/add[@key='Debug']/@value") as XmlAttribute;
                 // Debug logging is on when the helper's Debug setting is "true" in any case;
                 // otherwise the DranonoIntSvcsDebug environment variable may still turn it on.

@@ -19,5 +19,30 @@ namespace LanleTix {
 			} catch {
 			}
 		}
+
+		public DranonoIntegrationServiceEventLog(bool bDebugging) : this() {
+			Debugging = bDebugging;
+		}
+
+		// Debug entries are written only while this is on.
+		public bool Debugging { get; set; }
+
+		public void WriteDebugEntry(string message) {
+			if (Debugging) {
+				WriteEntry(message);
+			}
+		}
+
+		public void WriteDebugEntry(string message, EventLogEntryType type) {
+			if (Debugging) {
+				WriteEntry(message, type);
+			}
+		}
+
+		public void WriteDebugEntry(string message, EventLogEntryType type, int eventID) {
+			if (Debugging) {
+				WriteEntry(message, type, eventID);
+			}
+		}
 	}
 }
