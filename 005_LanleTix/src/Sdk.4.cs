@@ -205,6 +205,7 @@ namespace LanleTix
 						droBspCompanys dro = dsTransactionList.BspCompanys.Rows.Where(companys => companys.BspCompanyID == rowExportData.BspCompanyID).FirstOrDefault();
 						if (dro == null)
 						{
+							dsExportData.ExportData.Delete(rowExportData);
 							continue;
 						}
 						sExportNetworkPath = dro.ExportFileNetworkPath;
@@ -233,6 +234,7 @@ namespace LanleTix
 									fileInfo.Attributes = FileAttributes.Normal;
 									fileInfo.Delete();
 									iErased++;
+									sExt = rowExportData.ExportFileExt;
 								}
 								catch (Exception ex)
 								{

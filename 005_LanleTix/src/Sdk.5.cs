@@ -598,6 +598,10 @@ namespace LanleTix
                         dsExportData.ShippingExportData.Delete(drow);
 
                     }
+                    else
+                    {
+                        dsExportData.ShippingExportData.Delete(drow);
+                    }
                 }
             }
 

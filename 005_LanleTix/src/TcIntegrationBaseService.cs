@@ -54,6 +54,9 @@ namespace LanleTix
 				case SdkInterfaces.IMPORT_EXPORT when request.EventData is TxnEventArgs txn && txn.TxnEvt == TxnEvent.Select:
 					response = request.EventData.IsAsyncEvent ? sdk.ProcessAsyncExport(request) : sdk.ProcessExport(request);
 					break;
+				case SdkInterfaces.IMPORT_EXPORT when request.EventData is TxnEventArgs ship && ship.TxnEvt == TxnEvent.ShipExport:
+					response = request.EventData.IsAsyncEvent ? sdk.ProcessAsyncShipExport(request) : sdk.ProcessShipExport(request);
+					break;
 				default:
 					response = sdk.ProcessRequest(request.EventData);
 					break;

@@ -69,5 +69,18 @@ namespace Obdalia.Int.Platform.BSPPlugin
             }
             OnLogMessage?.Invoke(this, new IntegrationLoggingEventArgs(System.Diagnostics.TraceEventType.Information, message));
         }
+
+        /// <summary>
+        /// Asks the host for the next number of the document counter nextDocumentControl, kept per
+        /// partner or per company; 0 when no host answers.
+        /// </summary>
+        protected int RequestNextDocumentNumber(bool partnerLevelSettings, string nextDocumentControl)
+        {
+            IntegrationConfigurationEventArgs e = new IntegrationConfigurationEventArgs(string.Empty, string.Empty, false);
+            e.PartnerLevelSettings = partnerLevelSettings;
+            e.NextDocumentControl = nextDocumentControl;
+            OnRequestNextDocumentNumber?.Invoke(this, e);
+            return e.NextDocumentNumber;
+        }
     }
 }

@@ -31,7 +31,9 @@ namespace Obdalia.Int.Pub.Common
             UpdateStatusForProcessedTransaction,
             GenerateProcessingID,
             PartnerCounters,
-            Do_Something
+            Do_Something,
+            /// <summary>The shipping export of the import/export interface.</summary>
+            ShipExport
         }
 
         /// <summary>Framework (plug-in) events.</summary>

@@ -92,7 +92,8 @@ namespace FolderAccounting
         }
 
         /// <summary>
-        /// Hands out the stored transactions whose keys the request's TransactionKey values name.
+        /// Hands out the stored transactions whose keys the request's TransactionKey values name;
+        /// a key with no stored transaction gets an Error status.
         /// </summary>
         public override XmlNode ImportTransactions(XmlNode Request)
         {
@@ -108,12 +109,17 @@ namespace FolderAccounting
             int found = response["ResponseData"].ChildNodes.Count;
             Log(string.Format("ImportTransactions: {0} of {1} keys found", found, keys.Length));
             Status(response, "1", "Success", string.Format("{0} transactions found", found), null);
+            foreach (string missing in keys.Except(response["ResponseData"].ChildNodes.Cast<XmlElement>().Select(t => t.GetAttribute("TransactionKey"))))
+            {
+                Status(response, "0", "Error", string.Format("Transaction {0} not found", missing), null);
+            }
             return response;
         }
 
         /// <summary>
         /// Stores each sent Transaction under a new key. Its id is the NextDocumentNumber of the
-        /// sent configuration, which comes back raised by one; without one, the number of stored
+        /// sent configuration, which comes back raised by one; without one, the host's next number
+        /// of the company's counter for the transaction's type, else the number of stored
         /// transactions.
         /// </summary>
         public override XmlNode ExportTransactions(XmlNode Request)
@@ -126,6 +132,11 @@ namespace FolderAccounting
             {
                 XmlElement transaction = (XmlElement)stored.ImportNode(sent, true);
                 transaction.SetAttribute("TransactionKey", "EXP-" + (stored.DocumentElement.ChildNodes.Count + 1));
+                if (next == null)
+                {
+                    int counter = RequestNextDocumentNumber(false, sent.GetAttribute("TransactionType"));
+                    number = counter > 0 ? counter : stored.DocumentElement.ChildNodes.Count + 1;
+                }
                 transaction.SetAttribute("TransactionID", number.ToString());
                 stored.DocumentElement.AppendChild(transaction);
                 Status(response, "1", "Success", "Transaction stored", transaction);

@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using dsoFrameworkTransactions = Obdalia.Int.Pub.Common.DataObjects.dsoFrameworkTransactions.dsoFrameworkTransactions;
 using dsoScheduler = Obdalia.Int.Pub.Common.DataObjects.dsoScheduler.dsoScheduler;
 using dsoTransactionList = Obdalia.Int.Pub.Common.DataObjects.dsoTransactionList.dsoTransactionList;
-using dsoExportData = Obdalia.Int.Pub.Common.DataObjects.dsoExportData.dsoExportData;
 using Obdalia.Int.Pub.Common.Events;
 using Obdalia.Int.Pub.Common.Wcf;
 using static Obdalia.Int.Pub.Common.EnumPublic;
@@ -18,7 +17,7 @@ using static Obdalia.Int.Pub.Common.EnumSdkServices;
 namespace Obdalia.Stubs.CloudBackend
 {
 	[ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
-	public class CloudBackendService : ITcWcfService
+	public partial class CloudBackendService : ITcWcfService
 	{
 		private static readonly JsonSerializerSettings RecordSettings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto };
 		private readonly Func<string, string> _setting;
@@ -42,6 +41,14 @@ namespace Obdalia.Stubs.CloudBackend
 			}
 
 			Response response = new Response { SessionData = request.SessionData ?? new SessionData(), ControlDates = request.ControlDates ?? new ControlDates() };
+			if (AnswerImport(request.EventData, response))
+			{
+				return response;
+			}
+			if (AnswerExport(request.EventData, response))
+			{
+				return response;
+			}
 			DataSet data = DataFor(request.EventData);
 			if (data == null)
 			{
@@ -66,13 +73,10 @@ namespace Obdalia.Stubs.CloudBackend
 			{
 				return Read(new dsoScheduler(), "ScheduledEvents");
 			}
-			if (eventData is TxnEventArgs txn && (txn.TxnEvt == TxnEvent.GetCloudSchedulerIntegration || txn.TxnEvt == TxnEvent.GetIntegrationFormats))
+			if (eventData is TxnEventArgs txn && (txn.TxnEvt == TxnEvent.GetCloudSchedulerIntegration || txn.TxnEvt == TxnEvent.GetIntegrationFormats
+				|| txn.TxnEvt == TxnEvent.GetFormatTypes || txn.TxnEvt == TxnEvent.GetMitigations))
 			{
 				return Read(new dsoTransactionList(), "Companies", "IntegrationFormats");
-			}
-			if (eventData is TxnEventArgs export && export.SdkInterface == SdkInterfaces.IMPORT_EXPORT && export.TxnEvt == TxnEvent.Select)
-			{
-				return Read(new dsoExportData(), "ExportData");
 			}
 			return null;
 		}

@@ -181,9 +181,13 @@ namespace Obdalia.Int.Pub.Common.Events
             get { return TxnData.Select(data => (XNode)XElement.Parse(data)).ToList(); }
         }
 
+        /// <summary>Adds the plug-in's answer; none (GetTransactions of no keys) adds nothing.</summary>
         public void TxnDataAdd(XmlNode data)
         {
-            TxnData.Add(data.OuterXml);
+            if (data != null)
+            {
+                TxnData.Add(data.OuterXml);
+            }
         }
 
         public void TxnDataAdd(XNode data)
