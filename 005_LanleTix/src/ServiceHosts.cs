@@ -23,6 +23,10 @@ namespace LanleTix
 		{
 			try
 			{
+				// Mono's MessageBox (the Sdk's prompts) is a managed form: shown on a service thread it would
+				// leave a WinForms synchronization context there, which no loop pumps, and a later request's
+				// backend call on that thread would hang.
+				System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
 				// Exact host names: the listeners take the LocalUrl's host only.
 				WebHttpBinding webBinding = new WebHttpBinding { HostNameComparisonMode = HostNameComparisonMode.Exact, MaxReceivedMessageSize = int.MaxValue };
 				webBinding.ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max;
