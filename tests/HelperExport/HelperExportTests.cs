@@ -23,7 +23,7 @@ using IBackend = CloudBackend::LanleTix.TcWcfServices.ITcWcfService;
 namespace Obdalia.Tests.HelperExport
 {
 	/// <summary>
-	/// ServiceHosts and Sdk.ServicePath are statics of the process, so these tests run alone.
+	/// ServiceHosts and Sdk.ServicePath are statics of the process, so these tests (and HelperImport's) run alone.
 	/// </summary>
 	[CollectionDefinition("HelperExport", DisableParallelization = true)]
 	public class HelperExportCollection

@@ -14,6 +14,7 @@ using Obdalia.Int.Pub.Common;
 using Obdalia.Int.Pub.Common.Events;
 using Obdalia.Int.Pub.Common.Wcf;
 using Obdalia.Tests.HelperWcf;
+using Obdalia.Tests.HelperExport;
 using Xunit;
 using static Obdalia.Int.Pub.Common.EnumPublic;
 using static Obdalia.Int.Pub.Common.EnumSdkServices;
@@ -23,44 +24,20 @@ using IBackend = CloudBackend::LanleTix.TcWcfServices.ITcWcfService;
 namespace Obdalia.Tests.HelperImport
 {
 	/// <summary>
-	/// ServiceHosts and Sdk.ServicePath are statics of the process, so these tests run alone.
-	/// </summary>
-	[CollectionDefinition("HelperImport", DisableParallelization = true)]
-	public class HelperImportCollection
-	{
-	}
-
-	/// <summary>The helper's services, opened as the main form opens them.</summary>
-	public class HelperImportFixture : IDisposable
-	{
-		public readonly int Port = HelperWcfFixture.FreePort();
-
-		public HelperImportFixture()
-		{
-			ServiceHosts.Open(HelperWcfFixture.LocalUrl, Port);
-		}
-
-		public void Dispose()
-		{
-			ServiceHosts.Close();
-		}
-	}
-
-	/// <summary>
 	/// Each test posts the browser's JSON request to the helper, with the backend stand-in serving
 	/// a copy of tests/data/HelperImport (import.xml, and the plug-in's accounting folder) and the
 	/// plug-in stand-in FolderAccounting loaded from the tests' folder.
 	/// </summary>
-	[Collection("HelperImport")]
-	public class HelperImportTests : IClassFixture<HelperImportFixture>, IDisposable
+	[Collection("HelperExport")]
+	public class HelperImportTests : IClassFixture<HelperExportFixture>, IDisposable
 	{
 		private const string TFEA = "\"$type\":\"Obdalia.Int.Pub.Common.Events.TxnFrameworkEventArgs, Obdalia.Int.Pub\",\"SdkInterface\":1400,\"RequestUser\":\"me\"";
-		private readonly HelperImportFixture _helper;
+		private readonly HelperExportFixture _helper;
 		private readonly string _root = Path.Combine(Path.GetTempPath(), "HelperImport-" + Guid.NewGuid().ToString("N"));
 		private readonly string _backendUrl = string.Format("{0}:{1}/TcWcfService", HelperWcfFixture.LocalUrl, HelperWcfFixture.FreePort());
 		private readonly ServiceHost _backend;
 
-		public HelperImportTests(HelperImportFixture helper)
+		public HelperImportTests(HelperExportFixture helper)
 		{
 			_helper = helper;
 			string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "HelperImport");
