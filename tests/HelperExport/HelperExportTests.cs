@@ -90,13 +90,13 @@ namespace Obdalia.Tests.HelperExport
 		}
 
 		/// <summary>Posts the event to ProcessIntegrationRequest as the browser app does.</summary>
-		private JObject Post(string eventData)
+		internal static JObject Post(int helperPort, string backendUrl, string eventData)
 		{
-			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(string.Format("{0}:{1}/TcIntegrationJsonService/ProcessIntegrationRequest", HelperWcfFixture.LocalUrl, _helper.Port));
+			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(string.Format("{0}:{1}/TcIntegrationJsonService/ProcessIntegrationRequest", HelperWcfFixture.LocalUrl, helperPort));
 			request.Method = "POST";
 			request.ContentType = "application/json";
 			request.Timeout = 60000;
-			byte[] body = Encoding.UTF8.GetBytes("{\"EventData\":{" + eventData + "},\"ServiceUrl\":\"" + _backendUrl + "\",\"SessionData\":{},\"ControlDates\":{}}");
+			byte[] body = Encoding.UTF8.GetBytes("{\"EventData\":{" + eventData + "},\"ServiceUrl\":\"" + backendUrl + "\",\"SessionData\":{},\"ControlDates\":{}}");
 			using (Stream stream = request.GetRequestStream())
 			{
 				stream.Write(body, 0, body.Length);
@@ -108,11 +108,21 @@ namespace Obdalia.Tests.HelperExport
 			}
 		}
 
+		private JObject Post(string eventData)
+		{
+			return Post(_helper.Port, _backendUrl, eventData);
+		}
+
 		/// <summary>The events the backend was sent, in order.</summary>
-		private List<SdkEventArgs> Received()
+		internal static List<SdkEventArgs> Received(string root)
 		{
 			JsonSerializerSettings settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto };
-			return File.ReadAllLines(Path.Combine(_root, "received.jsonl")).Select(line => JsonConvert.DeserializeObject<Request>(line, settings).EventData).ToList();
+			return File.ReadAllLines(Path.Combine(root, "received.jsonl")).Select(line => JsonConvert.DeserializeObject<Request>(line, settings).EventData).ToList();
+		}
+
+		private List<SdkEventArgs> Received()
+		{
+			return Received(_root);
 		}
 
 		/// <summary>The events sent, each by its TxnEvt, or by its type when it has none.</summary>

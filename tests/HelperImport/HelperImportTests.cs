@@ -59,30 +59,14 @@ namespace Obdalia.Tests.HelperImport
 			Directory.Delete(_root, true);
 		}
 
-		/// <summary>Posts the event to ProcessIntegrationRequest as the browser app does.</summary>
 		private JObject Post(string eventData)
 		{
-			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(string.Format("{0}:{1}/TcIntegrationJsonService/ProcessIntegrationRequest", HelperWcfFixture.LocalUrl, _helper.Port));
-			request.Method = "POST";
-			request.ContentType = "application/json";
-			request.Timeout = 60000;
-			byte[] body = Encoding.UTF8.GetBytes("{\"EventData\":{" + eventData + "},\"ServiceUrl\":\"" + _backendUrl + "\",\"SessionData\":{},\"ControlDates\":{}}");
-			using (Stream stream = request.GetRequestStream())
-			{
-				stream.Write(body, 0, body.Length);
-			}
-			using (WebResponse response = request.GetResponse())
-			using (StreamReader reader = new StreamReader(response.GetResponseStream()))
-			{
-				return JObject.Parse(reader.ReadToEnd());
-			}
+			return HelperExportTests.Post(_helper.Port, _backendUrl, eventData);
 		}
 
-		/// <summary>The events the backend was sent, in order.</summary>
 		private List<SdkEventArgs> Received()
 		{
-			JsonSerializerSettings settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto };
-			return File.ReadAllLines(Path.Combine(_root, "received.jsonl")).Select(line => JsonConvert.DeserializeObject<Request>(line, settings).EventData).ToList();
+			return HelperExportTests.Received(_root);
 		}
 
 		/// <summary>The backend's import data after the run.</summary>
