@@ -1095,9 +1095,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 						else
 						{
 							sValue = FormatCellValue(CurrentRow[index]);
-							// The separator is left out only after the row's last cell, not after
-							// the last column in the range.
-							if (index != CurrentRow.Count - 1)
+							if (index != iStartCol + iNumCols - 1)
 								sValue = sValue + ocSepChar.ToString();
 						}
                         this.convertStringToByteArrayAndWriteToBuffer(sValue);
@@ -1141,7 +1139,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 						else
 						{
 							sValue = FormatCellValue(CurrentRow[index]);
-							if (index != CurrentRow.Count - 1)
+							if (index != iStartCol + iNumCols - 1)
 								sValue = sValue + ocSepChar.ToString();
 						}
 						

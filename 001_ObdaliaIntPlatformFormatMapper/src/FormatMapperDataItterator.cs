@@ -391,8 +391,7 @@ namespace Obdalia.Int.Platform.FormatMapper
             }
             catch (Exception ex)
             {
-                // The message names GetTransaction_RB even though it comes from this method.
-                throw (new FormatMapperException(string.Format("{0}: {1}", "GetTransaction_RB", ex.Message)));
+                throw (new FormatMapperException(string.Format("{0}: {1}", "UpdateTransaction_RB", ex.Message)));
             }
 
             return retVal;

@@ -757,9 +757,8 @@ namespace Obdalia.Int.Platform.FormatMapper
 				}
 				else
 				{
-					// Substring(x, 1) never returns "", so the "" tests never match; an index past
-					// the end throws instead of matching.
-					if (sLine.Substring(j + 5, 1) == " " || sLine.Substring(j + 5, 1) == "," || sLine.Substring(j + 5, 1) == "")
+					// The end of the line is tested first, so no index past it is read.
+					if (j + 5 >= iLength || sLine.Substring(j + 5, 1) == " " || sLine.Substring(j + 5, 1) == ",")
 					{
 						iZipLength = 5;
 					}
@@ -769,7 +768,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 						// 0B1", are matched only when a separator follows at j + 7.
 						if (sLine.Substring(j + 3, 1) == " ")
 						{
-							if ((sLine.Substring(j + 7, 1) == " " || sLine.Substring(j + 7, 1) == "," || sLine.Substring(j + 7, 1) == ""))
+							if ((j + 7 >= iLength || sLine.Substring(j + 7, 1) == " " || sLine.Substring(j + 7, 1) == ","))
 							{
 								iZipLength = 7;
 								bZipFound = true;
@@ -780,13 +779,13 @@ namespace Obdalia.Int.Platform.FormatMapper
 							// Six characters followed by a separator are taken next, then ten, as
 							// in "78750-1234". If none match, iZipLength stays 0 and the zip is
 							// empty.
-							if (sLine.Substring(j + 6, 1) == " " || sLine.Substring(j + 6, 1) == "," || sLine.Substring(j + 6, 1) == "")
+							if (j + 6 >= iLength || sLine.Substring(j + 6, 1) == " " || sLine.Substring(j + 6, 1) == ",")
 							{
 								iZipLength = 6;
 							}
 							else
 							{
-								if (sLine.Substring(j + 10, 1) == " " || sLine.Substring(j + 10, 1) == "," || sLine.Substring(j + 10, 1) == "")
+								if (j + 10 >= iLength || sLine.Substring(j + 10, 1) == " " || sLine.Substring(j + 10, 1) == ",")
 								{
 									iZipLength = 10;
 								}

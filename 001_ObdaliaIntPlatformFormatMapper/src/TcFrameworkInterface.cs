@@ -777,17 +777,28 @@ namespace Obdalia.Int.Platform.FormatMapper
 						oRequest = BuildRequest( string.Empty,string.Empty, 
 							string.Format( "<{0}><{1} {2}=\"{3}\" {4}=\"{5}\" >{6}</{1}>{7}</{0}>", EngineConstants.PARAMETERSELEMENT, 
 							EngineConstants.PARAMETERELEMENT, EngineConstants.TYPEATTRIBUTE, FormatMapping.ParameterTypeResponse.Transactions.ToString(), EngineConstants.NAMEATTRIBUTE, EngineConstants.PARAMETER_TransactionKey, oKey.OuterXml, sKeys ));
-						// In per-key mode each response overwrites the previous one, so only the
-						// last parsed response is returned. Earlier results reach callers only
-						// through their logged statuses. With no keys the method returns null.
-						oResponse = _Framework.ImportTransactions( oRequest );
-						if(oResponse != null)
+						// The statuses of the parsed responses are joined under the first one's
+						// ResponseStatus. With no keys the method returns null.
+						XmlNode tempResponse = _Framework.ImportTransactions( oRequest );
+						if(tempResponse != null)
 						{
-							ProcessResponseStatus(oResponse, true, false);
+							ProcessResponseStatus(tempResponse, true, false);
 
-							oResponse = FormatMapper.ParseFrameworkData( oResponse );
+							tempResponse = FormatMapper.ParseFrameworkData( tempResponse );
 
-							ProcessResponseStatus(oResponse, false, false);
+							ProcessResponseStatus(tempResponse, false, false);
+							if(oResponse == null)
+							{
+								oResponse = tempResponse;
+							}
+							else
+							{
+								XmlNode oStatuses = oResponse.SelectSingleNode("ResponseStatus");
+								foreach (XmlNode status in tempResponse.SelectNodes("ResponseStatus/Status"))
+								{
+									oStatuses.AppendChild(oStatuses.OwnerDocument.ImportNode(status, true));
+								}
+							}
 						}
 					}
 				}

@@ -599,9 +599,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                         }
                         else if (fFile.FormatIdentifierRow + offset < this.oFile.Count)
                         {
-                            // This always searches row 0, not the identifier row. The identifier
-                            // row plus offset only acts as a bound check against the row count.
-                            if (this.oFile.Row[0].Search(fFile.FormatIdentifierStr, fFile.FormatIdentifierExactMatch) >= 0)
+                            if (this.oFile.Row[fFile.FormatIdentifierRow + offset].Search(fFile.FormatIdentifierStr, fFile.FormatIdentifierExactMatch) >= 0)
                             {
                                 oFormatList.Add(i, fFile.FormatName);
                                 break;

@@ -533,12 +533,12 @@ namespace Obdalia.Pub.Map
                                                     // and the end of the group before it; the following
                                                     // siblings move by the previous gap minus this one,
                                                     // closing the space left by the merged rows.
-                                                    incrementNext = InchStrToDouble(nextGroupNode["Top"].InnerText) - FindPreviousGroupEnd(nextGroupNode);
+                                                    // No next group leaves nothing to shift.
+                                                    if (nextGroupNode != null)
+                                                        incrementNext = InchStrToDouble(nextGroupNode["Top"].InnerText) - FindPreviousGroupEnd(nextGroupNode);
 
                                                     // This moves every following sibling in document
-                                                    // order, not only textboxes. FindNextGroup can
-                                                    // return null, in which case reading Top above
-                                                    // throws and the whole conversion fails.
+                                                    // order, not only textboxes.
                                                     while (nextGroupNode != null)
                                                     {
                                                         nextGroupNode["Top"].InnerText = string.Format("{0}in", InchStrToDouble(nextGroupNode["Top"].InnerText) + incrementPrev - incrementNext);
@@ -548,7 +548,8 @@ namespace Obdalia.Pub.Map
                                                 // Set up data to deal with following rows.
                                                 groupNode = boldTextBox;
                                                 nextGroupNode = FindNextGroup(Textboxes, boldTextBox, tableNode);
-                                                incrementPrev = InchStrToDouble(nextGroupNode["Top"].InnerText) - FindPreviousGroupEnd(nextGroupNode);
+                                                if (nextGroupNode != null)
+                                                    incrementPrev = InchStrToDouble(nextGroupNode["Top"].InnerText) - FindPreviousGroupEnd(nextGroupNode);
                                             }
                                             else
                                             {
@@ -603,7 +604,8 @@ namespace Obdalia.Pub.Map
                             if (groupNode != null)
                             {
                                 nextGroupNode = FindNextGroup(Textboxes, groupNode, tableNode);
-                                incrementNext = InchStrToDouble(nextGroupNode["Top"].InnerText) - FindPreviousGroupEnd(nextGroupNode);
+                                if (nextGroupNode != null)
+                                    incrementNext = InchStrToDouble(nextGroupNode["Top"].InnerText) - FindPreviousGroupEnd(nextGroupNode);
 
                                 while (nextGroupNode != null)
                                 {

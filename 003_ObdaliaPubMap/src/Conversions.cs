@@ -873,9 +873,7 @@ namespace Obdalia.Pub.Map
                                 case SubFormat.DateMMDD:
                                     sMonth = Convert.ToInt32(sValue.Substring(0, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(2, 2));
-                                    // Year 0 makes the DateTime constructor throw, so this subtype
-                                    // always ends in the outer catch and returns "".
-                                    sYear = 0;
+                                    sYear = DateTime.Now.Year;
                                     break;
                                 case SubFormat.DateMMYY:
                                     sMonth = Convert.ToInt32(sValue.Substring(0, 2));
@@ -990,11 +988,7 @@ namespace Obdalia.Pub.Map
                                     string sTimeZ = sValue.Substring(14, 1);
                                     int sTimeZH = Convert.ToInt32(sValue.Substring(15, 2));
                                     int sTimeZM = Convert.ToInt32(sValue.Substring(17, 2));
-                                    // The offset is always built as positive from the two digit
-                                    // pairs, and the sign character read above does not affect it.
-                                    // Worked example: "20240307123000-0500" gives an offset of
-                                    // +05:00.
-                                    res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, sTimeO, new TimeSpan(sTimeZH, sTimeZM, 0)).ToString("u");
+                                    res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, sTimeO, TimeSpan.FromMinutes((sTimeZ == "-" ? -1 : 1) * (sTimeZH * 60 + sTimeZM))).ToString("u");
                                     return res;
                                 case SubFormat.SplitJoinMixed:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 4));
@@ -1005,7 +999,7 @@ namespace Obdalia.Pub.Map
                                     string sTimeT = sValue.Substring(12, 1);
                                     sTimeZH = Convert.ToInt32(sValue.Substring(13, 2));
                                     sTimeZM = Convert.ToInt32(sValue.Substring(15, 2));
-                                    res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, 0, new TimeSpan(sTimeZH, sTimeZM, 0)).ToString("u");
+                                    res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, 0, TimeSpan.FromMinutes((sTimeT == "-" ? -1 : 1) * (sTimeZH * 60 + sTimeZM))).ToString("u");
                                     return res;
                                 case SubFormat.SplitForces:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 4));
@@ -1038,17 +1032,15 @@ namespace Obdalia.Pub.Map
                                 case SubFormat.DateDDMMCCYY:
                                     sMonth = Convert.ToInt32(sValue.Substring(0, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(2, 2));
-                                    // Year 0 is rejected by DateTime, so this subtype returns ""
-                                    // through the catch.
-                                    sYear = 0;
+                                    sYear = DateTime.Now.Year;
                                     sTimeH = Convert.ToInt32(sValue.Substring(4, 2));
                                     sTimeM = Convert.ToInt32(sValue.Substring(6, 2));
                                     res = new DateTime(sYear, sMonth, sDay, sTimeH, sTimeM, 0).ToString("s");
                                     return res;
                                 case SubFormat.DateDDMMYY:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 2));
-                                    sDay = Convert.ToInt32(sValue.Substring(2, 2));
-                                    sMonth = Convert.ToInt32(sValue.Substring(4, 2));
+                                    sMonth = Convert.ToInt32(sValue.Substring(2, 2));
+                                    sDay = Convert.ToInt32(sValue.Substring(4, 2));
                                     sTimeH = Convert.ToInt32(sValue.Substring(6, 2));
                                     sTimeM = Convert.ToInt32(sValue.Substring(8, 2));
                                     sYear = Adjust2DigitYear(sYear);
@@ -1070,11 +1062,11 @@ namespace Obdalia.Pub.Map
                                     sDay = Convert.ToInt32(sValue.Substring(4, 2));
                                     sTimeH = Convert.ToInt32(sValue.Substring(6, 2));
                                     sTimeM = Convert.ToInt32(sValue.Substring(8, 2));
-                                    sTimeZ = sValue.Substring(12, 1);
+                                    sTimeZ = sValue.Substring(10, 1);
                                     sYear = Adjust2DigitYear(sYear);
-                                    sTimeZH = Convert.ToInt32(sValue.Substring(13, 2));
-                                    sTimeZM = Convert.ToInt32(sValue.Substring(15, 2));
-                                    res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, 0, new TimeSpan(sTimeZH, sTimeZM, 0)).ToString("u");
+                                    sTimeZH = Convert.ToInt32(sValue.Substring(11, 2));
+                                    sTimeZM = Convert.ToInt32(sValue.Substring(13, 2));
+                                    res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, 0, TimeSpan.FromMinutes((sTimeZ == "-" ? -1 : 1) * (sTimeZH * 60 + sTimeZM))).ToString("u");
                                     return res;
                             }
                             break;
@@ -1251,9 +1243,7 @@ namespace Obdalia.Pub.Map
                                 case SubFormat.DateMMDD:
                                     sMonth = Convert.ToInt32(sValue.Substring(0, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(2, 2));
-                                    // Year 0 is outside the range DateTime accepts, so this path
-                                    // always throws and the catch returns "".
-                                    sYear = 0;
+                                    sYear = DateTime.Now.Year;
                                     break;
                                 case SubFormat.DateMMYY:
                                     sMonth = Convert.ToInt32(sValue.Substring(0, 2));
@@ -1344,13 +1334,10 @@ namespace Obdalia.Pub.Map
                                     sTimeH = Convert.ToInt32(sValue.Substring(8, 2));
                                     sTimeM = Convert.ToInt32(sValue.Substring(10, 2));
                                     sTimeO = Convert.ToInt32(sValue.Substring(12, 2));
-                                    // The fifteenth character is read but never used. The offset
-                                    // is built from the digits after it, so its hours and minutes
-                                    // are always added as a positive span.
                                     string sTimeZ = sValue.Substring(14, 1);
                                     int sTimeZH = Convert.ToInt32(sValue.Substring(15, 2));
                                     int sTimeZM = Convert.ToInt32(sValue.Substring(17, 2));
-                                    res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, sTimeO, new TimeSpan(sTimeZH, sTimeZM, 0)).ToString("u");
+                                    res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, sTimeO, TimeSpan.FromMinutes((sTimeZ == "-" ? -1 : 1) * (sTimeZH * 60 + sTimeZM))).ToString("u");
                                     return res;
                                 case SubFormat.SplitJoinMixed:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 4));
@@ -1361,21 +1348,18 @@ namespace Obdalia.Pub.Map
                                     string sTimeT = sValue.Substring(12, 1);
                                     sTimeZH = Convert.ToInt32(sValue.Substring(13, 2));
                                     sTimeZM = Convert.ToInt32(sValue.Substring(15, 2));
-                                    res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, 0, new TimeSpan(sTimeZH, sTimeZM, 0)).ToString("u");
+                                    res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, 0, TimeSpan.FromMinutes((sTimeT == "-" ? -1 : 1) * (sTimeZH * 60 + sTimeZM))).ToString("u");
                                     return res;
                                 case SubFormat.SplitForces:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 4));
                                     sMonth = Convert.ToInt32(sValue.Substring(4, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(6, 2));
                                     // The ninth character is skipped in the same way. Digits 9 to
-                                    // 12 give the hour and minute and digits 13 to 16 give the
-                                    // offset.
+                                    // 12 give the hour and minute.
                                     string Pivot = sValue.Substring(8, 1);
                                     sTimeH = Convert.ToInt32(sValue.Substring(9, 2));
                                     sTimeM = Convert.ToInt32(sValue.Substring(11, 2));
-                                    sTimeZH = Convert.ToInt32(sValue.Substring(13, 2));
-                                    sTimeZM = Convert.ToInt32(sValue.Substring(15, 2));
-                                    res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, 0, new TimeSpan(sTimeZH, sTimeZM, 0)).ToString("s");
+                                    res = new DateTime(sYear, sMonth, sDay, sTimeH, sTimeM, 0).ToString("s");
                                     return res;
                                 case SubFormat.DateMMDD:
                                     sDay = Convert.ToInt32(sValue.Substring(0, 2));
@@ -1397,17 +1381,15 @@ namespace Obdalia.Pub.Map
                                 case SubFormat.DateDDMMCCYY:
                                     sMonth = Convert.ToInt32(sValue.Substring(0, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(2, 2));
-                                    // Year 0 is rejected by DateTime, so this subtype ends in the
-                                    // catch and returns "".
-                                    sYear = 0;
+                                    sYear = DateTime.Now.Year;
                                     sTimeH = Convert.ToInt32(sValue.Substring(4, 2));
                                     sTimeM = Convert.ToInt32(sValue.Substring(6, 2));
                                     res = new DateTime(sYear, sMonth, sDay, sTimeH, sTimeM, 0).ToString("s");
                                     return res;
                                 case SubFormat.DateDDMMYY:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 2));
-                                    sDay = Convert.ToInt32(sValue.Substring(2, 2));
-                                    sMonth = Convert.ToInt32(sValue.Substring(4, 2));
+                                    sMonth = Convert.ToInt32(sValue.Substring(2, 2));
+                                    sDay = Convert.ToInt32(sValue.Substring(4, 2));
                                     sTimeH = Convert.ToInt32(sValue.Substring(6, 2));
                                     sTimeM = Convert.ToInt32(sValue.Substring(8, 2));
                                     sYear = Adjust2DigitYear(sYear);
@@ -1429,14 +1411,11 @@ namespace Obdalia.Pub.Map
                                     sDay = Convert.ToInt32(sValue.Substring(4, 2));
                                     sTimeH = Convert.ToInt32(sValue.Substring(6, 2));
                                     sTimeM = Convert.ToInt32(sValue.Substring(8, 2));
-                                    // The character at index 12 is read as the zone sign, which
-                                    // skips characters 10 and 11 entirely. The hour and minute of
-                                    // the offset come from indexes 13 to 16.
-                                    sTimeZ = sValue.Substring(12, 1);
+                                    sTimeZ = sValue.Substring(10, 1);
                                     sYear = Adjust2DigitYear(sYear);
-                                    sTimeZH = Convert.ToInt32(sValue.Substring(13, 2));
-                                    sTimeZM = Convert.ToInt32(sValue.Substring(15, 2));
-                                    return new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, 0, new TimeSpan(sTimeZH, sTimeZM, 0)).ToString("u");
+                                    sTimeZH = Convert.ToInt32(sValue.Substring(11, 2));
+                                    sTimeZM = Convert.ToInt32(sValue.Substring(13, 2));
+                                    return new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, 0, TimeSpan.FromMinutes((sTimeZ == "-" ? -1 : 1) * (sTimeZH * 60 + sTimeZM))).ToString("u");
                                 default:
                                     return string.Empty;
                             }

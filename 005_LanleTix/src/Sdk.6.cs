@@ -509,15 +509,14 @@ namespace LanleTix
 					if (node.Attributes[XML_FRAMEWORK_STATUS_SEVERITY_ATR].Value.ToString() == XML_FRAMEWORK_STATUS_SEVERITY_WARNING)
 					{
 						strStatusMsg = node.Attributes[XML_FRAMEWORK_STATUS_MESSAGE_ATR].Value.ToString();
-						// A missing transaction-key attribute is swallowed. The key from the
-						// previous warning then stays in place and may be credited to this
-						// warning.
+						// A warning without a transaction-key attribute is credited to no key.
 						try
 						{
 							sExportTransactionKey = node.Attributes[XML_RESPONSE_NODE_TXNKEY].Value.ToString();
 						}
 						catch
 						{
+							sExportTransactionKey = string.Empty;
 						}
 
 						// Only the text of the last price warning and the last other warning is

@@ -241,9 +241,7 @@ namespace LanleTix
                     xMainForm.LocalHttpUrl, string.Join(" ", xMainForm.HostedUrls));
             }
 
-            // Only Disable is flagged here. Any other non-Enable value shows success, unlike the
-            // mixed content check below, which flags every non-Enable value.
-            if (curAxXml == SecurityZoneUtils.UrlPolicyPermission.Disable)
+            if (curAxXml != SecurityZoneUtils.UrlPolicyPermission.Enable)
             {
                 lblActiveX.ImageIndex = 2;
                 lblActiveXText.Text = String.Format("\"Access data sources across domains\" is set to {0} for the {1} security zone.\r\nThe recommented setting is Enable.",

@@ -56,7 +56,7 @@ namespace Obdalia.Tests.FormatMapper
             export.WriteFile("|orders.txt");
 
             Assert.Equal("|orders_detail.txt", export.SecondFileName);
-            Assert.Equal("Order|Customer|\r\nPO-1001|ACME|\r\nPO-1001|ACME|\r\nPO-1002|GLOBEX|\r\n", export.MainData);
+            Assert.Equal("Order|Customer\r\nPO-1001|ACME\r\nPO-1001|ACME\r\nPO-1002|GLOBEX\r\n", export.MainData);
             Assert.Equal("Item|Amount\r\nWIDGET|12.5\r\nGADGET|20\r\nWIDGET|2.5\r\n", export.DetailData);
         }
 

@@ -183,6 +183,13 @@ namespace Obdalia.Tests.FormatMapper
 
             Assert.Equal(new[] { "SO-1:ACME:WIDGET", "SO-2:GLOBEX:GADGET" }, _saved);
             Assert.Equal("2", status.SelectSingleNode("ResponseStatus/Status[not(@CustomerName)]/@StatusCode").Value);
+
+            // One request per key: the parsed responses are joined, each key's status kept.
+            _configuration = "";
+            _saved.Clear();
+            status = Interface().ImportTransactions(Keys("SO-2", "SO-1", "SO-9"));
+            Assert.Equal(new[] { "SO-2:GLOBEX:GADGET", "SO-1:ACME:WIDGET" }, _saved);
+            Assert.Equal(new[] { "GLOBEX", "ACME" }, status.SelectNodes("ResponseStatus/Status/@CustomerName").Cast<XmlNode>().Select(n => n.Value));
         }
 
         [Fact]

@@ -47,6 +47,13 @@ namespace Obdalia.Tests.FormatMapper
             List<string> orders = ImportAll(Import(MapData.Example("import-map.xml")), MapData.Example("orders.csv"));
 
             Assert.Equal(new[] { "PO-1001/ACME/2/WIDGET/5", "PO-1002/GLOBEX/1/WIDGET/1" }, orders);
+
+            // A format identified by a string in row 1 is found by it, not by one only row 0 holds.
+            string map = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllText(map, MapData.Text(MapData.Example("import-map.xml")).Replace("<FormatIdentifierRow>-1", "<FormatIdentifierRow>1").Replace("<FormatIdentifierStr>", "<FormatIdentifierStr>PO-1001"));
+            Assert.Equal(orders, ImportAll(Import(map), MapData.Example("orders.csv")));
+            System.IO.File.WriteAllText(map, System.IO.File.ReadAllText(map).Replace(">PO-1001<", ">OrderDate<"));
+            Assert.Throws<FormatMapperException>(() => Import(map).ReadFile(MapData.Example("orders.csv")));
         }
 
         [Theory]

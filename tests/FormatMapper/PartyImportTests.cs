@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Linq;
 using System.Xml;
 using Obdalia.Int.Platform.FormatMapper;
 using Xunit;
@@ -26,6 +29,20 @@ namespace Obdalia.Tests.FormatMapper
             Assert.Equal(2, count);
             Assert.Equal("GLOBEX", addresses.GetPartnerValue(AddressImportFormats.PARTNER_ACCOUNT_ID));
             Assert.Equal("Shelbyville", addresses.GetPartnerValue(AddressImportFormats.PARTNER_SHIPTO_CITY));
+
+            // Address lines: the last line with a comma is split into city, state and a zip that ends the line.
+            AddressImportFormats lines = new AddressImportFormats();
+            lines.AddFormat(MapData.Header.Replace("</Values>\n    </PartnerFormat>", "</Values><Addresses><Address AddressType=\"ST\" ConvertLines=\"True\" UseMultiStore=\"False\"><AddressParameters>"
+                + "<AddressParameter ColName=\"[R:2.2]\" ParamIndex=\"0\"/><AddressParameter ColName=\"[R:2.4]\" ParamIndex=\"0\"/></AddressParameters></Address></Addresses></PartnerFormat>"));
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xml");
+            System.IO.File.WriteAllText(file, MapData.Text(MapData.Test("accounting/customers.xml")).Replace("Springfield", "AUSTIN, TX 78750-1234").Replace("Shelbyville", "OTTAWA, ON K1A 0B1"));
+            lines.ReadFile(file);
+            Address address = lines[0].Addresses[0];
+            Assert.Equal(new[] { "AUSTIN TX 78750-1234", "OTTAWA ON K1A 0B1" }, new[] { 0, 1 }.Select(i =>
+            {
+                lines.SetPartnerIndex(i);
+                return string.Join(" ", address.Value[Address.ADDR_CITY], address.Value[Address.ADDR_STATE], address.Value[Address.ADDR_ZIP], address.Value[Address.ADDR_COUNTRY]).Trim();
+            }));
         }
 
         [Fact]

@@ -65,10 +65,10 @@ namespace Obdalia.Tests.Helper
                 // the hosted site is restricted, localhost over http is a trusted site
                 Tuple.Create(@"ZoneMap\Domains\transactionmanager.example", "https", 4),
                 Tuple.Create(@"ZoneMap\Domains\localhost", "http", 2),
-                // Trusted zone: require server verification on, cross-domain data on, mixed content prompts
+                // Trusted zone: require server verification on, cross-domain data prompts, mixed content on
                 Tuple.Create(@"Zones\2", "Flags", 0x47),
-                Tuple.Create(@"Zones\2", "1406", 0),
-                Tuple.Create(@"Zones\2", "1609", 1)))
+                Tuple.Create(@"Zones\2", "1406", 1),
+                Tuple.Create(@"Zones\2", "1609", 0)))
             using (DranonoIntegrationService form = new DranonoIntegrationService(CommandLine))
             {
                 form.Show();
@@ -99,10 +99,11 @@ namespace Obdalia.Tests.Helper
 
                 Assert.Equal(2, label("lblServerVerification").ImageIndex);
                 Assert.EndsWith("for the Trusted security zone\r\nis set to Enabled.", label("lblServerVerificationText").Text);
-                Assert.Equal(0, label("lblActiveX").ImageIndex);
-                Assert.Equal("\"Access data sources across domains\" is set to Enable for the Trusted security zone.", label("lblActiveXText").Text);
-                Assert.Equal(2, label("lblMixedContent").ImageIndex);
-                Assert.StartsWith("\"Display mixed content\" is set to Prompt for the Trusted security zone.", label("lblMixedContentText").Text);
+                // Any value but Enable is flagged.
+                Assert.Equal(2, label("lblActiveX").ImageIndex);
+                Assert.StartsWith("\"Access data sources across domains\" is set to Prompt for the Trusted security zone.", label("lblActiveXText").Text);
+                Assert.Equal(0, label("lblMixedContent").ImageIndex);
+                Assert.Equal("\"Display mixed content\" is set to Enable for the Trusted security zone.", label("lblMixedContentText").Text);
                 status.Close();
                 form.Close();
             }

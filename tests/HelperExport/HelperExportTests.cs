@@ -216,6 +216,20 @@ namespace Obdalia.Tests.HelperExport
 		}
 
 		[Fact]
+		public void Export_PlugInWarnings_ReachTheStatusBarAndAWarningWithoutAKeyCountsForNoTransaction()
+		{
+			Write("companies.xml", Read("companies.xml").Replace("<AssemblyName>FolderAccounting</AssemblyName><ClassName>FolderAccountingPlugin</ClassName>",
+				"<AssemblyName>Obdalia.Tests</AssemblyName><ClassName>WarningPlugin</ClassName>"));
+
+			string[] messages = Messages(Post(EXPORT));
+
+			Assert.Contains("Price Verification Warning: WIDGET", messages);
+			Assert.Contains("Terms not found", messages);
+			Assert.Contains("1 of 2 transaction(s) were exported with price verification warnings.", messages);
+			Assert.DoesNotContain("1 transaction(s) were exported with warnings.", messages);
+		}
+
+		[Fact]
 		public void AsyncExport_ForwardsTheExportAfterThePreProcessingAndWritesNothing()
 		{
 			JObject response = Post(EXPORT + ",\"IsAsyncEvent\":true,\"AsyncEventName\":\"Export\"");
@@ -306,6 +320,30 @@ namespace Obdalia.Tests.HelperExport
 			Assert.Equal("S2,ACME-CUST,BOX-1", Read("ship1/SHIP.shp"));
 			Assert.False(Exists("ship2/SHIP.shp"));
 			Assert.True(Exists("ship2/OLD.shp"));
+		}
+	}
+}
+
+namespace Obdalia.Tests
+{
+	/// <summary>
+	/// The plug-in stand-in, whose export also warns: of a price, for the first stored transaction,
+	/// then with no transaction key.
+	/// </summary>
+	public class WarningPlugin : FolderAccounting.FolderAccountingPlugin
+	{
+		public override System.Xml.XmlNode ExportTransactions(System.Xml.XmlNode Request)
+		{
+			System.Xml.XmlNode response = base.ExportTransactions(Request);
+			string key = response.SelectSingleNode("ResponseStatus/Status/@TransactionKey").Value;
+			System.Xml.XmlDocument warnings = new System.Xml.XmlDocument();
+			warnings.LoadXml("<ResponseStatus><Status Status=\"1\" StatusSeverity=\"Warning\" StatusMessage=\"Price Verification Warning: WIDGET\" TransactionKey=\"" + key
+				+ "\"/><Status Status=\"1\" StatusSeverity=\"Warning\" StatusMessage=\"Terms not found\"/></ResponseStatus>");
+			foreach (System.Xml.XmlNode warning in warnings.DocumentElement.ChildNodes)
+			{
+				response["ResponseStatus"].AppendChild(response.OwnerDocument.ImportNode(warning, true));
+			}
+			return response;
 		}
 	}
 }

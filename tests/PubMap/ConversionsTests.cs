@@ -131,7 +131,38 @@ namespace Obdalia.Tests.PubMap
             Assert.Equal("12:34:56 PM", Conversions.UnFormatValue(new Token { DataType = DataFormat.Time }, "12345678"));
             // Empty values stay empty, impossible dates become "".
             Assert.Equal("", Conversions.FormatValue(new Token { DataType = DataFormat.N2, MinLength = 4 }, ""));
-            Assert.Equal("", Conversions.ReFormatValue(new Token { DataType = DataFormat.Date, SubType = SubFormat.DateMMDD }, "0307"));
+            Assert.Equal("", Conversions.ReFormatValue(new Token { DataType = DataFormat.Date, SubType = SubFormat.DateMMDD }, "0230"));
+        }
+
+        [Fact]
+        public void Date_and_time_layouts_read_month_day_year_and_zone_sign()
+        {
+            Token date = new Token { DataType = DataFormat.Date, SubType = SubFormat.DateMMDD };
+            Token dateTime = new Token { DataType = DataFormat.DateTime };
+            int year = DateTime.Now.Year;
+            // Without a year the current year is taken.
+            Assert.Equal(new DateTime(year, 3, 7).ToString("d"), Conversions.ReFormatValue(date, "0307"));
+            Assert.Equal(new DateTime(year, 3, 7).ToString("d"), Conversions.UnFormatValue(date, "0307"));
+            dateTime.SubType = (SubFormat)8;
+            Assert.Equal(year + "-03-07T12:30:00", Conversions.ReFormatValue(dateTime, "03071230"));
+            Assert.Equal(year + "-03-07T12:30:00", Conversions.UnFormatValue(dateTime, "03071230"));
+            // YYMMDDHHMM, as FormatValue writes it.
+            dateTime.SubType = (SubFormat)9;
+            Assert.Equal("2403071230", Conversions.FormatValue(dateTime, "2024-03-07T12:30:00"));
+            Assert.Equal("2024-03-07T12:30:00", Conversions.ReFormatValue(dateTime, "2403071230"));
+            Assert.Equal("2024-03-25T12:30:00", Conversions.UnFormatValue(dateTime, "2403251230"));
+            // CCYYMMDDTHHMM has no offset.
+            dateTime.SubType = (SubFormat)5;
+            Assert.Equal("2024-03-07T12:30:00", Conversions.UnFormatValue(dateTime, "20240307T1230"));
+            // The zone sign decides the direction of the offset; the result is in UTC.
+            dateTime.SubType = (SubFormat)3;
+            Assert.Equal("2024-03-07 17:30:00Z", Conversions.UnFormatValue(dateTime, "20240307123000-0500"));
+            Assert.Equal("2024-03-07 07:30:00Z", Conversions.UnFormatValue(dateTime, "20240307123000+0500"));
+            dateTime.SubType = (SubFormat)4;
+            Assert.Equal("2024-03-07 18:00:00Z", Conversions.UnFormatValue(dateTime, "202403071230-0530"));
+            dateTime.SubType = (SubFormat)11;
+            Assert.Equal("2024-03-07 17:30:00Z", Conversions.UnFormatValue(dateTime, "2403071230-0500"));
+            Assert.Equal("2024-03-07 07:30:00Z", Conversions.UnFormatValue(dateTime, "2403071230+0500"));
         }
     }
 }

@@ -128,6 +128,8 @@ namespace Obdalia.Tests.PubMap
             Assert.Equal("=Parameters!T500.Value", rdlc.SelectSingleNode("//r:PageHeader//r:Textbox[2]/r:Value", ns).InnerText);
             Assert.Equal("T500 PageNumber", string.Join(" ", SelectValues(rdlc, "//r:ReportParameter/@Name", ns)));
             Assert.Equal("T2037 T3006 T1000 T3007", string.Join(" ", SelectValues(rdlc, "//r:Field/@Name", ns)));
+            // Only plain rows follow the last bold heading: there is no next group and nothing moves.
+            Assert.Equal("0.7in", rdlc.SelectSingleNode("//r:Body/r:ReportItems/r:Textbox[r:Value='Thank you']/r:Top", ns).InnerText);
             // The second row of the loop is folded into the first and the list shrinks to one row.
             XmlNode list = rdlc.SelectSingleNode("//r:List", ns);
             Assert.Equal("0.2in", list["Height"].InnerText);

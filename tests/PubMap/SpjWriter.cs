@@ -103,6 +103,8 @@ namespace Obdalia.Tests.PubMap
                 .Item("Normal", "Row", "", height: 0.2).Item("", "Token", "3006", 0, 2).Item("", "Token", "1000", 2, 1)
                 .Item("Normal", "Row", "", height: 0.2).Item("", "Token", "3007", 0, 2)
                 .Item("Normal", "LoopEnd", "")
+                .Item("Normal", "Row", "", height: 0.25).Item("", "Text", "Notes", 0, 2, bold: true)
+                .Item("Normal", "Row", "", height: 0.25).Item("", "Text", "Thank you", 0, 2)
                 .Item("Trailer", "Row", "", height: 0.25).Item("", "Param", "PageNumber", 6, 1).ToArray();
             byte[] columns = new SpjWriter().Int(1).Str("2").Str("I").Str("Items").ToArray();
             byte[] colOptions = new SpjWriter().Int(1).Str("2").Str("3006").Str("Item \"No\"").Int(80)
