@@ -988,7 +988,7 @@ namespace Obdalia.Pub.Map
                                     string sTimeZ = sValue.Substring(14, 1);
                                     int sTimeZH = Convert.ToInt32(sValue.Substring(15, 2));
                                     int sTimeZM = Convert.ToInt32(sValue.Substring(17, 2));
-                                    res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, sTimeO, TimeSpan.FromMinutes((sTimeZ == "-" ? -1 : 1) * (sTimeZH * 60 + sTimeZM))).ToString("u");
+                                    res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, sTimeO, ZoneOffset(sTimeZ, sTimeZH, sTimeZM)).ToString("u");
                                     return res;
                                 case SubFormat.SplitJoinMixed:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 4));
@@ -999,7 +999,7 @@ namespace Obdalia.Pub.Map
                                     string sTimeT = sValue.Substring(12, 1);
                                     sTimeZH = Convert.ToInt32(sValue.Substring(13, 2));
                                     sTimeZM = Convert.ToInt32(sValue.Substring(15, 2));
-                                    res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, 0, TimeSpan.FromMinutes((sTimeT == "-" ? -1 : 1) * (sTimeZH * 60 + sTimeZM))).ToString("u");
+                                    res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, 0, ZoneOffset(sTimeT, sTimeZH, sTimeZM)).ToString("u");
                                     return res;
                                 case SubFormat.SplitForces:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 4));
@@ -1066,7 +1066,7 @@ namespace Obdalia.Pub.Map
                                     sYear = Adjust2DigitYear(sYear);
                                     sTimeZH = Convert.ToInt32(sValue.Substring(11, 2));
                                     sTimeZM = Convert.ToInt32(sValue.Substring(13, 2));
-                                    res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, 0, TimeSpan.FromMinutes((sTimeZ == "-" ? -1 : 1) * (sTimeZH * 60 + sTimeZM))).ToString("u");
+                                    res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, 0, ZoneOffset(sTimeZ, sTimeZH, sTimeZM)).ToString("u");
                                     return res;
                             }
                             break;
@@ -1337,7 +1337,7 @@ namespace Obdalia.Pub.Map
                                     string sTimeZ = sValue.Substring(14, 1);
                                     int sTimeZH = Convert.ToInt32(sValue.Substring(15, 2));
                                     int sTimeZM = Convert.ToInt32(sValue.Substring(17, 2));
-                                    res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, sTimeO, TimeSpan.FromMinutes((sTimeZ == "-" ? -1 : 1) * (sTimeZH * 60 + sTimeZM))).ToString("u");
+                                    res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, sTimeO, ZoneOffset(sTimeZ, sTimeZH, sTimeZM)).ToString("u");
                                     return res;
                                 case SubFormat.SplitJoinMixed:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 4));
@@ -1348,7 +1348,7 @@ namespace Obdalia.Pub.Map
                                     string sTimeT = sValue.Substring(12, 1);
                                     sTimeZH = Convert.ToInt32(sValue.Substring(13, 2));
                                     sTimeZM = Convert.ToInt32(sValue.Substring(15, 2));
-                                    res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, 0, TimeSpan.FromMinutes((sTimeT == "-" ? -1 : 1) * (sTimeZH * 60 + sTimeZM))).ToString("u");
+                                    res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, 0, ZoneOffset(sTimeT, sTimeZH, sTimeZM)).ToString("u");
                                     return res;
                                 case SubFormat.SplitForces:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 4));
@@ -1415,7 +1415,7 @@ namespace Obdalia.Pub.Map
                                     sYear = Adjust2DigitYear(sYear);
                                     sTimeZH = Convert.ToInt32(sValue.Substring(11, 2));
                                     sTimeZM = Convert.ToInt32(sValue.Substring(13, 2));
-                                    return new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, 0, TimeSpan.FromMinutes((sTimeZ == "-" ? -1 : 1) * (sTimeZH * 60 + sTimeZM))).ToString("u");
+                                    return new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, 0, ZoneOffset(sTimeZ, sTimeZH, sTimeZM)).ToString("u");
                                 default:
                                     return string.Empty;
                             }
@@ -1771,6 +1771,15 @@ namespace Obdalia.Pub.Map
             else
                 iYear = 2000 + iYear;
             return iYear;
+        }
+
+        /// <summary>
+        /// The zone offset of a date-time value: its hours and minutes, negative after a '-' sign.
+        /// </summary>
+        private static TimeSpan ZoneOffset(string sSign, int iHours, int iMinutes)
+        {
+            TimeSpan offset = new TimeSpan(iHours, iMinutes, 0);
+            return sSign == "-" ? offset.Negate() : offset;
         }
 
         #endregion
