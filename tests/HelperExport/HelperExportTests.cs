@@ -78,9 +78,16 @@ namespace Obdalia.Tests.HelperExport
 			settings["IntegrationFormats"] = Path.Combine(_root, "integrationformats.xml");
 			settings["ScheduledEvents"] = Path.Combine(_root, "scheduledevents.xml");
 			settings["Export"] = Path.Combine(_root, "exports.xml");
-			_backend = new ServiceHost(new Backend(key => settings[key]));
-			_backend.AddServiceEndpoint(typeof(IBackend), new BasicHttpBinding { HostNameComparisonMode = HostNameComparisonMode.Exact, MaxReceivedMessageSize = int.MaxValue }, _backendUrl);
-			_backend.Open();
+			_backend = OpenBackend(_backendUrl, settings);
+		}
+
+		/// <summary>The backend stand-in at url, its files named by settings.</summary>
+		internal static ServiceHost OpenBackend(string url, Dictionary<string, string> settings)
+		{
+			ServiceHost backend = new ServiceHost(new Backend(key => settings[key]));
+			backend.AddServiceEndpoint(typeof(IBackend), new BasicHttpBinding { HostNameComparisonMode = HostNameComparisonMode.Exact, MaxReceivedMessageSize = int.MaxValue }, url);
+			backend.Open();
+			return backend;
 		}
 
 		public void Dispose()

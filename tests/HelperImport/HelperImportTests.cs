@@ -1,4 +1,3 @@
-extern alias CloudBackend;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,8 +17,6 @@ using Obdalia.Tests.HelperExport;
 using Xunit;
 using static Obdalia.Int.Pub.Common.EnumPublic;
 using static Obdalia.Int.Pub.Common.EnumSdkServices;
-using Backend = CloudBackend::Obdalia.Stubs.CloudBackend.CloudBackendService;
-using IBackend = CloudBackend::LanleTix.TcWcfServices.ITcWcfService;
 
 namespace Obdalia.Tests.HelperImport
 {
@@ -48,9 +45,7 @@ namespace Obdalia.Tests.HelperImport
 			{
 				{ "Import", Path.Combine(_root, "import.xml") }, { "Received", Path.Combine(_root, "received.jsonl") }
 			};
-			_backend = new ServiceHost(new Backend(key => settings[key]));
-			_backend.AddServiceEndpoint(typeof(IBackend), new BasicHttpBinding { HostNameComparisonMode = HostNameComparisonMode.Exact, MaxReceivedMessageSize = int.MaxValue }, _backendUrl);
-			_backend.Open();
+			_backend = HelperExportTests.OpenBackend(_backendUrl, settings);
 		}
 
 		public void Dispose()
