@@ -6,7 +6,6 @@ using System.IO;
 using System.ServiceModel;
 using LanleTix.TcWcfServices;
 using Newtonsoft.Json;
-using dsoFrameworkTransactions = Obdalia.Int.Pub.Common.DataObjects.dsoFrameworkTransactions.dsoFrameworkTransactions;
 using dsoScheduler = Obdalia.Int.Pub.Common.DataObjects.dsoScheduler.dsoScheduler;
 using dsoTransactionList = Obdalia.Int.Pub.Common.DataObjects.dsoTransactionList.dsoTransactionList;
 using Obdalia.Int.Pub.Common.Events;
@@ -65,10 +64,6 @@ namespace Obdalia.Stubs.CloudBackend
 		/// <summary>The data object that an event asks for, or null.</summary>
 		private DataSet DataFor(SdkEventArgs eventData)
 		{
-			if (eventData is TxnFrameworkEventArgs framework && framework.TxnFrameworkEvent != TxnFrameworkEvent.None)
-			{
-				return Read(new dsoFrameworkTransactions(), "Transactions");
-			}
 			if (eventData is SchedulerEventArgs)
 			{
 				return Read(new dsoScheduler(), "ScheduledEvents");

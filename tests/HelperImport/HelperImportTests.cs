@@ -121,6 +121,16 @@ namespace Obdalia.Tests.HelperImport
 		}
 
 		[Fact]
+		public void FrameworkImport_OfAnEventTheBackendDoesNotHold_AnswersItsErrorStatusAndImportsNothing()
+		{
+			JObject response = Post(TFEA + ",\"EventID\":99,\"FolderID\":3");
+
+			Assert.Equal((int)WcfStatus.Error, (int)response["WcfStatus"]);
+			Assert.Contains("No data for TxnFrameworkEventArgs FrameworkImport GetFrameworkEventList", Messages(response));
+			Assert.Single(Received());
+		}
+
+		[Fact]
 		public void AsyncFrameworkImport_ReprocessesFlushesAndHandsThePhasesToTheBackend()
 		{
 			JObject response = Post(TFEA + ",\"EventID\":11,\"FolderID\":5,\"IsAsyncEvent\":true,\"AsyncEventName\":\"FrameworkImport\",\"RequestSequenceID\":1");
