@@ -1,18 +1,15 @@
-extern alias CloudBackend;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.ServiceModel;
 using LanleTix;
 using Obdalia.Int.Pub.Common.DataObjects.dsoTransactionList;
 using Obdalia.Int.Pub.Common.Events;
 using Obdalia.Int.Pub.Common.Wcf;
+using Obdalia.Tests.HelperExport;
+using Obdalia.Tests.HelperWcf;
 using Xunit;
 using static Obdalia.Int.Pub.Common.EnumPublic;
 using static Obdalia.Int.Pub.Common.EnumSdkServices;
-using Backend = CloudBackend::Obdalia.Stubs.CloudBackend.CloudBackendService;
-using IBackend = CloudBackend::LanleTix.TcWcfServices.ITcWcfService;
 
 namespace Obdalia.Tests.HelperSdk
 {
@@ -30,19 +27,14 @@ namespace Obdalia.Tests.HelperSdk
         [Fact]
         public void ProcessRequestSendsTheEventToTheBackendAtTheServicePath()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string address = string.Format("http://127.0.0.1:{0}/TcWcfService", ((IPEndPoint)probe.LocalEndpoint).Port);
-            probe.Stop();
+            string address = string.Format("{0}:{1}/TcWcfService", HelperWcfFixture.LocalUrl, HelperWcfFixture.FreePort());
             string received = Path.GetTempFileName();
             // the stand-in's own data files, copied beside the tests
             Dictionary<string, string> settings = new Dictionary<string, string>
             {
                 { "Companies", "data/companies.xml" }, { "IntegrationFormats", "data/integrationformats.xml" }, { "Received", received }
             };
-            ServiceHost host = new ServiceHost(new Backend(key => settings[key]));
-            host.AddServiceEndpoint(typeof(IBackend), new BasicHttpBinding(), address);
-            host.Open();
+            ServiceHost host = HelperExportTests.OpenBackend(address, settings);
 
             TxnEventArgs formats = new TxnEventArgs { TxnEvt = TxnEvent.GetIntegrationFormats, SdkInterface = SdkInterfaces.TransactionList, RequestUser = "me" };
             Response response;

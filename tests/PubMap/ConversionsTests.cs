@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Threading;
+using Obdalia.Examples.FormatMapper;
 using Obdalia.Pub.Map;
 using Xunit;
 
@@ -8,23 +9,6 @@ namespace Obdalia.Tests.PubMap
 {
     public class ConversionsTests : IDisposable
     {
-        // A token entry as the mapper hands it to the conversions.
-        private class Token : ITokenTableEntry
-        {
-            public int Id { get; set; }
-            public ILoopTableEntry LoopTable { get; set; }
-            public DataFormat DataType { get; set; }
-            public SubFormat SubType { get; set; }
-            public int MinLength { get; set; }
-            public int MaxLength { get; set; }
-            public bool Manditory { get; set; }
-            public string Default { get; set; }
-            public bool IsCounter { get; set; }
-            public int Group { get; set; }
-            public string Caption { get; set; }
-            public bool ItemTranslation { get; set; }
-        }
-
         private readonly CultureInfo culture = Thread.CurrentThread.CurrentCulture;
 
         public ConversionsTests()
@@ -105,12 +89,12 @@ namespace Obdalia.Tests.PubMap
         [Fact]
         public void Values_are_formatted_unformatted_and_reformatted_by_token_type()
         {
-            Token n2 = new Token { DataType = DataFormat.N2 };
+            SimpleToken n2 = new SimpleToken { DataType = DataFormat.N2 };
             Assert.Equal("1234", Conversions.FormatValue(n2, "12.34"));
             Assert.Equal("12.34", Conversions.UnFormatValue(n2, "1234"));
             Assert.Equal("12.30", Conversions.ReFormatValue(n2, " 12.3 "));
 
-            Token date = new Token { DataType = DataFormat.DateY2K };
+            SimpleToken date = new SimpleToken { DataType = DataFormat.DateY2K };
             Assert.Equal("20240307", Conversions.FormatValue(date, "3/7/2024"));
             Assert.Equal("3/7/2024", Conversions.UnFormatValue(date, "20240307"));
             Assert.Equal("3/7/2024", Conversions.ReFormatValue(date, "240307"));
@@ -120,25 +104,25 @@ namespace Obdalia.Tests.PubMap
         public void Formatting_rules_of_the_token_types()
         {
             // Implied decimals from the subtype, zero padding to the minimum length.
-            Assert.Equal("0012345", Conversions.FormatValue(new Token { DataType = DataFormat.Integer, SubType = (SubFormat)2, MinLength = 7 }, "123.45"));
-            Assert.Equal("123.45", Conversions.UnFormatValue(new Token { DataType = DataFormat.MoneyInteger, SubType = (SubFormat)2 }, "12345"));
-            Assert.Equal("AB   ", Conversions.FormatValue(new Token { DataType = DataFormat.String, MinLength = 5 }, "AB"));
+            Assert.Equal("0012345", Conversions.FormatValue(new SimpleToken { DataType = DataFormat.Integer, SubType = (SubFormat)2, MinLength = 7 }, "123.45"));
+            Assert.Equal("123.45", Conversions.UnFormatValue(new SimpleToken { DataType = DataFormat.MoneyInteger, SubType = (SubFormat)2 }, "12345"));
+            Assert.Equal("AB   ", Conversions.FormatValue(new SimpleToken { DataType = DataFormat.String, MinLength = 5 }, "AB"));
             // Subtype zero: a forced real keeps its point, a real drops trailing zeros.
-            Assert.Equal("12.", Conversions.FormatValue(new Token { DataType = DataFormat.ForcedReal }, "12"));
-            Assert.Equal("1.5", Conversions.ReFormatValue(new Token { DataType = DataFormat.Real }, "1.50"));
-            Assert.Equal("2.5", Conversions.ReFormatValue(new Token { DataType = DataFormat.FormattedReal, SubType = (SubFormat)3 }, "2.5"));
+            Assert.Equal("12.", Conversions.FormatValue(new SimpleToken { DataType = DataFormat.ForcedReal }, "12"));
+            Assert.Equal("1.5", Conversions.ReFormatValue(new SimpleToken { DataType = DataFormat.Real }, "1.50"));
+            Assert.Equal("2.5", Conversions.ReFormatValue(new SimpleToken { DataType = DataFormat.FormattedReal, SubType = (SubFormat)3 }, "2.5"));
             // Eight time digits end in hundredths.
-            Assert.Equal("12:34:56 PM", Conversions.UnFormatValue(new Token { DataType = DataFormat.Time }, "12345678"));
+            Assert.Equal("12:34:56 PM", Conversions.UnFormatValue(new SimpleToken { DataType = DataFormat.Time }, "12345678"));
             // Empty values stay empty, impossible dates become "".
-            Assert.Equal("", Conversions.FormatValue(new Token { DataType = DataFormat.N2, MinLength = 4 }, ""));
-            Assert.Equal("", Conversions.ReFormatValue(new Token { DataType = DataFormat.Date, SubType = SubFormat.DateMMDD }, "0230"));
+            Assert.Equal("", Conversions.FormatValue(new SimpleToken { DataType = DataFormat.N2, MinLength = 4 }, ""));
+            Assert.Equal("", Conversions.ReFormatValue(new SimpleToken { DataType = DataFormat.Date, SubType = SubFormat.DateMMDD }, "0230"));
         }
 
         [Fact]
         public void Date_and_time_layouts_read_month_day_year_and_zone_sign()
         {
-            Token date = new Token { DataType = DataFormat.Date, SubType = SubFormat.DateMMDD };
-            Token dateTime = new Token { DataType = DataFormat.DateTime };
+            SimpleToken date = new SimpleToken { DataType = DataFormat.Date, SubType = SubFormat.DateMMDD };
+            SimpleToken dateTime = new SimpleToken { DataType = DataFormat.DateTime };
             int year = DateTime.Now.Year;
             // Without a year the current year is taken.
             Assert.Equal(new DateTime(year, 3, 7).ToString("d"), Conversions.ReFormatValue(date, "0307"));

@@ -4,13 +4,12 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.ServiceModel;
 using System.Threading;
 using System.Xml;
+using Obdalia.Tests.HelperWcf;
 using Xunit;
 using Service::LanleTix;
 using Service::LanleTix.TcIntegrationWcfService;
@@ -65,10 +64,7 @@ namespace Obdalia.Tests.Service
         {
             try
             {
-                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
+                Port = HelperWcfFixture.FreePort();
 
                 string bin = AppDomain.CurrentDomain.BaseDirectory;
                 Directory.CreateDirectory(Folder);
