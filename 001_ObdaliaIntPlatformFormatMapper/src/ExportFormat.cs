@@ -1356,19 +1356,19 @@ namespace Obdalia.Int.Platform.FormatMapper
                 var iToken = iMapper.FindToken(tokenId);
                 if (iToken != null)
                 {
-                    Mapper.LoopTableSave();
+                    iMapper.LoopTableSave();
 
                     try
                     {
                         if (LoopIndex == int.MaxValue)
-                            LoopIndex = Mapper.GetLoopCount(iToken.LoopTable.Id) - 1;
+                            LoopIndex = iMapper.GetLoopCount(iToken.LoopTable.Id) - 1;
 
-                        Mapper.SetLoopIndex(iToken.LoopTable.Id, LoopIndex);
-                        sRetVal = Mapper.GetValue(iToken.Id);
+                        iMapper.SetLoopIndex(iToken.LoopTable.Id, LoopIndex);
+                        sRetVal = iMapper.GetValue(iToken.Id);
                     }
                     finally
                     {
-                        Mapper.LoopTableRestore();
+                        iMapper.LoopTableRestore();
                     }
                 }
             }
@@ -1629,7 +1629,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                             try
                             {
                                 Data = GetStrCalcResults(tmpValues[k].ParamIndex);
-                                Data = FormatValue(Columns[tmpValues[k].ID].DataType, Columns[k].SubType, Columns[tmpValues[k].ID].Size, Data);
+                                Data = FormatValue(Columns[tmpValues[k].ID].DataType, Columns[tmpValues[k].ID].SubType, Columns[tmpValues[k].ID].Size, Data);
                                 Row.SetCellInfo(tmpValues[k].ID, Data, Columns[tmpValues[k].ID].DataType, Columns[tmpValues[k].ID].Size);
                             }
                             catch (FormatMapperException ex)
