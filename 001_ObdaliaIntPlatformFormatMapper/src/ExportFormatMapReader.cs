@@ -611,6 +611,10 @@ namespace Obdalia.Int.Platform.FormatMapper
                 }
 
                 // Add destination calculations (if required)
+                for (int iColIndex = 0; iColIndex < oFormat.Columns.Count; iColIndex++)
+                {
+                    AddDestCalcColumn(oFormat, oFormat.Columns[iColIndex]);
+                }
                 for (int iRowIndex = 0; iRowIndex < oFormat.Rows.Count; iRowIndex++)
                 {
                     foreach (Column col in oFormat.Rows[iRowIndex].Col)
