@@ -403,6 +403,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                     switch (oCurrFormatRow.RowType)
                     {
                         case RowTypes.Undefined:
+                            bStopRecursion = true;
                             continue;
                         case RowTypes.Child:
                             bStopRecursion = true;
@@ -503,6 +504,10 @@ namespace Obdalia.Int.Platform.FormatMapper
                         {
                             bAnyValues = true;
                         }
+                    }
+                    else if (rowObject.Parent == null)
+                    {
+                        // The root object is kept even when it holds no values.
                     }
                     else if (((JContainer)rowObject.Parent).Type == JTokenType.Array)
                     {
