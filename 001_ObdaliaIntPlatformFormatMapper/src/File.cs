@@ -165,13 +165,18 @@ namespace Obdalia.Int.Platform.FormatMapper
 				int iRowsToDelete = iLastRow - iFirstRow + 1;
 				this.Row.RemoveRange(iFirstRow, iRowsToDelete);
 				// When the last transaction is removed and others remain, the current index moves
-				// to the one before it. In every other case the current index is left as it was.
+				// to the one before it. Removing the only one clears it, and removing an earlier
+				// one keeps the same transaction current.
 				if (IndexToDelete == (oTrans.Count - 1))
 				{
 					oTrans.Remove(IndexToDelete);
 					if (oTrans.Count > 0)
 					{
 						TransIndex = IndexToDelete - 1;
+					}
+					else
+					{
+						oiTransIndex = -1;
 					}
 				}
 				else
@@ -182,20 +187,22 @@ namespace Obdalia.Int.Platform.FormatMapper
 						oTrans[iTrans].EndRow   = oTrans[iTrans].EndRow - iRowsToDelete;
 					}
 					oTrans.Remove(IndexToDelete);
+					if (oiTransIndex > IndexToDelete)
+						oiTransIndex--;
 				}
 			}
 		}
 
 		/// <summary>
-		/// Walks back from the end and drops rows with at most one cell. It stops at the first row
-		/// that has more cells, so blank rows in the middle stay. This removes the empty row the
+		/// Walks back from the end and drops rows with no cells or a single empty cell. It stops at
+		/// the first row that is not blank, so blank rows in the middle stay. This removes the empty row the
 		/// reader adds after a trailing line break.
 		/// </summary>
 		protected void RemoveBlankRows()
 		{
 			for (int iRow = this.Count - 1; iRow >= 0; iRow--)
 			{
-				if (this.Row[iRow].Count > 1)
+				if (this.Row[iRow].Count > 1 || (this.Row[iRow].Count == 1 && !string.IsNullOrEmpty(this.Row[iRow].CellValue[0])))
 					break;
 				this.Remove(iRow);
 			}
@@ -408,7 +415,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                     {
                         bIsCapped = false;
                     }
-                    else if (cChar == ocEnCapChar && ocEnCapChar != 0 && bIsCapped && osBuffer[oiCurrentPos + 1] == '\r')
+                    else if (cChar == ocEnCapChar && ocEnCapChar != 0 && bIsCapped && (osBuffer[oiCurrentPos + 1] == '\r' || osBuffer[oiCurrentPos + 1] == '\n'))
                     {
                         bIsCapped = false;
                     }
@@ -894,10 +901,11 @@ namespace Obdalia.Int.Platform.FormatMapper
                 if (FileName.ToUpper().EndsWith(".XML"))
                 {
                     byte[] headerBytes = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"windows-1252\"?>");
+                    Array.Resize<byte>(ref oaBuffer, oaBuffer.Length + headerBytes.Length);
                     foreach (var headerByte in headerBytes)
                     {
-                        // The header is written byte by byte and is not covered by the MaxSize
-                        // estimate.
+                        // The header is written byte by byte into the room added for it
+                        // beyond the MaxSize estimate.
                         oaBuffer[FileSize] = headerByte;
                         FileSize++;
                     }
@@ -1400,7 +1408,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 			{
 				while (this.oaBuffer.Length < this.FileSize + data.Length)
 				{
-					int newLength = Convert.ToInt32(this.oaBuffer.Length * 1.05);
+					int newLength = Math.Max(this.oaBuffer.Length + 1, Convert.ToInt32(this.oaBuffer.Length * 1.05));
 					Array.Resize<byte>(ref this.oaBuffer, newLength);
 				}
 			}
@@ -1444,11 +1452,13 @@ namespace Obdalia.Int.Platform.FormatMapper
 
 		/// <summary>
 		/// Windows writes CR LF, Mac writes CR, and Unix writes LF. The bytes go straight into
-		/// oaBuffer without growing it, so they rely on the spare room allowed by MaxSize.
+		/// oaBuffer, which is grown first when fewer than two bytes are free.
 		/// </summary>
 		private int WriteReturn()
 		{
 			int iCount = 0;
+			if (oaBuffer.Length < this.FileSize + 2)
+				Array.Resize<byte>(ref this.oaBuffer, this.FileSize + 2);
 			if (this.SystemType == SystemType.Windows || this.SystemType == SystemType.Mac)
 			{
 				oaBuffer[this.FileSize] = 13;
