@@ -143,6 +143,8 @@ namespace Obdalia.Int.Platform.FormatMapper
                 }
             }
 
+            if (!bEndFound)
+                bIsValid = false;
 
             return bIsValid;
         }
