@@ -1600,7 +1600,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                                                                         && (Rows[row.FormatRowIndex].RowType == RowTypes.SubHeader
                                                                             || Rows[row.FormatRowIndex].RowType == RowTypes.SubLoop
                                                                             || Rows[row.FormatRowIndex].RowType == RowTypes.EndOfTransaction
-                                                                            || Rows[row.FormatRowIndex].RowType != RowTypes.Child)).ToList())
+                                                                            || Rows[row.FormatRowIndex].RowType == RowTypes.Child)).ToList())
                         {
                             RowTypes eRowType = Rows[unIndexedRow.FormatRowIndex].RowType;
                             Row parentRow = null;
@@ -1618,7 +1618,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                                     break;
                                 case RowTypes.Child:
                                     //parent row
-                                    parentRow = Owner.oFile.Row.Where(row => row.TransactionIndex == transactionIndex && row.FormatRowIndex == Rows[row.FormatRowIndex].ChildOf && row.FileIndex < unIndexedRow.FileIndex).LastOrDefault();
+                                    parentRow = Owner.oFile.Row.Where(row => row.TransactionIndex == transactionIndex && row.FormatRowIndex == Rows[unIndexedRow.FormatRowIndex].ChildOf && row.FileIndex < unIndexedRow.FileIndex).LastOrDefault();
                                     break;
                             }
                             unIndexedRow.TransactionIndex = parentRow == null ? -1 : transactionIndex;
@@ -3700,6 +3700,10 @@ namespace Obdalia.Int.Platform.FormatMapper
                 {
                     Mapper.SetLoopIndex(loopInfos[ActiveLoopIndex].Id, i);
                     TraverseLoops(loopInfos, loopIndexes, ActiveLoopIndex + 1, ref iIndex);
+                    if (AtLoopLevel(loopInfos, loopIndexes, ActiveLoopIndex))
+                    {
+                        break;
+                    }
                 }
             }
         }
@@ -3709,6 +3713,18 @@ namespace Obdalia.Int.Platform.FormatMapper
             // Loop positions are compared from the outermost level down. The innermost level is
             // always excluded, and AtParent also excludes the level above it.
             for (var i = 0; i < loopInfos.Count - (AtParent ? 2 : 1); i++)
+            {
+                if (Mapper.GetLoopIndex(loopInfos[i].Id) != loopIndexes[i])
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        private bool AtLoopLevel(List<Obdalia.Pub.Map.ILoopTableEntry> loopInfos, List<int> loopIndexes, int Level)
+        {
+            for (var i = 0; i <= Level; i++)
             {
                 if (Mapper.GetLoopIndex(loopInfos[i].Id) != loopIndexes[i])
                 {
@@ -4215,7 +4231,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                                         {
                                             dt = DateTime.SpecifyKind(dt, DateTimeKind.Local);
                                         }
-                                        lJsonDate = dt.Ticks / TimeSpan.TicksPerMillisecond;
+                                        lJsonDate = (dt.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).Ticks / TimeSpan.TicksPerMillisecond;
                                         sRet = string.Format(@"\/Date({0})\/", lJsonDate);
                                         break;
                                     case 18:
@@ -4224,7 +4240,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                                         {
                                             dt = DateTime.SpecifyKind(dt, DateTimeKind.Local);
                                         }
-                                        lJsonDate = dt.Ticks / TimeSpan.TicksPerMillisecond;
+                                        lJsonDate = (dt.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).Ticks / TimeSpan.TicksPerMillisecond;
                                         sRet = string.Format(@"\/Date({0}{1})\/", lJsonDate, dt.ToString("zzz"));
                                         break;
                                     default:
