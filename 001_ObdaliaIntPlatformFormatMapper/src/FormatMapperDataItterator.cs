@@ -444,9 +444,9 @@ namespace Obdalia.Int.Platform.FormatMapper
             int j;
             Dictionary<int, string> listLoopKeyValues = null;
             Dictionary<int, string> thisLoopKeyValues = null;
-            // Keys of the first row are the baseline, so the first row opens no new instance
-            // unless its keys differ from themselves.
-            listLoopKeyValues = oFormat.BuildLoopKeyList_CB(iStartRow);
+            // The baseline starts with empty keys, so the first row opens a new instance for
+            // every loop with a key on that row.
+            listLoopKeyValues = oFormat.BuildLoopKeyList_CB(iStartRow).ToDictionary(k => k.Key, k => (string)null);
 
             for (j = iStartRow; j <= iEndRow; j++)
             {
@@ -577,7 +577,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                     for (l = CurRow; l <= tEOT && j >= 0; l++)
                     {
                         owr = oFormat.Owner.oFile[l];
-                        if (oFormat.Rows[owr.FormatRowIndex].RowType == RowTypes.Loop)
+                        if (owr.FormatRowIndex >= 0 && oFormat.Rows[owr.FormatRowIndex].RowType == RowTypes.Loop)
                         {
                             if (owr.FormatRowIndex > j)
                             {
