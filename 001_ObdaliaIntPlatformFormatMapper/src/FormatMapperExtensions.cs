@@ -348,8 +348,8 @@ namespace Obdalia.Int.Platform.FormatMapper
                 case RowTypes.Child:
                     // A Child row is mapped exactly when its ChildOf row holds a file row; ChildOf
                     // must index a valid row here, which FixInvalidChildOfProperties ensures by
-                    // clamping out-of-range values to -1, though -1 itself would still throw.
-                    return oFormat.Rows[oRow.ChildOf].CurrentFileRow != -1;
+                    // clamping out-of-range values to -1, and -1 counts as unmapped.
+                    return oRow.ChildOf >= 0 && oFormat.Rows[oRow.ChildOf].CurrentFileRow != -1;
                 case RowTypes.Loop:
                     // A ParentLoopID of 0 marks a top-level loop, which hangs off the transaction;
                     // other loops need their parent loop row bound.
