@@ -518,8 +518,8 @@ namespace Obdalia.Int.Platform.FormatMapper
 
         public override string GetItemNum()
         {
-            // Loop 100 is used here as the item loop. The index is 0-based and is shown 1-based.
-            return (Mapper.LoopIndex[100] + 1).ToString();
+            // The configured item loop is used here. The index is 0-based and is shown 1-based.
+            return (Mapper.LoopIndex[oiItemLoopID] + 1).ToString();
         }
 
         public override string GetPackIndex()
