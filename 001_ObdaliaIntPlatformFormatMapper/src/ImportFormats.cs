@@ -651,6 +651,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
                                     results[partner].Failed++;
                                     iFail++;
+                                    break;
                                 }
                             }
                             else

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 using Obdalia.Examples.FormatMapper;
@@ -145,14 +146,23 @@ namespace Obdalia.Tests.FormatMapper
             SimpleTokenMapper mapper = MapData.Mapper();
             List<string> saved = new List<string>();
             ImportFormats import = FrameworkImport(mapper, saved);
-            XmlDocument response = new XmlDocument();
-            response.LoadXml("<TcBspFrameworkResponse><ResponseData>" + string.Join("", System.Xml.Linq.XDocument.Load(MapData.Test("accounting/transactions.xml")).Root.Elements()) + "</ResponseData></TcBspFrameworkResponse>");
 
-            XmlNode status = import.ParseFrameworkData(response.DocumentElement);
+            XmlNode status = import.ParseFrameworkData(PluginResponse());
 
             Assert.Equal(new[] { "SO-1:SO-1:1", "SO-2:SO-2:1" }, saved);
             Assert.Equal("2", status.SelectSingleNode("ResponseStatus/Status[not(@CustomerName)]/@StatusCode").Value);
+
+            // A map request that fails for a transaction leaves that transaction unsaved.
+            saved.Clear();
+            import.OnRequestMap += (sender, e) => e.Success = false;
+            status = import.ParseFrameworkData(PluginResponse());
+            Assert.Empty(saved);
+            Assert.Equal("Transactions failed to import.:2", string.Join(",", status.SelectNodes("ResponseStatus/Status[not(@CustomerName)]").Cast<XmlElement>().Select(s => s.GetAttribute("StatusMessage") + ":" + s.GetAttribute("StatusCode"))));
         }
+
+        /// <summary>The stand-in plug-in's transactions as a framework response.</summary>
+        private static XmlElement PluginResponse() =>
+            MapData.Xml("<TcBspFrameworkResponse><ResponseData>" + string.Join("", XDocument.Load(MapData.Test("accounting/transactions.xml")).Root.Elements()) + "</ResponseData></TcBspFrameworkResponse>");
 
         [Fact]
         public void ParseFrameworkData_NoMapHandler_Throws()
