@@ -71,9 +71,13 @@ namespace Obdalia.Int.Platform.FormatMapper
             switch (containerToken.Type)
             {
                 case JTokenType.Array:
-                    // Assumes an array's parent is a property; a bare root array or an array
-                    // inside an array would fail this cast.
-                    sPropValue = ((JProperty)containerToken.Parent).Name;
+                    // An array takes its name only from a parent property; a bare root array or
+                    // an array inside an array leaves the result empty.
+                    JProperty arrayProperty = containerToken.Parent as JProperty;
+                    if (arrayProperty != null)
+                    {
+                        sPropValue = arrayProperty.Name;
+                    }
                     break;
                 case JTokenType.Object:
                     JToken parentToken = containerToken.Parent;
