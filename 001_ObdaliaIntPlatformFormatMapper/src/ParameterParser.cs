@@ -746,7 +746,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                     }
                     else if (iState == 6)
                     {
-                        throw new FormatMapperException(string.Format("Unknown character found in numeric equation: \"{0}\"", sEquation.Substring(i, j + 1)), true);
+                        throw new FormatMapperException(string.Format("Unknown character found in numeric equation: \"{0}\"", sEquation.Substring(i, Math.Min(j + 1, iLength) - i)), true);
                     }
                 }
             }
@@ -1151,11 +1151,11 @@ namespace Obdalia.Int.Platform.FormatMapper
             int iLastInd = -1;
             int iCount;
             bool rFound;
-            int i = iParamTotal - 1;
-            // Each pass runs right to left. An operator takes the nearest unused entry on each
+            int i = 0;
+            // Each pass runs left to right. An operator takes the nearest unused entry on each
             // side, which can be an operator already linked. For "2+3*4", '*' takes 3 and 4, then
             // '+' takes 2 and the '*' entry.
-            for (; i >= 0; i--)
+            for (; i < iParamTotal; i++)
             {
                 if (Params[ParamIndexArr[i]].ParamType == ParameterTypes.Math)
                 {
@@ -1203,8 +1203,8 @@ namespace Obdalia.Int.Platform.FormatMapper
                 }
             }
 
-            i = iParamTotal - 1;
-            for (; i >= 0; i--)
+            i = 0;
+            for (; i < iParamTotal; i++)
             {
                 if (Params[ParamIndexArr[i]].ParamType == ParameterTypes.Math)
                 {

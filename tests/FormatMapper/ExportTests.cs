@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Xml.Linq;
 using Obdalia.Examples.FormatMapper;
 using Obdalia.Int.Platform.FormatMapper;
@@ -46,6 +47,12 @@ namespace Obdalia.Tests.FormatMapper
 
             Assert.Equal(file, written);
             Assert.Equal(new[] { "Order|Customer|Item|Amount", "PO-1001|ACME|WIDGET|12.5", "PO-1001|ACME|GADGET|20", "PO-1002|GLOBEX|WIDGET|2.5" }, System.IO.File.ReadAllLines(file));
+
+            // Chained divisions and subtractions work from left to right.
+            string map = Path.GetTempFileName();
+            System.IO.File.WriteAllText(map, MapData.Text(MapData.Example("export-map.xml")).Replace("([T:102]*[T:103])", "([T:102]/[T:102]/2-[T:103]-1)"));
+            Export(map).WriteFile(file);
+            Assert.Equal(new[] { "-3", "-10.5", "-3" }, System.IO.File.ReadAllLines(file).Skip(1).Select(line => line.Split('|')[3]));
         }
 
         [Fact]
