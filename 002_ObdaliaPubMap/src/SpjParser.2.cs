@@ -151,9 +151,9 @@ namespace Obdalia.Pub.Map
                         if (_bCloseHeader)
                         {
                             xmlWriter.WriteEndElement();
-                            // A header closed by a trailer gets 144 added to its height, unlike a
+                            // A header closed by a trailer gets its height written the same way as a
                             // header closed by a body row or at end of file.
-                            xmlWriter.WriteElementString("Height", string.Format("{0}in", lastHeight + 144));
+                            xmlWriter.WriteElementString("Height", string.Format("{0}in", lastHeight));
                             xmlWriter.WriteElementString("PrintOnFirstPage", "true");
                             xmlWriter.WriteElementString("PrintOnLastPage", "true");
                             xmlWriter.WriteEndElement();
@@ -878,7 +878,7 @@ namespace Obdalia.Pub.Map
                         break;
 
                     case DelphiPropertyTypes.tkVariant:
-                        sData = LegacyIO.SPJReadString(stream);
+                        sData = SPJReadVariant(stream);
                         break;
 
                     case DelphiPropertyTypes.tkClass:
