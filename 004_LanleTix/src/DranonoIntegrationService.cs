@@ -224,12 +224,21 @@ namespace LanleTix
             {
                 ServiceLog.WriteEntry(string.Format(ERR_SECURITY, sHostsFile, exSecEx.ToString()), System.Diagnostics.EventLogEntryType.Error, 104);
             }
+            catch (System.IO.IOException exIo)
+            {
+                ServiceLog.WriteEntry(exIo.ToString(), System.Diagnostics.EventLogEntryType.Error, 104);
+            }
+            catch (XmlException exXml)
+            {
+                ServiceLog.WriteEntry(exXml.ToString(), System.Diagnostics.EventLogEntryType.Error, 104);
+            }
 
             // start a new thread that runs the hidden process manager form
             ServiceLog.WriteDebugEntry("Creating new thread for RunMessagePump", System.Diagnostics.EventLogEntryType.Information, 105);
             // The hidden form needs its own thread because Application.Run blocks on a message
             // pump, and OnStart has to return.
             Thread oThread = new Thread(new ThreadStart(this.RunMessagePump));
+            oThread.IsBackground = true;
             oThread.Start();
 
             // initialize a timer that regularly makes sure the integration services run for all users
