@@ -19,16 +19,22 @@ namespace LanleTix
         }
 
         /// <summary>
-        /// Add and Remove do not take the lock, unlike RefreshCache and ProcessExists.
+        /// Add and Remove take the same lock as RefreshCache and ProcessExists.
         /// </summary>
         public bool Add(string sUserName)
         {
-            return _currentProcesses.Add(sUserName);
+            lock(_oLock)
+            {
+                return _currentProcesses.Add(sUserName);
+            }
         }
 
         public bool Remove(string sUserName)
         {
-            return _currentProcesses.Remove(sUserName);
+            lock(_oLock)
+            {
+                return _currentProcesses.Remove(sUserName);
+            }
         }
 
         public void RefreshCache()
