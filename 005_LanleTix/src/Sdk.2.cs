@@ -133,8 +133,11 @@ namespace LanleTix
 
                     //build TxnEvents for the actual Provider import
                     foreach (var dr in txns.Transactions.Rows) {
-                        // The flush event at index 0 receives every transaction regardless of
-                        // status. Its TxnCount decides whether the later phases are built.
+                        // The flush event at index 0 receives every transaction except those
+                        // already sent for reprocessing. Its TxnCount decides whether the later
+                        // phases are built.
+                        if (bTransactionReprocessing && dr.TransactionStatus == EnumPublic.TxnStatus.Processed.ToString())
+                            continue;
                         ev.TxnAdd(dr.TransactionKey, dr.TransactionType, dr.TransactionID);
                     }
 

@@ -138,14 +138,15 @@ namespace Obdalia.Tests.HelperImport
 			Assert.Equal((int)WcfStatus.OK, (int)response["WcfStatus"]);
 			List<SdkEventArgs> received = Received();
 			Assert.Equal(4, received.Count);
-			// TransactionReprocessing is on in the event's search, so the Processed K9 is sent back first.
+			// TransactionReprocessing is on in the event's search, so the Processed K9 is sent back first
+			// and left out of the new import batch.
 			TxnFrameworkEventArgs reprocess = (TxnFrameworkEventArgs)received[1];
 			Assert.Equal(TxnFrameworkEvent.GetProcessingTransactionsByFolder, reprocess.TxnFrameworkEvent);
 			Assert.Equal(new[] { "K9" }, reprocess.TxnID);
 			Assert.Equal(TxnEvent.FlushQueuePair, ((TxnEventArgs)received[2]).TxnEvt);
 			TxnFrameworkEventArgs completion = (TxnFrameworkEventArgs)received[3];
 			Assert.Equal(SdkInterfaces.WcfClient, completion.SdkInterface);
-			Assert.Equal(new[] { "FlushCacheBeforeProcessing:0:K8,K9:K8,K9", "ProcessingPass:1::", "PostProcessing:2:K8,K9:" },
+			Assert.Equal(new[] { "FlushCacheBeforeProcessing:0:K8:K8", "ProcessingPass:1::", "PostProcessing:2:K8,K9:" },
 				completion.AsyncFrameworkImportEvents.Select(p => string.Format("{0}:{1}:{2}:{3}", p.ImportPhase, p.BatchSequenceID, string.Join(",", p.TxnID), string.Join(",", KeysIn(p)))));
 			Assert.All(completion.AsyncFrameworkImportEvents, p => Assert.Equal(SdkInterfaces.Ndt, p.SdkInterface));
 			Assert.Equal(new[] { "Processed", "Processed" }, new[] { "K8", "K9" }.Select(StatusOf));
