@@ -154,6 +154,8 @@ namespace LanleTix
                                 drCurrentCompany.PromptOnExportDirClear = false;
                             // determine export dir
                             sExportDir = drCurrentCompany.ExportFileNetworkPath;
+                            if (string.IsNullOrEmpty(sExportDir))
+                                continue;
                             // The key joins the company ID and the folder, for example
                             // "12~\\srv\out". Each company/folder pair is scanned only once, even
                             // when a company has several rows.
