@@ -161,6 +161,8 @@ namespace LanleTix
                 #region Place HOST entry in the Windows HOSTS File
 
                 string sLocalDomain = sLocalUrl.Substring(sLocalUrl.IndexOf(@"//") + 2);
+                // Keep only the host, dropping any port, path or trailing slash.
+                sLocalDomain = sLocalDomain.Split(':', '/')[0];
                 List<string> lstLines = File.ReadAllLines(sHostsFile).ToList();
                 List<string> lstFound = lstLines.Where(lines => lines.ToUpper().Contains(sLocalDomain.ToUpper())).ToList();
 

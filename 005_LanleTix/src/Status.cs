@@ -32,6 +32,8 @@ namespace LanleTix
             DranonoIntegrationService xMainForm = Application.OpenForms[0] as DranonoIntegrationService;
             // Remove the protocol from the string.
             sLocalDomain = xMainForm.LocalHttpUrl.Substring(xMainForm.LocalHttpUrl.IndexOf("//") + 2);
+            // Keep only the host, dropping any port, path or trailing slash.
+            sLocalDomain = sLocalDomain.Split(':', '/')[0];
             
             //Determine the service version
             Version v = Assembly.GetExecutingAssembly().GetName().Version;
