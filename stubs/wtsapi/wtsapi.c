@@ -1,6 +1,6 @@
 /*
  * A stand-in for the Windows session API (wtsapi32.dll, kernel32.dll, advapi32.dll) that
- * 005_LanleTix/src/ProcessAsUser.cs imports, with just the functions it imports. Built with gcc
+ * LanleTix/DranonoIntSvcs/src/ProcessAsUser.cs imports, with just the functions it imports. Built with gcc
  * into libwtsapi.so; the exes' .config files map the DLL names to it (Mono dllmap).
  * It reports this machine's one session (the Unix session of the calling process) as the active
  * console session, and no user token for it: a Linux session has no Windows token, so
