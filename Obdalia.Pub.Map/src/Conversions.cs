@@ -1191,7 +1191,7 @@ namespace Obdalia.Pub.Map
                     switch (tokenInfo.DataType)
                     {
                         case DataFormat.Deactivate:
-                        case DataFormat.Unformatted: //Unformatted QA 2238
+                        case DataFormat.Unformatted:
                             return sValue;
                         case DataFormat.String:
                             return sValue.Trim();

@@ -256,7 +256,7 @@ namespace LanleTix
                             //transferring the plugin results over to the C# caller.
                             newFE.TxnDataAdd(oFrameworkResponse);
                         }
-                        // IO 2460 - Sending search parameters wrapped in xml envelop
+                        // Search parameters travel wrapped in an XML envelope.
                         if (fe.ImportProcessingMode == EnumPublic.ImportProcessingMode.SearchQueueId) {
                             newFE.ParametersAsString = fe.ParametersAsString;
                         }
