@@ -77,73 +77,73 @@ namespace Obdalia.Int.Platform.FormatMapper
             oFormat.IgnoreRow = Convert.ToInt32(oFormatRoot["IgnoreRow"].InnerText);
             oFormat.HeaderIncluded = Convert.ToBoolean(oFormatRoot["HeaderIncluded"].InnerText);
 
-            foreach (System.Xml.XmlNode xmlNode2 in oFormatRoot.SelectNodes("Columns/Column"))
+            foreach (System.Xml.XmlNode columnNode in oFormatRoot.SelectNodes("Columns/Column"))
             {
                 Column newCol = (Column)oFormat.Columns.Add();
-                newCol.Title = xmlNode2.Attributes["Title"].InnerText;
-                newCol.DataType = Convert.ToInt32(xmlNode2.Attributes["DataType"].InnerText);
-                newCol.SubType = Convert.ToInt32(xmlNode2.Attributes["SubType"].InnerText);
-                newCol.Size = Convert.ToInt32(xmlNode2.Attributes["Size"].InnerText);
-                newCol.ItemLevel = Convert.ToBoolean(xmlNode2.Attributes["ItemLevel"].InnerText);
+                newCol.Title = columnNode.Attributes["Title"].InnerText;
+                newCol.DataType = Convert.ToInt32(columnNode.Attributes["DataType"].InnerText);
+                newCol.SubType = Convert.ToInt32(columnNode.Attributes["SubType"].InnerText);
+                newCol.Size = Convert.ToInt32(columnNode.Attributes["Size"].InnerText);
+                newCol.ItemLevel = Convert.ToBoolean(columnNode.Attributes["ItemLevel"].InnerText);
                 // Attributes appear by file format version: IsAttribute from 19, the attribute
                 // name and value fields from 21, so older files must not be asked for them.
                 if ((int)oFormats.BSPFileFormatVersion >= 19)
                 {
-                    newCol.IsAttribute = Convert.ToBoolean(xmlNode2.Attributes["IsAttribute"].InnerText);
+                    newCol.IsAttribute = Convert.ToBoolean(columnNode.Attributes["IsAttribute"].InnerText);
                 }
                 if ((int)oFormats.BSPFileFormatVersion >= 21)
                 {
-                    newCol.HasAttributes = Convert.ToBoolean(xmlNode2.Attributes["HasAttributes"].InnerText);
-                    newCol.AttributeName = xmlNode2.Attributes["AttributeName"].InnerText;
-                    newCol.AttributeValue = xmlNode2.Attributes["AttributeValue"].InnerText;
+                    newCol.HasAttributes = Convert.ToBoolean(columnNode.Attributes["HasAttributes"].InnerText);
+                    newCol.AttributeName = columnNode.Attributes["AttributeName"].InnerText;
+                    newCol.AttributeValue = columnNode.Attributes["AttributeValue"].InnerText;
 
                     // XPathQuery is optional even from version 21, so it is checked for null
                     // rather than read directly.
-                    xmlNode = xmlNode2.Attributes["XPathQuery"];
+                    xmlNode = columnNode.Attributes["XPathQuery"];
                     if (xmlNode != null)
                         newCol.XPathQuery = xmlNode.InnerText;
                 }
             }
 
-            foreach (System.Xml.XmlNode xmlNode3 in oFormatRoot.SelectNodes("Rows/Row"))
+            foreach (System.Xml.XmlNode rowNode in oFormatRoot.SelectNodes("Rows/Row"))
             {
                 Columns newRow = oFormat.Rows.Add();
-                newRow.Name = xmlNode3.Attributes["Name"].InnerText;
-                newRow.RowType = (RowTypes)Convert.ToInt32(xmlNode3.Attributes["RowType"].InnerText);
-                newRow.LoopID = Convert.ToInt32(xmlNode3.Attributes["LoopID"].InnerText);
+                newRow.Name = rowNode.Attributes["Name"].InnerText;
+                newRow.RowType = (RowTypes)Convert.ToInt32(rowNode.Attributes["RowType"].InnerText);
+                newRow.LoopID = Convert.ToInt32(rowNode.Attributes["LoopID"].InnerText);
                 // The loop id as read is kept as the default so it can be restored after mapping
                 // changes LoopID.
                 newRow.DefaultLoopID = newRow.LoopID;
-                newRow.ParentLoopID = Convert.ToInt32(xmlNode3.Attributes["ParentLoopID"].InnerText);
+                newRow.ParentLoopID = Convert.ToInt32(rowNode.Attributes["ParentLoopID"].InnerText);
                 // Loop id tokens exist only from version 13, and ChildOf only from version 19.
                 if ((int)oFormats.BSPFileFormatVersion >= 13)
                 {
-                    newRow.LoopIDToken = Convert.ToInt32(xmlNode3.Attributes["LoopIDToken"].InnerText);
-                    newRow.ParentLoopIDToken = Convert.ToInt32(xmlNode3.Attributes["ParentLoopIDToken"].InnerText);
+                    newRow.LoopIDToken = Convert.ToInt32(rowNode.Attributes["LoopIDToken"].InnerText);
+                    newRow.ParentLoopIDToken = Convert.ToInt32(rowNode.Attributes["ParentLoopIDToken"].InnerText);
                 }
                 if ((int)oFormats.BSPFileFormatVersion >= 19)
                 {
-                    newRow.ChildOf = Convert.ToInt32(xmlNode3.Attributes["ChildOf"].InnerText);
+                    newRow.ChildOf = Convert.ToInt32(rowNode.Attributes["ChildOf"].InnerText);
                 }
 
-                foreach (System.Xml.XmlNode xmlNode4 in xmlNode3.SelectNodes("Columns/Column"))
+                foreach (System.Xml.XmlNode rowColumnNode in rowNode.SelectNodes("Columns/Column"))
                 {
                     Column newCol = (Column)newRow.Add();
-                    newCol.Title = xmlNode4.Attributes["Title"].InnerText;
-                    newCol.DataType = Convert.ToInt32(xmlNode4.Attributes["DataType"].InnerText);
-                    newCol.SubType = Convert.ToInt32(xmlNode4.Attributes["SubType"].InnerText);
-                    newCol.Size = Convert.ToInt32(xmlNode4.Attributes["Size"].InnerText);
+                    newCol.Title = rowColumnNode.Attributes["Title"].InnerText;
+                    newCol.DataType = Convert.ToInt32(rowColumnNode.Attributes["DataType"].InnerText);
+                    newCol.SubType = Convert.ToInt32(rowColumnNode.Attributes["SubType"].InnerText);
+                    newCol.Size = Convert.ToInt32(rowColumnNode.Attributes["Size"].InnerText);
                     if ((int)oFormats.BSPFileFormatVersion >= 19)
                     {
-                        newCol.IsAttribute = Convert.ToBoolean(xmlNode4.Attributes["IsAttribute"].InnerText);
+                        newCol.IsAttribute = Convert.ToBoolean(rowColumnNode.Attributes["IsAttribute"].InnerText);
                     }
                     if ((int)oFormats.BSPFileFormatVersion >= 21)
                     {
-                        newCol.HasAttributes = Convert.ToBoolean(xmlNode4.Attributes["HasAttributes"].InnerText);
-                        newCol.AttributeName = xmlNode4.Attributes["AttributeName"].InnerText;
-                        newCol.AttributeValue = xmlNode4.Attributes["AttributeValue"].InnerText;
+                        newCol.HasAttributes = Convert.ToBoolean(rowColumnNode.Attributes["HasAttributes"].InnerText);
+                        newCol.AttributeName = rowColumnNode.Attributes["AttributeName"].InnerText;
+                        newCol.AttributeValue = rowColumnNode.Attributes["AttributeValue"].InnerText;
 
-                        xmlNode = xmlNode4.Attributes["XPathQuery"];
+                        xmlNode = rowColumnNode.Attributes["XPathQuery"];
                         if (xmlNode != null)
                             newCol.XPathQuery = xmlNode.InnerText;
                     }
@@ -154,11 +154,11 @@ namespace Obdalia.Int.Platform.FormatMapper
                 // file order.
                 if ((int)oFormats.BSPFileFormatVersion > 3)
                 {
-                    foreach (System.Xml.XmlNode xmlNode5 in xmlNode3.SelectNodes("RowIDs/RowID"))
+                    foreach (System.Xml.XmlNode rowIdNode in rowNode.SelectNodes("RowIDs/RowID"))
                     {
                         RowID newRowID = newRow.RowIDList.Add();
-                        newRowID.Position = Convert.ToInt32(xmlNode5.Attributes["Position"].InnerText);
-                        newRowID.Value = xmlNode5.Attributes["Value"].InnerText;
+                        newRowID.Position = Convert.ToInt32(rowIdNode.Attributes["Position"].InnerText);
+                        newRowID.Value = rowIdNode.Attributes["Value"].InnerText;
                     }
                     newRow.RowIDList.Sort();
                     newRow.BuildRowIDString();
@@ -172,25 +172,25 @@ namespace Obdalia.Int.Platform.FormatMapper
             // strings through the parser instead.
             if ((int)oFormats.BSPFileFormatVersion < 32)
             {
-                foreach (System.Xml.XmlNode xmlNode6 in oFormatRoot.SelectNodes("Parameters/Parameter"))
+                foreach (System.Xml.XmlNode paramNode in oFormatRoot.SelectNodes("Parameters/Parameter"))
                 {
                     Param newParam = (Param)oFormat.Params.Add();
-                    newParam.StrValue = xmlNode6.Attributes["StrValue"].InnerText;
-                    newParam.NumValue = Convert.ToDouble(xmlNode6.Attributes["NumValue"].InnerText);
-                    newParam.ParamType = (ParameterTypes)Convert.ToInt32(xmlNode6.Attributes["FunctionType"].InnerText);
-                    newParam.ParamSubType = Convert.ToInt32(xmlNode6.Attributes["ParamType"].InnerText);
+                    newParam.StrValue = paramNode.Attributes["StrValue"].InnerText;
+                    newParam.NumValue = Convert.ToDouble(paramNode.Attributes["NumValue"].InnerText);
+                    newParam.ParamType = (ParameterTypes)Convert.ToInt32(paramNode.Attributes["FunctionType"].InnerText);
+                    newParam.ParamSubType = Convert.ToInt32(paramNode.Attributes["ParamType"].InnerText);
                     // Before version 23 each parameter holds numeric indexes. Versions below 10
                     // store only three, so the fourth and fifth are set to -1. From 23 on, one
                     // index string replaces them.
                     if ((int)oFormats.BSPFileFormatVersion < 23)
                     {
-                        newParam.ParamIndex1 = Convert.ToInt32(xmlNode6.Attributes["ParamIndex1"].InnerText);
-                        newParam.ParamIndex2 = Convert.ToInt32(xmlNode6.Attributes["ParamIndex2"].InnerText);
-                        newParam.ParamIndex3 = Convert.ToInt32(xmlNode6.Attributes["ParamIndex3"].InnerText);
+                        newParam.ParamIndex1 = Convert.ToInt32(paramNode.Attributes["ParamIndex1"].InnerText);
+                        newParam.ParamIndex2 = Convert.ToInt32(paramNode.Attributes["ParamIndex2"].InnerText);
+                        newParam.ParamIndex3 = Convert.ToInt32(paramNode.Attributes["ParamIndex3"].InnerText);
                         if ((int)oFormats.BSPFileFormatVersion >= 10)
                         {
-                            newParam.ParamIndex4 = Convert.ToInt32(xmlNode6.Attributes["ParamIndex4"].InnerText);
-                            newParam.ParamIndex5 = Convert.ToInt32(xmlNode6.Attributes["ParamIndex5"].InnerText);
+                            newParam.ParamIndex4 = Convert.ToInt32(paramNode.Attributes["ParamIndex4"].InnerText);
+                            newParam.ParamIndex5 = Convert.ToInt32(paramNode.Attributes["ParamIndex5"].InnerText);
                         }
                         else
                         {
@@ -199,43 +199,43 @@ namespace Obdalia.Int.Platform.FormatMapper
                         }
                     } else
                     {
-                        newParam.ParamIndexString = xmlNode6.Attributes["ParamIndexStr"].InnerText;
+                        newParam.ParamIndexString = paramNode.Attributes["ParamIndexStr"].InnerText;
                     }
                 }
             }
 
-            foreach (System.Xml.XmlNode xmlNode7 in oFormatRoot.SelectNodes("Values/Value"))
+            foreach (System.Xml.XmlNode valueNode in oFormatRoot.SelectNodes("Values/Value"))
             {
                 Value newValue = (Value)oFormat.Values.Add();
-                newValue.CalcStr = xmlNode7.Attributes["CalcStr"].InnerText;
-                newValue.ID = Convert.ToInt32(xmlNode7.Attributes["ID"].InnerText);
+                newValue.CalcStr = valueNode.Attributes["CalcStr"].InnerText;
+                newValue.ID = Convert.ToInt32(valueNode.Attributes["ID"].InnerText);
                 // Before version 32 the parameter index is read from the file. From 32 on it is
                 // computed from CalcStr, so the parser must already hold the parameters this
                 // format needs.
                 if ((int)oFormats.BSPFileFormatVersion < 32)
                 {
-                    newValue.ParamIndex = Convert.ToInt32(xmlNode7.Attributes["ParamIndex"].InnerText);
+                    newValue.ParamIndex = Convert.ToInt32(valueNode.Attributes["ParamIndex"].InnerText);
                 } else
                 {
                     newValue.ParamIndex = paramParser.ConvertCalculationToParams(newValue.CalcStr);
                 }
             }
 
-            foreach (System.Xml.XmlNode xmlNode8 in oFormatRoot.SelectNodes("Addresses/Address"))
+            foreach (System.Xml.XmlNode addressNode in oFormatRoot.SelectNodes("Addresses/Address"))
             {
                 Address newAddress = (Address)oFormat.Addresses.Add();
-                newAddress.AddressType = xmlNode8.Attributes["AddressType"].InnerText;
-                newAddress.ConvertLines = Convert.ToBoolean(xmlNode8.Attributes["ConvertLines"].InnerText);
-                newAddress.UseMultiStore = Convert.ToBoolean(xmlNode8.Attributes["UseMultiStore"].InnerText);
+                newAddress.AddressType = addressNode.Attributes["AddressType"].InnerText;
+                newAddress.ConvertLines = Convert.ToBoolean(addressNode.Attributes["ConvertLines"].InnerText);
+                newAddress.UseMultiStore = Convert.ToBoolean(addressNode.Attributes["UseMultiStore"].InnerText);
                 // Address parameters are positional. The first seven map to slots 9 to 13, then 17
                 // and 18, and slots 14 to 16 are never set here. For example, the sixth parameter
                 // lands in slot 17.
                 int iIndex = 1;
                 int paramIndex;
                 int iAddressIndex;
-                foreach (System.Xml.XmlNode xmlNode9 in xmlNode8.SelectNodes("AddressParameters/AddressParameter"))
+                foreach (System.Xml.XmlNode addressParamNode in addressNode.SelectNodes("AddressParameters/AddressParameter"))
                 {
-                    paramIndex = Convert.ToInt32(xmlNode9.Attributes["ParamIndex"].InnerText);
+                    paramIndex = Convert.ToInt32(addressParamNode.Attributes["ParamIndex"].InnerText);
                     switch (iIndex)
                     {
                         case 1:
@@ -265,12 +265,12 @@ namespace Obdalia.Int.Platform.FormatMapper
                             iAddressIndex = -1;
                             break;
                     }
-                    newAddress.ColName[iAddressIndex] = xmlNode9.Attributes["ColName"].InnerText;
+                    newAddress.ColName[iAddressIndex] = addressParamNode.Attributes["ColName"].InnerText;
                     // From version 32 the slot's column name is parsed as a calculation to get the
                     // index, so ColName must be set before this step.
                     if ((int)oFormats.BSPFileFormatVersion < 32)
                     {
-                        newAddress.ParamIndex[iAddressIndex] = Convert.ToInt32(xmlNode9.Attributes["ParamIndex"].InnerText);
+                        newAddress.ParamIndex[iAddressIndex] = Convert.ToInt32(addressParamNode.Attributes["ParamIndex"].InnerText);
                     } else
                     {
                         newAddress.ParamIndex[iAddressIndex] = paramParser.ConvertCalculationToParams(newAddress.ColName[iAddressIndex]);

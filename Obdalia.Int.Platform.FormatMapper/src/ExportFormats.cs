@@ -653,27 +653,27 @@ namespace Obdalia.Int.Platform.FormatMapper
             }
             else if (oCurrFormatRow[index].DataType == (int)DataTypes.BooleanType)
             {
-                bool Arg = Obdalia.Pub.Map.Conversions.StrToBool(oCurrFileRow.CellValue[index]);
+                bool bValue = Obdalia.Pub.Map.Conversions.StrToBool(oCurrFileRow.CellValue[index]);
                 switch (oCurrFormatRow[index].SubType)
                 {
                     case (int)DataSubTypes.NumericSubtype:
                         // The numeric boolean subtype uses -1 for true, for example true → -1 and
                         // false → 0. The OneZero subtype gives 1 and 0.
-                        columnValue = Arg ? -1 : 0;
+                        columnValue = bValue ? -1 : 0;
                         break;
                     case (int)DataSubTypes.OneZeroSubType:
-                        columnValue = Arg ? 1 : 0;
+                        columnValue = bValue ? 1 : 0;
                         break;
                     case (int)DataSubTypes.BooleanSubType:
-                        columnValue = Arg;
+                        columnValue = bValue;
                         break;
                     case (int)DataSubTypes.UpperTFSubType:
                         // bool.ToString gives "True"/"False", so this subtype writes "TRUE" or
                         // "FALSE". Any other boolean subtype leaves the value null.
-                        columnValue = Arg.ToString().ToUpper();
+                        columnValue = bValue.ToString().ToUpper();
                         break;
                     case (int)DataSubTypes.UniverseBooleanSubtype:
-                        columnValue = Arg ? "True" : "False";
+                        columnValue = bValue ? "True" : "False";
                         break;
                 }
             }

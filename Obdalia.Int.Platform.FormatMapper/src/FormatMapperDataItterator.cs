@@ -249,15 +249,15 @@ namespace Obdalia.Int.Platform.FormatMapper
                     oFormat.Values[j].Level = oFormat.GetTokenLoopID(oFormat.Values[j].ID);
             }
 
-            int tSCol = oFormat.Owner.oFile.TranStartRow;
-            int tECol = oFormat.Owner.oFile.TranEndRow;
-            oFormat.Columns.CurrentFileRow = tSCol;
+            int iTranStartRow = oFormat.Owner.oFile.TranStartRow;
+            int iTranEndRow = oFormat.Owner.oFile.TranEndRow;
+            oFormat.Columns.CurrentFileRow = iTranStartRow;
             OnFillValuesAndConversionItems(oFormat, 0, 0);
             oFormat.SetLinkMapper(false);
             if (oFormat.ProcessNestedLoops)
-                ProcessNestedLoops_CB(tSCol, tECol);
+                ProcessNestedLoops_CB(iTranStartRow, iTranEndRow);
             else
-                ProcessSingleLoop_CB(tSCol, tECol);
+                ProcessSingleLoop_CB(iTranStartRow, iTranEndRow);
         }
 
         /// <summary>
@@ -403,7 +403,7 @@ namespace Obdalia.Int.Platform.FormatMapper
         /// </summary>
         protected bool UpdateTransaction_CB(int iIndex, ITokenMapper Mapper)
         {
-            int i, tSCol, tECol;
+            int i, iTranStartRow, iTranEndRow;
             bool bRetVal = false;
 
             oFormat._loopMgr = new LoopManager(Mapper, oFormat);
@@ -422,11 +422,11 @@ namespace Obdalia.Int.Platform.FormatMapper
             for (i = 0; i < oFormat.Values.Count; i++)
                 oFormat.Values[i].Level = oFormat.GetTokenLoopID(oFormat.Values[i].ID);
 
-            tSCol = oFormat.Owner.oFile.TranStartRow;
-            tECol = oFormat.Owner.oFile.TranEndRow;
-            oFormat.Columns.CurrentFileRow = tSCol;
+            iTranStartRow = oFormat.Owner.oFile.TranStartRow;
+            iTranEndRow = oFormat.Owner.oFile.TranEndRow;
+            oFormat.Columns.CurrentFileRow = iTranStartRow;
 
-            for (int tRow = tSCol; tRow <= tECol; tRow++)
+            for (int tRow = iTranStartRow; tRow <= iTranEndRow; tRow++)
             {
                 oFormat.Columns.CurrentFileRow = tRow;
                 bRetVal |= OnUpdateValuesAndConversionItems(oFormat, 100, 100);

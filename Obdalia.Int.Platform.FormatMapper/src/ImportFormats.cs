@@ -194,18 +194,18 @@ namespace Obdalia.Int.Platform.FormatMapper
                     if (oFmt.Rows[Row.FormatRowIndex].RowType != RowTypes.Loop)
                     {
                         // Count the number of Data Rows
-                        int iI = 0;
-                        for (int iII = 0;iII < oFmt.FormatIdentifierRow;iII++)
+                        int iLoopRowCount = 0;
+                        for (int iRow = 0;iRow < oFmt.FormatIdentifierRow;iRow++)
                         {
-                            Row = oFile[iII];
-                            if (oFmt.Rows[oFile[iII].FormatRowIndex].RowType == RowTypes.Loop)
+                            Row = oFile[iRow];
+                            if (oFmt.Rows[oFile[iRow].FormatRowIndex].RowType == RowTypes.Loop)
                             {
-                                iI++;
+                                iLoopRowCount++;
                             }
                         }
 
                         // find the Import Format
-                        int iResult = FindFormat(oFile.TranStartRow - iI);
+                        int iResult = FindFormat(oFile.TranStartRow - iLoopRowCount);
                         // switch the Import Format if needed
                         if (iResult != oFile.FormatIndex)
                         {
@@ -222,7 +222,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                 // map the Format row to the file row
                 int iStart = oFile.TranStartRow;
                 int iEnd = oFile.TranEndRow;
-                int iI1 = 0;
+                int iLastFormatRowIndex = 0;
                 for (int iPass = iStart;iPass <= iEnd;iPass++)
                 {
                     Row Row = oFile[iPass];
@@ -231,16 +231,16 @@ namespace Obdalia.Int.Platform.FormatMapper
                     {
                         // Start-of-transaction rows are left out of the increasing-order check.
                         // Otherwise a repeated start row would end the linking.
-                        if (iI1 >= 0 && oFmt.Rows[Row.FormatRowIndex].RowType != RowTypes.StartOfTransaction)
+                        if (iLastFormatRowIndex >= 0 && oFmt.Rows[Row.FormatRowIndex].RowType != RowTypes.StartOfTransaction)
                         {
-                            if (Row.FormatRowIndex > iI1)
+                            if (Row.FormatRowIndex > iLastFormatRowIndex)
                             {
                                 oFmt.Rows[Row.FormatRowIndex].CurrentFileRow = iPass;
-                                iI1 = Row.FormatRowIndex;
+                                iLastFormatRowIndex = Row.FormatRowIndex;
                             }
                             else
                             {
-                                iI1 = -1;
+                                iLastFormatRowIndex = -1;
                             }
                         }
 

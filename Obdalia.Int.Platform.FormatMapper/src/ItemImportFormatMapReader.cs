@@ -138,8 +138,8 @@ namespace Obdalia.Int.Platform.FormatMapper
 				}
 				if (BSPFileFormatVersion > 3)
 				{
-					XmlNodeList oRowsNodes = oRowNode.SelectNodes("RowIDs/RowID");
-					foreach (XmlNode oRowIDNode in oRowsNodes)
+					XmlNodeList oRowIDNodes = oRowNode.SelectNodes("RowIDs/RowID");
+					foreach (XmlNode oRowIDNode in oRowIDNodes)
 					{
 						RowID oRowID = oOverrideColumns.RowIDList.Add();
 						oRowID.Position = Convert.ToInt32(oRowIDNode.Attributes["Position"].InnerText);
@@ -253,13 +253,13 @@ namespace Obdalia.Int.Platform.FormatMapper
 			// Reset before matching so that a failed match leaves no stale format index behind.
 			this.oFile.FormatIndex = -1;
 
-			int iTemp = this.FindFormat();
-			if (iTemp == -1)
-				return iTemp;
+			int iFormatIndex = this.FindFormat();
+			if (iFormatIndex == -1)
+				return iFormatIndex;
 			else
-				this.oFile.FormatIndex = iTemp;
+				this.oFile.FormatIndex = iFormatIndex;
 
-			ItemImportFormat oFormat = (ItemImportFormat)this.Format[iTemp];
+			ItemImportFormat oFormat = (ItemImportFormat)this.Format[iFormatIndex];
 			return oFormat.MapFile();
 		}
 

@@ -101,9 +101,9 @@ namespace Obdalia.Int.Platform.FormatMapper
 			{
 				oFile.FormatIndex = i; // We need the ability to get the file index 
 				// single file txn
-				for (int unused = 0, CNT = ((AddressImportFormat)this.Format[i]).MapFile(); unused < CNT; unused++)
+				for (int iTransIndex = 0, iTransCount = ((AddressImportFormat)this.Format[i]).MapFile(); iTransIndex < iTransCount; iTransIndex++)
 				{
-					if (this.TransactionHasData(unused))
+					if (this.TransactionHasData(iTransIndex))
 					{
 						// Start of Partner element
 						oWriter.WriteStartElement("Partners");

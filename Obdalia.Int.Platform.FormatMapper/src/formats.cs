@@ -1059,11 +1059,11 @@ namespace Obdalia.Int.Platform.FormatMapper
                         _CalcStr = child.Attributes["CalcStr"].InnerText;
                         _ParamIndex = paramParser.ConvertCalculationToParams(_CalcStr);
                     }
-                    catch (Exception temp) 
+                    catch (Exception ex) 
                     {
-                        temp.Data.Add("Formula", _CalcStr);
-                        temp.Data.Add("TradingPartner", _PartnerName);
-                        FormulaExceptions.Add(temp);
+                        ex.Data.Add("Formula", _CalcStr);
+                        ex.Data.Add("TradingPartner", _PartnerName);
+                        FormulaExceptions.Add(ex);
                         continue;
                     }
 
