@@ -318,14 +318,14 @@ namespace Obdalia.Pub.Map
             {
                 sVal = sVal.TrimEnd();
                 // Make sure string is in numeric format
-                bool IsNumFormat = false;
-                // IsNumFormat becomes true as soon as a non-digit appears. Only all-digit strings
+                bool bHasNonDigit = false;
+                // bHasNonDigit becomes true as soon as a non-digit appears. Only all-digit strings
                 // of length 6 or 8 use the fixed layouts.
                 foreach (char ch in sVal)
                 {
                     if (ch < '0' || ch > '9')
                     {
-                        IsNumFormat = true;
+                        bHasNonDigit = true;
                         break;
                     }
                 }
@@ -334,7 +334,7 @@ namespace Obdalia.Pub.Map
                 int iDay;
                 // Six digits are read as YYMMDD. Worked example: "591231" gives Dec 31, 2059 and
                 // "600101" gives Jan 1, 1960.
-                if ((IsNumFormat == false) && (sVal.Length == 6))
+                if ((bHasNonDigit == false) && (sVal.Length == 6))
                 {
                     // Convert YYMMDD to a date
                     iYear = StrToInt(sVal.Substring(0, 2));
@@ -345,7 +345,7 @@ namespace Obdalia.Pub.Map
                     iMonth = StrToInt(sVal.Substring(2, 2));
                     iDay = StrToInt(sVal.Substring(4, 2));
                 }
-                else if ((IsNumFormat == false) && (sVal.Length == 8))
+                else if ((bHasNonDigit == false) && (sVal.Length == 8))
                 {
                     // Convert CCYYMMDD to a date
                     iYear = StrToInt(sVal.Substring(0, 4));
@@ -399,19 +399,19 @@ namespace Obdalia.Pub.Map
             {
                 sVal = sVal.TrimEnd();
                 // Make sure string is in numeric format
-                bool IsNumFormat = false;
+                bool bHasNonDigit = false;
                 foreach (char ch in sVal)
                 {
                     if (ch < '0' || ch > '9')
                     {
-                        IsNumFormat = true;
+                        bHasNonDigit = true;
                         break;
                     }
                 }
                 int iYear;
                 int iMonth;
                 int iDay;
-                if ((IsNumFormat == false) && (sVal.Length == 6))
+                if ((bHasNonDigit == false) && (sVal.Length == 6))
                 {
                     // Convert YYMMDD to a date
                     iYear = StrToInt(sVal.Substring(0, 2));
@@ -422,7 +422,7 @@ namespace Obdalia.Pub.Map
                     iMonth = StrToInt(sVal.Substring(2, 2));
                     iDay = StrToInt(sVal.Substring(4, 2));
                 }
-                else if ((IsNumFormat == false) && (sVal.Length == 8))
+                else if ((bHasNonDigit == false) && (sVal.Length == 8))
                 {
                     // Convert CCYYMMDD to a date
                     iYear = StrToInt(sVal.Substring(0, 4));
@@ -624,18 +624,18 @@ namespace Obdalia.Pub.Map
                 // not parse counts as 0.
                 switch (iCompareType)
                 {
-                    case ComparisonType.NotEqual:
+                    case ComparisonType.Blank:
                         return sActualValue == "";
-                    case ComparisonType.LessThan:
+                    case ComparisonType.NotBlank:
                         // Any character will do
                         return sActualValue != "";
                     case ComparisonType.IsNumeric:
                         return IsNumeric(sActualValue);
-                    case ComparisonType.GreaterThan:
+                    case ComparisonType.StringEqual:
                         return sActualValue == sCompareValue;
-                    case ComparisonType.LessThanOrEqual:
+                    case ComparisonType.StringNotEqual:
                         return sActualValue != sCompareValue;
-                    case ComparisonType.GreaterThanOrEqual:
+                    case ComparisonType.InString:
                         return (sActualValue.IndexOf(sCompareValue) != -1);
                     case ComparisonType.StringEqualCI:
                         return (sActualValue.ToUpper() == sCompareValue.ToUpper());
@@ -828,9 +828,9 @@ namespace Obdalia.Pub.Map
                             }
                             switch (tokenInfo.SubType)
                             {
-                                case SubFormat.MultiTokenSetAll:
-                                case SubFormat.MultiTokenGetSet:
-                                case SubFormat.MultiTokenFind:
+                                case SubFormat.DateYYMMDD:
+                                case SubFormat.DateCentury:
+                                case SubFormat.DateCCYYMMDD:
                                     sValue = sValue.TrimEnd();
                                     switch (sValue.Length)
                                     {
@@ -854,17 +854,17 @@ namespace Obdalia.Pub.Map
                                             return string.Empty;
                                     }
                                     break;
-                                case SubFormat.SplitJoinParagraph:
+                                case SubFormat.DateCCYYMM:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 4));
                                     sMonth = Convert.ToInt32(sValue.Substring(4, 2));
                                     sDay = 1;
                                     break;
-                                case SubFormat.SplitJoinMixed:
+                                case SubFormat.DateMMDDCCYY:
                                     sMonth = Convert.ToInt32(sValue.Substring(0, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(2, 2));
                                     sYear = Convert.ToInt32(sValue.Substring(4, 4));
                                     break;
-                                case SubFormat.SplitForces:
+                                case SubFormat.DateMMDDYY:
                                     sMonth = Convert.ToInt32(sValue.Substring(0, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(2, 2));
                                     sYear = Convert.ToInt32(sValue.Substring(4, 2));
@@ -951,7 +951,7 @@ namespace Obdalia.Pub.Map
                             // trimmed input unchanged at the bottom of the method.
                             switch (tokenInfo.SubType)
                             {
-                                case SubFormat.MultiTokenSetAll:
+                                case SubFormat.DateTimeCCYYMMDDHHMM:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 4));
                                     sMonth = Convert.ToInt32(sValue.Substring(4, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(6, 2));
@@ -959,7 +959,7 @@ namespace Obdalia.Pub.Map
                                     sTimeM = Convert.ToInt32(sValue.Substring(10, 2));
                                     res = new DateTime(sYear, sMonth, sDay, sTimeH, sTimeM, 0).ToString("s");
                                     return res;
-                                case SubFormat.MultiTokenGetSet:
+                                case SubFormat.DateTimeCCYYMMDDHHMMSS:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 4));
                                     sMonth = Convert.ToInt32(sValue.Substring(4, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(6, 2));
@@ -968,7 +968,7 @@ namespace Obdalia.Pub.Map
                                     sTimeO = Convert.ToInt32(sValue.Substring(12, 2));
                                     res = new DateTime(sYear, sMonth, sDay, sTimeH, sTimeM, sTimeO).ToString("s");
                                     return res;
-                                case SubFormat.MultiTokenFind:
+                                case SubFormat.DateTimeCCYYMMDDHHMMSSFFF:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 4));
                                     sMonth = Convert.ToInt32(sValue.Substring(4, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(6, 2));
@@ -978,7 +978,7 @@ namespace Obdalia.Pub.Map
                                     sTimeX = Convert.ToInt32(sValue.Substring(14, 3));
                                     res = new DateTime(sYear, sMonth, sDay, sTimeH, sTimeM, sTimeO, sTimeX).ToString("o");
                                     return res;
-                                case SubFormat.SplitJoinParagraph:
+                                case SubFormat.DateTimeCCYYMMDDHHMMSSZHHMM:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 4));
                                     sMonth = Convert.ToInt32(sValue.Substring(4, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(6, 2));
@@ -990,7 +990,7 @@ namespace Obdalia.Pub.Map
                                     int sTimeZM = Convert.ToInt32(sValue.Substring(17, 2));
                                     res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, sTimeO, ZoneOffset(sTimeZ, sTimeZH, sTimeZM)).ToString("u");
                                     return res;
-                                case SubFormat.SplitJoinMixed:
+                                case SubFormat.DateTimeCCYYMMDDHHMMZHHMM:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 4));
                                     sMonth = Convert.ToInt32(sValue.Substring(4, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(6, 2));
@@ -1001,7 +1001,7 @@ namespace Obdalia.Pub.Map
                                     sTimeZM = Convert.ToInt32(sValue.Substring(15, 2));
                                     res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, 0, ZoneOffset(sTimeT, sTimeZH, sTimeZM)).ToString("u");
                                     return res;
-                                case SubFormat.SplitForces:
+                                case SubFormat.DateTimeCCYYMMDDTHHMM:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 4));
                                     sMonth = Convert.ToInt32(sValue.Substring(4, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(6, 2));
@@ -1012,7 +1012,7 @@ namespace Obdalia.Pub.Map
                                     sTimeZM = Convert.ToInt32(sValue.Substring(15, 2));
                                     res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, 0, new TimeSpan(sTimeZH, sTimeZM, 0)).ToString("s");
                                     return res;
-                                case SubFormat.DateMMDD:
+                                case SubFormat.DateTimeDDMMYYHHMM:
                                     sDay = Convert.ToInt32(sValue.Substring(0, 2));
                                     sMonth = Convert.ToInt32(sValue.Substring(2, 2));
                                     sYear = Convert.ToInt32(sValue.Substring(4, 2));
@@ -1021,7 +1021,7 @@ namespace Obdalia.Pub.Map
                                     sYear = Adjust2DigitYear(sYear);
                                     res = new DateTime(sYear, sMonth, sDay, sTimeH, sTimeM, 0).ToString("s");
                                     return res;
-                                case SubFormat.DateMMYY:
+                                case SubFormat.DateTimeDDMMCCYYHHMM:
                                     sDay = Convert.ToInt32(sValue.Substring(0, 2));
                                     sMonth = Convert.ToInt32(sValue.Substring(2, 2));
                                     sYear = Convert.ToInt32(sValue.Substring(4, 4));
@@ -1029,7 +1029,7 @@ namespace Obdalia.Pub.Map
                                     sTimeM = Convert.ToInt32(sValue.Substring(10, 2));
                                     res = new DateTime(sYear, sMonth, sDay, sTimeH, sTimeM, 0).ToString("s");
                                     return res;
-                                case SubFormat.DateDDMMCCYY:
+                                case SubFormat.DateTimeMMDDHHMM:
                                     sMonth = Convert.ToInt32(sValue.Substring(0, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(2, 2));
                                     sYear = DateTime.Now.Year;
@@ -1037,7 +1037,7 @@ namespace Obdalia.Pub.Map
                                     sTimeM = Convert.ToInt32(sValue.Substring(6, 2));
                                     res = new DateTime(sYear, sMonth, sDay, sTimeH, sTimeM, 0).ToString("s");
                                     return res;
-                                case SubFormat.DateDDMMYY:
+                                case SubFormat.DateTimeYYMMDDHHMM:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 2));
                                     sMonth = Convert.ToInt32(sValue.Substring(2, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(4, 2));
@@ -1198,9 +1198,9 @@ namespace Obdalia.Pub.Map
                         case DataFormat.Date:
                             switch (tokenInfo.SubType)
                             {
-                                case SubFormat.MultiTokenSetAll:
-                                case SubFormat.MultiTokenGetSet:
-                                case SubFormat.MultiTokenFind:
+                                case SubFormat.DateYYMMDD:
+                                case SubFormat.DateCentury:
+                                case SubFormat.DateCCYYMMDD:
                                     sValue = sValue.TrimEnd();
                                     switch (sValue.Length)
                                     {
@@ -1224,17 +1224,17 @@ namespace Obdalia.Pub.Map
                                             return string.Empty;
                                     }
                                     break;
-                                case SubFormat.SplitJoinParagraph:
+                                case SubFormat.DateCCYYMM:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 4));
                                     sMonth = Convert.ToInt32(sValue.Substring(4, 2));
                                     sDay = 1;
                                     break;
-                                case SubFormat.SplitJoinMixed:
+                                case SubFormat.DateMMDDCCYY:
                                     sMonth = Convert.ToInt32(sValue.Substring(0, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(2, 2));
                                     sYear = Convert.ToInt32(sValue.Substring(4, 4));
                                     break;
-                                case SubFormat.SplitForces:
+                                case SubFormat.DateMMDDYY:
                                     sMonth = Convert.ToInt32(sValue.Substring(0, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(2, 2));
                                     sYear = Convert.ToInt32(sValue.Substring(4, 2));
@@ -1300,7 +1300,7 @@ namespace Obdalia.Pub.Map
                         case DataFormat.DateTime:
                             switch (tokenInfo.SubType)
                             {
-                                case SubFormat.MultiTokenSetAll:
+                                case SubFormat.DateTimeCCYYMMDDHHMM:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 4));
                                     sMonth = Convert.ToInt32(sValue.Substring(4, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(6, 2));
@@ -1308,7 +1308,7 @@ namespace Obdalia.Pub.Map
                                     sTimeM = Convert.ToInt32(sValue.Substring(10, 2));
                                     res = new DateTime(sYear, sMonth, sDay, sTimeH, sTimeM, 0).ToString("s");
                                     return res;
-                                case SubFormat.MultiTokenGetSet:
+                                case SubFormat.DateTimeCCYYMMDDHHMMSS:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 4));
                                     sMonth = Convert.ToInt32(sValue.Substring(4, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(6, 2));
@@ -1317,7 +1317,7 @@ namespace Obdalia.Pub.Map
                                     sTimeO = Convert.ToInt32(sValue.Substring(12, 2));
                                     res = new DateTime(sYear, sMonth, sDay, sTimeH, sTimeM, sTimeO).ToString("s");
                                     return res;
-                                case SubFormat.MultiTokenFind:
+                                case SubFormat.DateTimeCCYYMMDDHHMMSSFFF:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 4));
                                     sMonth = Convert.ToInt32(sValue.Substring(4, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(6, 2));
@@ -1327,7 +1327,7 @@ namespace Obdalia.Pub.Map
                                     sTimeX = Convert.ToInt32(sValue.Substring(14, 3));
                                     res = new DateTime(sYear, sMonth, sDay, sTimeH, sTimeM, sTimeO, sTimeX).ToString("o");
                                     return res;
-                                case SubFormat.SplitJoinParagraph:
+                                case SubFormat.DateTimeCCYYMMDDHHMMSSZHHMM:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 4));
                                     sMonth = Convert.ToInt32(sValue.Substring(4, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(6, 2));
@@ -1339,7 +1339,7 @@ namespace Obdalia.Pub.Map
                                     int sTimeZM = Convert.ToInt32(sValue.Substring(17, 2));
                                     res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, sTimeO, ZoneOffset(sTimeZ, sTimeZH, sTimeZM)).ToString("u");
                                     return res;
-                                case SubFormat.SplitJoinMixed:
+                                case SubFormat.DateTimeCCYYMMDDHHMMZHHMM:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 4));
                                     sMonth = Convert.ToInt32(sValue.Substring(4, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(6, 2));
@@ -1350,7 +1350,7 @@ namespace Obdalia.Pub.Map
                                     sTimeZM = Convert.ToInt32(sValue.Substring(15, 2));
                                     res = new DateTimeOffset(sYear, sMonth, sDay, sTimeH, sTimeM, 0, ZoneOffset(sTimeT, sTimeZH, sTimeZM)).ToString("u");
                                     return res;
-                                case SubFormat.SplitForces:
+                                case SubFormat.DateTimeCCYYMMDDTHHMM:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 4));
                                     sMonth = Convert.ToInt32(sValue.Substring(4, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(6, 2));
@@ -1361,7 +1361,7 @@ namespace Obdalia.Pub.Map
                                     sTimeM = Convert.ToInt32(sValue.Substring(11, 2));
                                     res = new DateTime(sYear, sMonth, sDay, sTimeH, sTimeM, 0).ToString("s");
                                     return res;
-                                case SubFormat.DateMMDD:
+                                case SubFormat.DateTimeDDMMYYHHMM:
                                     sDay = Convert.ToInt32(sValue.Substring(0, 2));
                                     sMonth = Convert.ToInt32(sValue.Substring(2, 2));
                                     sYear = Convert.ToInt32(sValue.Substring(4, 2));
@@ -1370,7 +1370,7 @@ namespace Obdalia.Pub.Map
                                     sYear = Adjust2DigitYear(sYear);
                                     res = new DateTime(sYear, sMonth, sDay, sTimeH, sTimeM, 0).ToString("s");
                                     return res;
-                                case SubFormat.DateMMYY:
+                                case SubFormat.DateTimeDDMMCCYYHHMM:
                                     sDay = Convert.ToInt32(sValue.Substring(0, 2));
                                     sMonth = Convert.ToInt32(sValue.Substring(2, 2));
                                     sYear = Convert.ToInt32(sValue.Substring(4, 4));
@@ -1378,7 +1378,7 @@ namespace Obdalia.Pub.Map
                                     sTimeM = Convert.ToInt32(sValue.Substring(10, 2));
                                     res = new DateTime(sYear, sMonth, sDay, sTimeH, sTimeM, 0).ToString("s");
                                     return res;
-                                case SubFormat.DateDDMMCCYY:
+                                case SubFormat.DateTimeMMDDHHMM:
                                     sMonth = Convert.ToInt32(sValue.Substring(0, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(2, 2));
                                     sYear = DateTime.Now.Year;
@@ -1386,7 +1386,7 @@ namespace Obdalia.Pub.Map
                                     sTimeM = Convert.ToInt32(sValue.Substring(6, 2));
                                     res = new DateTime(sYear, sMonth, sDay, sTimeH, sTimeM, 0).ToString("s");
                                     return res;
-                                case SubFormat.DateDDMMYY:
+                                case SubFormat.DateTimeYYMMDDHHMM:
                                     sYear = Convert.ToInt32(sValue.Substring(0, 2));
                                     sMonth = Convert.ToInt32(sValue.Substring(2, 2));
                                     sDay = Convert.ToInt32(sValue.Substring(4, 2));
@@ -1548,24 +1548,24 @@ namespace Obdalia.Pub.Map
                                 {
                                     switch (tokenInfo.SubType)
                                     {
-                                        case SubFormat.MultiTokenSetAll:
+                                        case SubFormat.DateYYMMDD:
                                             sToken = Convert.ToDateTime(sValue).ToString("yyMMdd");
                                             break;
-                                        case SubFormat.MultiTokenGetSet:
+                                        case SubFormat.DateCentury:
                                             // Only the first two characters of the four-digit year
                                             // are kept. Worked example: 2024 gives "20".
                                             sToken = Convert.ToDateTime(sValue).ToString("yyyyMMdd").Substring(0, 2);
                                             break;
-                                        case SubFormat.MultiTokenFind:
+                                        case SubFormat.DateCCYYMMDD:
                                             sToken = Convert.ToDateTime(sValue).ToString("yyyyMMdd");
                                             break;
-                                        case SubFormat.SplitJoinParagraph:
+                                        case SubFormat.DateCCYYMM:
                                             sToken = Convert.ToDateTime(sValue).ToString("yyyyMM");
                                             break;
-                                        case SubFormat.SplitJoinMixed:
+                                        case SubFormat.DateMMDDCCYY:
                                             sToken = Convert.ToDateTime(sValue).ToString("MMddyyyy");
                                             break;
-                                        case SubFormat.SplitForces:
+                                        case SubFormat.DateMMDDYY:
                                             sToken = Convert.ToDateTime(sValue).ToString("MMddyy");
                                             break;
                                         case SubFormat.DateMMDD:
@@ -1597,34 +1597,34 @@ namespace Obdalia.Pub.Map
                                 {
                                     switch (tokenInfo.SubType)
                                     {
-                                        case SubFormat.MultiTokenSetAll:
+                                        case SubFormat.DateTimeCCYYMMDDHHMM:
                                             sToken = DateTimeOffset.Parse(sValue).ToString("yyyyMMddHHmm");
                                             break;
-                                        case SubFormat.MultiTokenGetSet:
+                                        case SubFormat.DateTimeCCYYMMDDHHMMSS:
                                             sToken = DateTimeOffset.Parse(sValue).ToString("yyyyMMddHHmmss");
                                             break;
-                                        case SubFormat.MultiTokenFind:
+                                        case SubFormat.DateTimeCCYYMMDDHHMMSSFFF:
                                             sToken = DateTimeOffset.Parse(sValue).ToString("yyyyMMddHHmmssfff");
                                             break;
-                                        case SubFormat.SplitJoinParagraph:
+                                        case SubFormat.DateTimeCCYYMMDDHHMMSSZHHMM:
                                             sToken = DateTimeOffset.Parse(sValue).ToString("yyyyMMddHHmmssZzzz");
                                             break;
-                                        case SubFormat.SplitJoinMixed:
+                                        case SubFormat.DateTimeCCYYMMDDHHMMZHHMM:
                                             sToken = DateTimeOffset.Parse(sValue).ToString("yyyyMMddHHmmZzzz");
                                             break;
-                                        case SubFormat.SplitForces:
+                                        case SubFormat.DateTimeCCYYMMDDTHHMM:
                                             sToken = DateTimeOffset.Parse(sValue).ToString("yyyyMMddTHHmm");
                                             break;
-                                        case SubFormat.DateMMDD:
+                                        case SubFormat.DateTimeDDMMYYHHMM:
                                             sToken = DateTimeOffset.Parse(sValue).ToString("ddMMyyHHmm");
                                             break;
-                                        case SubFormat.DateMMYY:
+                                        case SubFormat.DateTimeDDMMCCYYHHMM:
                                             sToken = DateTimeOffset.Parse(sValue).ToString("ddMMyyyyHHmm");
                                             break;
-                                        case SubFormat.DateDDMMCCYY:
+                                        case SubFormat.DateTimeMMDDHHMM:
                                             sToken = DateTimeOffset.Parse(sValue).ToString("MMddHHmm");
                                             break;
-                                        case SubFormat.DateDDMMYY:
+                                        case SubFormat.DateTimeYYMMDDHHMM:
                                             sToken = DateTimeOffset.Parse(sValue).ToString("yyMMddHHmm");
                                             break;
                                         case SubFormat.DateTimeYYMMDDHHMMSS:
@@ -1662,10 +1662,10 @@ namespace Obdalia.Pub.Map
                         case DataFormat.Time:
                             switch (tokenInfo.SubType)
                             {
-                                case SubFormat.MultiTokenSetAll:
+                                case SubFormat.TimeHHMM:
                                     sToken = Convert.ToDateTime(sValue).ToString("HHmm");
                                     break;
-                                case SubFormat.MultiTokenGetSet:
+                                case SubFormat.TimeHHMMSS:
                                     sToken = Convert.ToDateTime(sValue).ToString("HHmmss");
                                     break;
                             }
