@@ -386,24 +386,24 @@ namespace Obdalia.Pub.Map
                                                 listHeight.InnerText = string.Format("{0}in", oldHeight);
 
                                                 // Climb up the list tree until we reach the body.
-                                                XmlNode loopValue;
+                                                XmlNode container;
                                                 // The walk starts at the element that owns the
                                                 // List's parent ReportItems and moves up two levels
                                                 // per step (ReportItems, then its owner), stopping
                                                 // at the first ancestor that is neither a List nor a
                                                 // Rectangle, which is normally the Body.
-                                                for ( loopValue = reportItems.ParentNode.ParentNode.ParentNode; 
-                                                    loopValue.Name == "List" || loopValue.Name == "Rectangle";
-                                                    loopValue = loopValue.ParentNode.ParentNode)
+                                                for ( container = reportItems.ParentNode.ParentNode.ParentNode; 
+                                                    container.Name == "List" || container.Name == "Rectangle";
+                                                    container = container.ParentNode.ParentNode)
                                                 {
-                                                    XmlNode Height = loopValue["Height"];
+                                                    XmlNode Height = container["Height"];
                                                     double HeightValue = InchStrToDouble(Height.InnerText);
                                                     Height.InnerText = string.Format("{0}in", HeightValue - textboxHeightValue);
 
                                                     // Fix up any siblings below.
-                                                    XmlNode loopValue2 = loopValue["Top"];
+                                                    XmlNode loopValue2 = container["Top"];
                                                     double loopTop = InchStrToDouble(loopValue2.InnerText);
-                                                    foreach ( XmlNode ChildNode in loopValue.ParentNode.ChildNodes )
+                                                    foreach ( XmlNode ChildNode in container.ParentNode.ChildNodes )
                                                     {
                                                         XmlNode childTop = ChildNode["Top"];
                                                         double childTopValue = InchStrToDouble(childTop.InnerText);
@@ -429,12 +429,12 @@ namespace Obdalia.Pub.Map
                                                 }
 
                                                 // Fix up any siblings below in the first row.
-                                                double Textbox1Top = InchStrToDouble(Textbox2["Top"].InnerText);
+                                                double Textbox2Top = InchStrToDouble(Textbox2["Top"].InnerText);
                                                 foreach ( XmlNode ChildNode in reportItems )
                                                 {
                                                     XmlNode childTop = ChildNode["Top"];
                                                     double childTopValue = InchStrToDouble(childTop.InnerText);
-                                                    if ( childTopValue > Textbox1Top )
+                                                    if ( childTopValue > Textbox2Top )
                                                     {
                                                         childTop.InnerText = string.Format("{0}in", childTopValue - textboxHeightValue);
                                                     }
@@ -927,7 +927,7 @@ namespace Obdalia.Pub.Map
                                 SPJReadHLColumnList(stream, node, sPropertyName);
                                 break;
                             case "COLOPTIONS":
-                                SPJReadGridNodes(stream, node, sPropertyName);
+                                SPJReadGridColumnOptions(stream, node, sPropertyName);
                                 break;
                         }
 
@@ -1140,9 +1140,9 @@ namespace Obdalia.Pub.Map
                 }
                 // SetNamedItem replaces any attribute of the same name, so when a property name
                 // repeats, the last value read is kept.
-                XmlNode newID = node.OwnerDocument.CreateAttribute(sPropertyName);
-                newID.InnerText = sData;
-                node.Attributes.SetNamedItem(newID);
+                XmlNode propertyAttribute = node.OwnerDocument.CreateAttribute(sPropertyName);
+                propertyAttribute.InnerText = sData;
+                node.Attributes.SetNamedItem(propertyAttribute);
             }
             catch (Exception exc)
             {

@@ -810,7 +810,7 @@ namespace Obdalia.Pub.Map
         /// the caption (strings), the width (int), hidden, read-only, required (bools), the format
         /// (string), the position (int) and the list of values (array).
         /// </summary>
-        private void SPJReadGridNodes(Stream stream, XmlNode node, string sPropertyName)
+        private void SPJReadGridColumnOptions(Stream stream, XmlNode node, string sPropertyName)
         {
             string sGrid = node.Attributes["Name"] != null ? LegacyIO.FormatForCSharp(node.Attributes["Name"].Value) : "";
             int iCount = LegacyIO.SPJReadInteger(stream);

@@ -522,11 +522,11 @@ namespace Obdalia.Pub.Map
             if (xmlNodes == null || xmlNodes.Count == 0)
             {
                 int[] arrCust = new int[] { 2037, 2750, 2108, 2312 };
-                foreach (int iPIT in arrCust)
+                foreach (int iCustTokenID in arrCust)
                 {
                     // Unlike the primary item token, every listed ID found is marked, and the
                     // search spans the whole document.
-                    node = xmlTxn.ParentNode.SelectSingleNode(string.Format("//Token[@ID='{0}']", iPIT));
+                    node = xmlTxn.ParentNode.SelectSingleNode(string.Format("//Token[@ID='{0}']", iCustTokenID));
                     if (node != null)
                     {
                         XmlAttribute Att = xmlTxn.OwnerDocument.CreateAttribute("CustTranslation");
@@ -550,35 +550,35 @@ namespace Obdalia.Pub.Map
 
         public void InitializeEdifactProperties(XmlNode xmlTxn)
         {
-            XmlNode dParent;
+            XmlNode tokenNode;
             string sTransNum = null;
             string sStndVersion = null;
             string sStndStandard = null;
             // The values are taken from tokens tagged by AddNextGenData. A DefaultValue attribute
             // is preferred, and the first qualifier is used otherwise.
-            dParent = xmlTxn.SelectSingleNode("TokenIDs/Token[@NextGenType='146']");
-            if (dParent != null)
+            tokenNode = xmlTxn.SelectSingleNode("TokenIDs/Token[@NextGenType='146']");
+            if (tokenNode != null)
             {
-                XmlNode defValue = dParent.Attributes["DefaultValue"];
+                XmlNode defValue = tokenNode.Attributes["DefaultValue"];
                 if (defValue != null)
                 {
                     sTransNum = defValue.InnerText;
                 } 
-                else if ((defValue = dParent.SelectSingleNode("Qualifiers/Qualifier")) != null)
+                else if ((defValue = tokenNode.SelectSingleNode("Qualifiers/Qualifier")) != null)
                 {
                     sTransNum = defValue.InnerText;
                 }
             }
 
-            dParent = xmlTxn.SelectSingleNode("TokenIDs/Token[@NextGenType='147']");
-            if (dParent != null)
+            tokenNode = xmlTxn.SelectSingleNode("TokenIDs/Token[@NextGenType='147']");
+            if (tokenNode != null)
             {
-                XmlNode defValue = dParent.Attributes["DefaultValue"];
+                XmlNode defValue = tokenNode.Attributes["DefaultValue"];
                 if (defValue != null)
                 {
                     sStndVersion = defValue.InnerText;
                 }
-                else if ((defValue = dParent.SelectSingleNode("Qualifiers/Qualifier")) != null)
+                else if ((defValue = tokenNode.SelectSingleNode("Qualifiers/Qualifier")) != null)
                 {
                     sStndVersion = defValue.InnerText;
                 }
@@ -587,15 +587,15 @@ namespace Obdalia.Pub.Map
                 // "ab" followed by "c" gives "abc".
                 if (!String.IsNullOrEmpty(sStndVersion))
                 {
-                    dParent = xmlTxn.SelectSingleNode("TokenIDs/Token[@NextGenType='148']");
-                    if (dParent != null)
+                    tokenNode = xmlTxn.SelectSingleNode("TokenIDs/Token[@NextGenType='148']");
+                    if (tokenNode != null)
                     {
-                        defValue = dParent.Attributes["DefaultValue"];
+                        defValue = tokenNode.Attributes["DefaultValue"];
                         if (defValue != null)
                         {
                             sStndVersion += defValue.InnerText;
                         }
-                        else if ((defValue = dParent.SelectSingleNode("Qualifiers/Qualifier")) != null)
+                        else if ((defValue = tokenNode.SelectSingleNode("Qualifiers/Qualifier")) != null)
                         {
                             sStndVersion += defValue.InnerText;
                         }
@@ -603,15 +603,15 @@ namespace Obdalia.Pub.Map
                 }
             }
 
-            dParent = xmlTxn.SelectSingleNode("TokenIDs/Token[@NextGenType='149']");
-            if (dParent != null)
+            tokenNode = xmlTxn.SelectSingleNode("TokenIDs/Token[@NextGenType='149']");
+            if (tokenNode != null)
             {
-                XmlNode defValue = dParent.Attributes["DefaultValue"];
+                XmlNode defValue = tokenNode.Attributes["DefaultValue"];
                 if (defValue != null)
                 {
                     sStndStandard = defValue.InnerText;
                 }
-                else if ((defValue = dParent.SelectSingleNode("Qualifiers/Qualifier")) != null)
+                else if ((defValue = tokenNode.SelectSingleNode("Qualifiers/Qualifier")) != null)
                 {
                     sStndStandard = defValue.InnerText;
                 }
@@ -694,18 +694,18 @@ namespace Obdalia.Pub.Map
 
 			string sSection;
 			string sLine;
-			string sIdx;
+			string sKey;
 			string sValue;
 
 			byte[] bytes;
 			MemoryStream SPJ;
 
 			//This is the xml node for the current map
-			XmlNode txnNode = null;
+			XmlNode eppNode = null;
 			// Root node
-			XmlNode rootNode = null;
+			XmlNode transactionNode = null;
 			// New element
-			XmlNode eCNode = null;
+			XmlNode elementNode = null;
 
             //Initialize everything
             _iWarnings = 0;
@@ -758,13 +758,13 @@ namespace Obdalia.Pub.Map
                             OnNotify(new SpjParserEventArgs("Processing " + sSection));
                             //Create the Edi Header
                             this.xmlSpjDocument.PreserveWhitespace = false;
-                            txnNode = this.xmlSpjDocument.CreateElement("EPP");
-                            this.xmlSpjDocument.AppendChild(txnNode);
+                            eppNode = this.xmlSpjDocument.CreateElement("EPP");
+                            this.xmlSpjDocument.AppendChild(eppNode);
 
 							//ProfileID
-							eCNode = this.xmlSpjDocument.CreateElement("ProfileID");
-							eCNode.InnerText = _iProfileID.ToString();
-							txnNode.AppendChild(eCNode);
+							elementNode = this.xmlSpjDocument.CreateElement("ProfileID");
+							elementNode.InnerText = _iProfileID.ToString();
+							eppNode.AppendChild(elementNode);
 
 							// An empty line ends the header section.
 							while ((sLine = LegacyIO.SPJReadDelimString(SPJ)) != "")
@@ -776,50 +776,50 @@ namespace Obdalia.Pub.Map
                                     {
                                         // Keys that come before the first transaction go under
                                         // EPP. Keys after it go under the most recent Transaction.
-                                        rootNode = this.xmlSpjDocument.CreateElement(sTransactionNode);
-                                        txnNode.AppendChild(rootNode);
+                                        transactionNode = this.xmlSpjDocument.CreateElement(sTransactionNode);
+                                        eppNode.AppendChild(transactionNode);
                                     }
                                     else
                                     {
                                         iIdx = sLine.IndexOf(":=:");
                                         if (iIdx != -1)
                                         {
-                                            sIdx = sLine.Substring(0, iIdx);
+                                            sKey = sLine.Substring(0, iIdx);
                                             // The split is at the first ":=:", so a value may
                                             // itself contain ":=:".
                                             sValue = sLine.Substring(iIdx + 3);
                                             //Clean up index, remove any spaces to be xml complient
-											while ((iIdx = sIdx.IndexOf(" ")) != -1)
+											while ((iIdx = sKey.IndexOf(" ")) != -1)
 											{
-												sIdx = sIdx.Remove(iIdx, 1);
+												sKey = sKey.Remove(iIdx, 1);
 											}
 
-                                            eCNode = this.xmlSpjDocument.CreateElement(sIdx);
-                                            if (rootNode != null)
+                                            elementNode = this.xmlSpjDocument.CreateElement(sKey);
+                                            if (transactionNode != null)
                                             {
-                                                rootNode.AppendChild(eCNode);
+                                                transactionNode.AppendChild(elementNode);
                                             }
                                             else
                                             {
-                                                txnNode.AppendChild(eCNode);
+                                                eppNode.AppendChild(elementNode);
                                             }
-                                            eCNode.InnerText = sValue;
+                                            elementNode.InnerText = sValue;
                                         }
                                     }
                                 }
                             }
                             //We need to know if we are parsing a NextGen Profile, we will validate ALL transactions against this setting
-                            if (txnNode["TokenVersion"] != null)
+                            if (eppNode["TokenVersion"] != null)
                             {
                                 // Any positive TokenVersion sets NextGen mode for all
                                 // transactions. A value that is not numeric throws.
-                                if (Convert.ToInt32(txnNode["TokenVersion"].InnerText) > 0)
+                                if (Convert.ToInt32(eppNode["TokenVersion"].InnerText) > 0)
                                 {
                                     this._bNextGenTokens = true;
                                 }
                             }
 
-                            OnAfterHeader(new SpjParserEventArgs(txnNode));
+                            OnAfterHeader(new SpjParserEventArgs(eppNode));
                         }
                         else
                         {
@@ -839,9 +839,9 @@ namespace Obdalia.Pub.Map
                             if (MfidNode != null)
                             {
                                 //get the transaction node
-                                rootNode = MfidNode.ParentNode;
-                                ParseSPJTransaction(rootNode, SPJ);
-                                OnAfterTransaction(new SpjParserEventArgs(rootNode));
+                                transactionNode = MfidNode.ParentNode;
+                                ParseSPJTransaction(transactionNode, SPJ);
+                                OnAfterTransaction(new SpjParserEventArgs(transactionNode));
                                 // The schema belongs to one transaction and is cleared before the
                                 // next one.
                                 this.xmlCurrentDataSetSchema = null;
@@ -858,7 +858,7 @@ namespace Obdalia.Pub.Map
                     }
 
                     //When Processing is complete
-                    OnAfterCompletion(new SpjParserEventArgs(txnNode));
+                    OnAfterCompletion(new SpjParserEventArgs(eppNode));
 
                     //Write out the data file
                     if ((SpjParserOptions.SaveToDisk & Options) != 0)
