@@ -274,11 +274,11 @@ namespace LanleTix
 
 			if ((txnExportStatusUpdate != null) && (txnExportStatusUpdate.StatusMessageCount > 0))
 			{
-				foreach (droFrameworkConfiguration row1 in dsTransactionList.FrameworkConfiguration.Rows)
+				foreach (droFrameworkConfiguration configRow in dsTransactionList.FrameworkConfiguration.Rows)
 				{
-					if (row1.Modified)
+					if (configRow.Modified)
 					{
-						txnExportStatusUpdate.PartnerFrameworkConfigAdd(row1.PartnerConfigID, row1.BspFormatID.Value, row1.FormatConfigID.Value, row1.FrameworkConfig);
+						txnExportStatusUpdate.PartnerFrameworkConfigAdd(configRow.PartnerConfigID, configRow.BspFormatID.Value, configRow.FormatConfigID.Value, configRow.FrameworkConfig);
 					}
 				}
 				txnExportStatusUpdate.RequestUser = (string)response.ResponseParameters["RequestUser"];
@@ -315,7 +315,7 @@ namespace LanleTix
 				}
 
 				{
-					bool statusException = false;
+					bool bHasOkStatuses = false;
 
 					foreach (StatusData status in pluginResponse.ResponseStatus)
 					{
@@ -324,28 +324,28 @@ namespace LanleTix
 						// status.
 						if (pluginResponse.WcfStatus == WcfStatus.OK)
 						{
-							statusException = true;
+							bHasOkStatuses = true;
 						}
 					}
 					try
 					{
-						if (statusException && pluginResponse.UserControl1.DataSetName == "ExportStatus")
+						if (bHasOkStatuses && pluginResponse.UserControl1.DataSetName == "ExportStatus")
 						{
 							string sTxnType = string.Empty;
 							string sNumTotal = string.Empty;
-							string sNumWithWarnings = string.Empty;
-							string sNumFailures = string.Empty;
-							int iTotalStandardTransactions = 0;
-							int iTotalStandardTransactionsWithWarnings = 0;
-							Dictionary<string, int> dictReasonCodesAndCount = new Dictionary<string, int>();
-							Dictionary<string, int> dictFileGuidsAndReasonCount = new Dictionary<string, int>();
+							string sPriceWarningMsg = string.Empty;
+							string sOtherWarningMsg = string.Empty;
+							int iPriceWarningCount = 0;
+							int iOtherWarningCount = 0;
+							Dictionary<string, int> dicPriceWarningExport = new Dictionary<string, int>();
+							Dictionary<string, int> dicOtherWarningExport = new Dictionary<string, int>();
 
-							XmlDocument xErrorAndWarningMessagesByReason = new XmlDocument();
-							ProcessExportWarningMessages(txnExportStatusUpdate.StatusData, ref xErrorAndWarningMessagesByReason, ref dictReasonCodesAndCount, ref dictFileGuidsAndReasonCount, out sNumWithWarnings, out sNumFailures, out iTotalStandardTransactions, out iTotalStandardTransactionsWithWarnings);
+							XmlDocument xStatusMessageDoc = new XmlDocument();
+							ProcessExportWarningMessages(txnExportStatusUpdate.StatusData, ref xStatusMessageDoc, ref dicPriceWarningExport, ref dicOtherWarningExport, out sPriceWarningMsg, out sOtherWarningMsg, out iPriceWarningCount, out iOtherWarningCount);
 
-							AddMessageToStatusBar(ref currentStatuses, iTotalStandardTransactions, iTotalStandardTransactionsWithWarnings, sNumWithWarnings, sNumFailures);
+							AddMessageToStatusBar(ref currentStatuses, iPriceWarningCount, iOtherWarningCount, sPriceWarningMsg, sOtherWarningMsg);
 
-							AddMessageToStatusBar(ref currentStatuses, dictReasonCodesAndCount, dictFileGuidsAndReasonCount, iExportedTxnCount);
+							AddMessageToStatusBar(ref currentStatuses, dicPriceWarningExport, dicOtherWarningExport, iExportedTxnCount);
 						}
 					}
 					catch
@@ -537,13 +537,13 @@ namespace LanleTix
 			// directory. It is used to cut that segment back out when leaving the processing
 			// folder.
 			int iPos = sDirTo.LastIndexOf(EnumPublic.ProcessingDirectory.Replace("\\", string.Empty));
-			int sArchiveLength = 0;
+			int iTimestampSuffixLength = 0;
 			switch (moveToFolder)
 			{
 				case ImportFolder.Processing:
 					sDir = EnumPublic.ProcessingDirectory;
 
-					sArchiveLength = 0; //Doesn't change
+					iTimestampSuffixLength = 0; //Doesn't change
 					break;
 				case ImportFolder.Archive:
 					sDir = EnumPublic.ArchiveDirectory;
@@ -553,17 +553,17 @@ namespace LanleTix
 					// The name already carries "_" plus a timestamp from the move into processing.
 					// That suffix is cut off so that only one new timestamp is added and names do
 					// not keep growing.
-					sArchiveLength = EnumPublic.fDateTimePatternISO.Length + 1;
+					iTimestampSuffixLength = EnumPublic.fDateTimePatternISO.Length + 1;
 					break;
 				case ImportFolder.Error:
 					sDir = EnumPublic.ErrorDirectory;
 					sDirTo = sDirTo.Remove(iPos, 11);
-					sArchiveLength = EnumPublic.fDateTimePatternISO.Length + 1;
+					iTimestampSuffixLength = EnumPublic.fDateTimePatternISO.Length + 1;
 					break;
 				case ImportFolder.Import:
 					sDir = EnumPublic.ImportDirectory;
 					sDirTo = sDirTo.Remove(iPos, 11);
-					sArchiveLength = EnumPublic.fDateTimePatternISO.Length + 1;
+					iTimestampSuffixLength = EnumPublic.fDateTimePatternISO.Length + 1;
 					break;
 			}
 
@@ -572,7 +572,7 @@ namespace LanleTix
 			while (!bNewFileNameFound)
 			{
 				sNewFileName = sDirTo + sDir +
-											 fileInfoFrom.Name.Substring(0, fileInfoFrom.Name.Length - fileInfoFrom.Extension.Length - sArchiveLength) +
+											 fileInfoFrom.Name.Substring(0, fileInfoFrom.Name.Length - fileInfoFrom.Extension.Length - iTimestampSuffixLength) +
 											 "_" + DateTime.Now.ToString(EnumPublic.fDateTimePatternISO) + fileInfoFrom.Extension;
 				fileInfoTo = new FileInfo(sNewFileName);
 				if (!fileInfoTo.Exists)

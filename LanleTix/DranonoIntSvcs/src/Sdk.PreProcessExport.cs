@@ -19,8 +19,6 @@ using Obdalia.Int.Pub.Integration;
 using eds = Obdalia.Int.Pub.Common.DataObjects.dsoScheduler.dsoScheduler;
 using dts = Obdalia.Int.Pub.Common.DataObjects.dsoTransactionList.dsoTransactionList;
 
-using EDS = Obdalia.Int.Pub.Common.DataObjects.dsoScheduler.dsoScheduler;
-using DTS = Obdalia.Int.Pub.Common.DataObjects.dsoTransactionList.dsoTransactionList;
 
 namespace LanleTix
 {
@@ -91,24 +89,24 @@ namespace LanleTix
                 ValidateSchedulerComputer(dsScheduler, request.EventData.RequestUser);
                 // Companies whose trading partners query through AlviNor. Rows with no
                 // BspCompanyID come through as null entries, which match no company.
-                List<int?> lCalls1 = dsScheduler.TradingPartners.Rows
+                List<int?> queryCompanyIds = dsScheduler.TradingPartners.Rows
                     .Join(dsScheduler.TradingPartnerTransactions.Rows, tp => tp.TradingPartnerID, tpt => tpt.TradingPartnerID, (tp, tpt) => new { tp, tpt })
                     .Where(i => i.tpt.QueryIntSvcName == "AlviNor")
                     .Select(i => i.tp.BspCompanyID).Distinct().ToList();
-                List<int?> lCalls2 = dsScheduler.TradingPartners.Rows
+                List<int?> importCompanyIds = dsScheduler.TradingPartners.Rows
                     .Join(dsScheduler.TradingPartnerTransactions.Rows, tp => tp.TradingPartnerID, tpt => tpt.TradingPartnerID, (tp, tpt) => new { tp, tpt })
                     .Where(i => i.tpt.ImportIntSvcName == "AlviNor")
                     .Select(i => i.tp.BspCompanyID).Distinct().ToList();
                 // Companies that either query or import through AlviNor. A company named by both
                 // lists is kept once.
-                var query3 = lCalls1.Union(lCalls2).Distinct().ToList();
+                var scheduledCompanyIds = queryCompanyIds.Union(importCompanyIds).Distinct().ToList();
                 // Scheduled run: walk backwards because Delete changes the collection while
                 // looping. Companies not linked to a trading partner that queries or imports
                 // through AlviNor are removed, and the ones kept never get the clear prompt, since
                 // no user is there to answer.
                 for (int i = dsTransactionList.BspCompanys.Count - 1; i >= 0; i--)
                 {
-                    if (!query3.Contains(dsTransactionList.BspCompanys[i].BspCompanyID))
+                    if (!scheduledCompanyIds.Contains(dsTransactionList.BspCompanys[i].BspCompanyID))
                         dsTransactionList.BspCompanys.Delete((dts.droBspCompanys)dsTransactionList.BspCompanys[i]);
                     else
                         dsTransactionList.BspCompanys[i].PromptOnExportDirClear = false;

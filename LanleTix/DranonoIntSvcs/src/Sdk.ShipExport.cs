@@ -375,7 +375,7 @@ namespace LanleTix
             FileInfo file;
             string sDir = string.Empty;
             string fileName = string.Empty;
-            int strLength;
+            int iDotIndex;
 
             // A failed export response is returned as it is, with nothing written and no statuses
             // updated.
@@ -581,8 +581,8 @@ namespace LanleTix
                         {
                             // For example, "C:\out\a.csv" becomes "C:\out\a_detail.csv". The name
                             // is cut at its last dot, and the same extension is added again.
-                            strLength = fileName.LastIndexOf('.');
-                            fileName = string.Format("{0}_detail.{1}", fileName.Substring(0, strLength), drow.ExportFileExt);
+                            iDotIndex = fileName.LastIndexOf('.');
+                            fileName = string.Format("{0}_detail.{1}", fileName.Substring(0, iDotIndex), drow.ExportFileExt);
 
                             try
                             {

@@ -97,16 +97,16 @@ namespace LanleTix
                 // import, finalize or cleanup phase runs.
                 if (cloudSchedulerTxns.Transactions.Rows.Count == 0)
                 {
-                    StatusData loBspGroupTrans = new StatusData();
-                    loBspGroupTrans.MessageType = MessageType.Information;
-                    loBspGroupTrans.MessageData = MSG_IMPORT_NO_TXNS;
-                    response.ResponseStatus.Add(loBspGroupTrans);
-                    LogStatusMessage(loBspGroupTrans);
+                    StatusData noTxnsStatus = new StatusData();
+                    noTxnsStatus.MessageType = MessageType.Information;
+                    noTxnsStatus.MessageData = MSG_IMPORT_NO_TXNS;
+                    response.ResponseStatus.Add(noTxnsStatus);
+                    LogStatusMessage(noTxnsStatus);
                     return response;
                 }
 
                 //////// Check Truncate transactios //////////
-                bool bTruncateTxn = false;
+                bool bBatchingEnabled = false;
                 XElement loElement = null;
                 string foundNodeName = "Batching.ImportFlag";
                 // Only the first company row's configuration is read, and it must be XML whose
@@ -125,12 +125,12 @@ namespace LanleTix
                 if (loElement != null)
                 {
                     // If the flag does not parse, TryParse leaves it false, so batching stays off.
-                    Boolean.TryParse(loElement.Value, out bTruncateTxn);
+                    Boolean.TryParse(loElement.Value, out bBatchingEnabled);
                 }
 
                 // The batch size setting is read only when the flag is true, and otherwise the
                 // limit stays 0.
-                if (bTruncateTxn)
+                if (bBatchingEnabled)
                 {                    
                     loElement = null;
                     foundNodeName = "Batching.Import";
@@ -161,8 +161,8 @@ namespace LanleTix
                 // an earlier call.
                 importQueue.Clear();
                 TxnFrameworkEventArgs txnEventArgsImportQueue = null;
-                bool bFlag = true;
-                Guid? enBaseEventId = default(Guid?);
+                bool bFirstBatch = true;
+                Guid? baseRequestId = default(Guid?);
                 foreach (droTransactions txnRow in cloudSchedulerTxns.Transactions.Rows)
                 {
                     
@@ -173,17 +173,17 @@ namespace LanleTix
                     if (iTxnCounter % iMaxTxns == 0)
                     {
                         txnEventArgsImportQueue = new TxnFrameworkEventArgs();
-                        if (bFlag)
+                        if (bFirstBatch)
                         {
                             // The first batch keeps its own generated RequestID, and every later
                             // batch reuses it, so all batches of one run share a single request
                             // id.
-                            enBaseEventId = txnEventArgsImportQueue.RequestID;
-                            bFlag = false;
+                            baseRequestId = txnEventArgsImportQueue.RequestID;
+                            bFirstBatch = false;
                         }
                         else
                         {
-                            txnEventArgsImportQueue.RequestID = enBaseEventId;
+                            txnEventArgsImportQueue.RequestID = baseRequestId;
                         }
                         txnEventArgsImportQueue.SdkInterface = txnEventArgs.SdkInterface;
                         txnEventArgsImportQueue.TxnFrameworkEvent = txnEventArgs.TxnFrameworkEvent;

@@ -32,7 +32,7 @@ namespace LanleTix
 
         public static DranonoIntegrationServiceEventLog ServiceLog = new DranonoIntegrationServiceEventLog(false);
 
-        private static readonly object _logLog = new object();
+        private static readonly object _loggingLock = new object();
         private static bool _bLogging;
         private const string MSG_EVENTLOG_START = "Windows Service started successfully.";
         private const string MSG_EVENTLOG_STOP = "Windows Service stopped successfully.";
@@ -56,7 +56,7 @@ namespace LanleTix
         {
             get
             {
-                lock (_logLog)
+                lock (_loggingLock)
                 {
                     return _bLogging;
                 }
@@ -64,7 +64,7 @@ namespace LanleTix
 
             set
             {
-                lock (_logLog)
+                lock (_loggingLock)
                 {
                     _bLogging = value;
                 }
@@ -135,10 +135,10 @@ namespace LanleTix
                 // and skips the hosts-file step, though the message pump and timer still start.
                 config.Load(sConfigPath); // loads the App.config of DranonoIntSvcs.exe
                 ServicePort = (config.SelectSingleNode("//appSettings/add[@key='Port']/@value") as XmlAttribute)?.InnerText ?? "";
-                XmlAttribute xaPort = config.SelectSingleNode("//appSettings/add[@key='Debug']/@value") as XmlAttribute;
+                XmlAttribute xaDebug = config.SelectSingleNode("//appSettings/add[@key='Debug']/@value") as XmlAttribute;
                 // Debug logging is on when the helper's Debug setting is "true" in any case;
                 // otherwise the DranonoIntSvcsDebug environment variable may still turn it on.
-                _bLogging = (xaPort != null) && (xaPort.InnerText.ToUpper() == bool.TrueString.ToUpper());
+                _bLogging = (xaDebug != null) && (xaDebug.InnerText.ToUpper() == bool.TrueString.ToUpper());
                 if (_bLogging == false)
                 {
                     // TryParse leaves the flag false when the variable is unset or not a boolean.
