@@ -299,11 +299,11 @@ namespace Obdalia.Tests.Service
         [Fact]
         public void GetLoggedOffUserRemovesAndReturnsOnlyTheUserOfASessionThatIsGone()
         {
-            // The native stand-in lies beside the service's assembly; the test runner runs a shadow copy of it.
-            string shadow = Path.Combine(Path.GetDirectoryName(typeof(ProcessAsUser).Assembly.Location), "libwtsapi.so");
-            if (!File.Exists(shadow))
+            // The native stand-in must lie beside the service's assembly, so it is copied there when it is missing.
+            string besideAssembly = Path.Combine(Path.GetDirectoryName(typeof(ProcessAsUser).Assembly.Location), "libwtsapi.so");
+            if (!File.Exists(besideAssembly))
             {
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libwtsapi.so"), shadow);
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libwtsapi.so"), besideAssembly);
             }
             uint session = ProcessAsUser.ListSessions().Single();
             DranonoIntegrationService.UpdateDictionary(session, @"HOST\present");
