@@ -79,7 +79,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
             foreach (System.Xml.XmlNode columnNode in oFormatRoot.SelectNodes("Columns/Column"))
             {
-                Column newCol = (Column)oFormat.Columns.Add();
+                Column newCol = oFormat.Columns.Add();
                 newCol.Title = columnNode.Attributes["Title"].InnerText;
                 newCol.DataType = Convert.ToInt32(columnNode.Attributes["DataType"].InnerText);
                 newCol.SubType = Convert.ToInt32(columnNode.Attributes["SubType"].InnerText);
@@ -128,7 +128,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
                 foreach (System.Xml.XmlNode rowColumnNode in rowNode.SelectNodes("Columns/Column"))
                 {
-                    Column newCol = (Column)newRow.Add();
+                    Column newCol = newRow.Add();
                     newCol.Title = rowColumnNode.Attributes["Title"].InnerText;
                     newCol.DataType = Convert.ToInt32(rowColumnNode.Attributes["DataType"].InnerText);
                     newCol.SubType = Convert.ToInt32(rowColumnNode.Attributes["SubType"].InnerText);
@@ -174,7 +174,7 @@ namespace Obdalia.Int.Platform.FormatMapper
             {
                 foreach (System.Xml.XmlNode paramNode in oFormatRoot.SelectNodes("Parameters/Parameter"))
                 {
-                    Param newParam = (Param)oFormat.Params.Add();
+                    Param newParam = oFormat.Params.Add();
                     newParam.StrValue = paramNode.Attributes["StrValue"].InnerText;
                     newParam.NumValue = Convert.ToDouble(paramNode.Attributes["NumValue"].InnerText);
                     newParam.ParamType = (ParameterTypes)Convert.ToInt32(paramNode.Attributes["FunctionType"].InnerText);
@@ -206,7 +206,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
             foreach (System.Xml.XmlNode valueNode in oFormatRoot.SelectNodes("Values/Value"))
             {
-                Value newValue = (Value)oFormat.Values.Add();
+                Value newValue = oFormat.Values.Add();
                 newValue.CalcStr = valueNode.Attributes["CalcStr"].InnerText;
                 newValue.ID = Convert.ToInt32(valueNode.Attributes["ID"].InnerText);
                 // Before version 32 the parameter index is read from the file. From 32 on it is
@@ -223,7 +223,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
             foreach (System.Xml.XmlNode addressNode in oFormatRoot.SelectNodes("Addresses/Address"))
             {
-                Address newAddress = (Address)oFormat.Addresses.Add();
+                Address newAddress = oFormat.Addresses.Add();
                 newAddress.AddressType = addressNode.Attributes["AddressType"].InnerText;
                 newAddress.ConvertLines = Convert.ToBoolean(addressNode.Attributes["ConvertLines"].InnerText);
                 newAddress.UseMultiStore = Convert.ToBoolean(addressNode.Attributes["UseMultiStore"].InnerText);

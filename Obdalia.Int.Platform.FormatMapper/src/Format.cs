@@ -2390,8 +2390,7 @@ namespace Obdalia.Int.Platform.FormatMapper
         /// </summary>
         public string GetTransactionValue(string sTitle)
         {
-            int iParam = GetValueParamIndex(sTitle);
-            return GetStrCalcResults(iParam);
+            return GetStrCalcResults(GetValueParamIndex(sTitle));
         }
 
         /// <summary>
@@ -3040,7 +3039,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                         // StrToFloat.
                         while (j < Param.ParamIndex.Count)
                         {
-                            s1 = GetStrCalcResults((int)Param.ParamIndex[j]);
+                            s1 = GetStrCalcResults(Param.ParamIndex[j]);
                             if (s1.Length > 0)
                                 break;
                             j++;
@@ -3068,13 +3067,13 @@ namespace Obdalia.Int.Platform.FormatMapper
                         // else value (last) when none do.
                         while (j < Param.ParamIndex.Count - 2)
                         {
-                            s1 = GetStrCalcResults((int)Param.ParamIndex[j]);
-                            s2 = GetStrCalcResults((int)Param.ParamIndex[j + 1]);
-                            s3 = GetStrCalcResults((int)Param.ParamIndex[j + 2]);
+                            s1 = GetStrCalcResults(Param.ParamIndex[j]);
+                            s2 = GetStrCalcResults(Param.ParamIndex[j + 1]);
+                            s3 = GetStrCalcResults(Param.ParamIndex[j + 2]);
 
                             if (Conversions.GetCompareResults(s1, s3, s2))
                             {
-                                dRet = GetNumCalcResults((int)Param.ParamIndex[Param.ParamIndex.Count - 2]);
+                                dRet = GetNumCalcResults(Param.ParamIndex[Param.ParamIndex.Count - 2]);
                                 return dRet;
                             }
                             else
@@ -3082,7 +3081,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                                 j += 3;
                             }
                         }
-                        dRet = GetNumCalcResults((int)Param.ParamIndex[Param.ParamIndex.Count - 1]);
+                        dRet = GetNumCalcResults(Param.ParamIndex[Param.ParamIndex.Count - 1]);
                         break;
 
                     case ParameterFunctionTypes.IfAndThenElse:
@@ -3093,13 +3092,13 @@ namespace Obdalia.Int.Platform.FormatMapper
                         // holds.
                         while (j < Param.ParamIndex.Count - 2)
                         {
-                            s1 = GetStrCalcResults((int)Param.ParamIndex[j]);
-                            s2 = GetStrCalcResults((int)Param.ParamIndex[j + 1]);
-                            s3 = GetStrCalcResults((int)Param.ParamIndex[j + 2]);
+                            s1 = GetStrCalcResults(Param.ParamIndex[j]);
+                            s2 = GetStrCalcResults(Param.ParamIndex[j + 1]);
+                            s3 = GetStrCalcResults(Param.ParamIndex[j + 2]);
 
                             if (!Conversions.GetCompareResults(s1, s3, s2))
                             {
-                                dRet = GetNumCalcResults((int)Param.ParamIndex[Param.ParamIndex.Count - 1]);
+                                dRet = GetNumCalcResults(Param.ParamIndex[Param.ParamIndex.Count - 1]);
                                 return dRet;
                             }
                             else
@@ -3107,7 +3106,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                                 j += 3;
                             }
                         }
-                        dRet = GetNumCalcResults((int)Param.ParamIndex[Param.ParamIndex.Count - 2]);
+                        dRet = GetNumCalcResults(Param.ParamIndex[Param.ParamIndex.Count - 2]);
                         break;
 
                     case ParameterFunctionTypes.StrEqual:
@@ -3274,7 +3273,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                         sRet = "";
                         while (j < Param.ParamIndex.Count)
                         {
-                            sRet = GetStrCalcResults((int)Param.ParamIndex[j]);
+                            sRet = GetStrCalcResults(Param.ParamIndex[j]);
                             if (sRet.Length > 0)
                                 break;
                             j++;
@@ -3318,19 +3317,19 @@ namespace Obdalia.Int.Platform.FormatMapper
                         // Defaults assume no condition matches: l starts as the last (else)
                         // parameter and m as the second to last (then). The parameter list is
                         // groups of three (value1, operator, value2) followed by then and else.
-                        l = (int)Param.ParamIndex[Param.ParamIndex.Count - 1];
-                        m = (int)Param.ParamIndex[Param.ParamIndex.Count - 2];
+                        l = Param.ParamIndex[Param.ParamIndex.Count - 1];
+                        m = Param.ParamIndex[Param.ParamIndex.Count - 2];
 
                         while (j < Param.ParamIndex.Count - 2)
                         {
-                            s1 = GetStrCalcResults((int)Param.ParamIndex[j]);
-                            s2 = GetStrCalcResults((int)Param.ParamIndex[j + 1]);
-                            s3 = GetStrCalcResults((int)Param.ParamIndex[j + 2]);
+                            s1 = GetStrCalcResults(Param.ParamIndex[j]);
+                            s2 = GetStrCalcResults(Param.ParamIndex[j + 1]);
+                            s3 = GetStrCalcResults(Param.ParamIndex[j + 2]);
 
                             if (Conversions.GetCompareResults(s1, s3, s2))
                             {
-                                l = (int)Param.ParamIndex[Param.ParamIndex.Count - 2];
-                                m = (int)Param.ParamIndex[Param.ParamIndex.Count - 1];
+                                l = Param.ParamIndex[Param.ParamIndex.Count - 2];
+                                m = Param.ParamIndex[Param.ParamIndex.Count - 1];
                                 break;
                             }
                             else
@@ -3355,19 +3354,19 @@ namespace Obdalia.Int.Platform.FormatMapper
                         j = 0;
                         // AND form is the reverse of OR. l starts on the then parameter, and the
                         // first failing triple swaps to the else parameter.
-                        l = (int)Param.ParamIndex[Param.ParamIndex.Count - 2];
-                        m = (int)Param.ParamIndex[Param.ParamIndex.Count - 1];
+                        l = Param.ParamIndex[Param.ParamIndex.Count - 2];
+                        m = Param.ParamIndex[Param.ParamIndex.Count - 1];
 
                         while (j < Param.ParamIndex.Count - 2)
                         {
-                            s1 = GetStrCalcResults((int)Param.ParamIndex[j]);
-                            s2 = GetStrCalcResults((int)Param.ParamIndex[j + 1]);
-                            s3 = GetStrCalcResults((int)Param.ParamIndex[j + 2]);
+                            s1 = GetStrCalcResults(Param.ParamIndex[j]);
+                            s2 = GetStrCalcResults(Param.ParamIndex[j + 1]);
+                            s3 = GetStrCalcResults(Param.ParamIndex[j + 2]);
 
                             if (!Conversions.GetCompareResults(s1, s3, s2))
                             {
-                                l = (int)Param.ParamIndex[Param.ParamIndex.Count - 1];
-                                m = (int)Param.ParamIndex[Param.ParamIndex.Count - 2];
+                                l = Param.ParamIndex[Param.ParamIndex.Count - 1];
+                                m = Param.ParamIndex[Param.ParamIndex.Count - 2];
                                 break;
                             }
                             else
@@ -3982,10 +3981,10 @@ namespace Obdalia.Int.Platform.FormatMapper
             string Value = GetStrCalcResults(Param.ParamIndex1), Default = GetStrCalcResults(Param.ParamIndex2);
             for (int caseIndex = 2; caseIndex < Param.ParamIndex.Count; caseIndex += 2)
             {
-                if (Value == GetStrCalcResults((int)Param.ParamIndex[caseIndex]))
+                if (Value == GetStrCalcResults(Param.ParamIndex[caseIndex]))
                 {
                     if ((caseIndex + 1) < Param.ParamIndex.Count)
-                        return GetStrCalcResults((int)Param.ParamIndex[caseIndex + 1]);
+                        return GetStrCalcResults(Param.ParamIndex[caseIndex + 1]);
                     else // no result parameter for this case
                         return string.Empty;
                 }

@@ -264,7 +264,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                 }
                 else
                 {
-                    return ((Column)oColumns[index]);
+                    return oColumns[index];
                 }
             }
             set { oColumns[index] = value; }
@@ -386,7 +386,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                 }
                 else
                 {
-                    return ((Columns)oColumns[index]);
+                    return oColumns[index];
                 }
             }
             set { oColumns[index] = value; }
@@ -575,7 +575,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                 // lost; a negative index still throws.
                 if (index < oCells.Count)
                 {
-                    return ((Cell)oCells[index]);
+                    return oCells[index];
                 }
                 else
                 {
@@ -803,7 +803,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
         public Row this[int index]
         {
-            get { return ((Row)oRows[index]); }
+            get { return oRows[index]; }
             set { oRows[index] = value; }
         }
 
@@ -907,7 +907,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
         public Cond this[int index]
         {
-            get { return ((Cond)oConditions[index]); }
+            get { return oConditions[index]; }
             set { oConditions[index] = value; }
         }
 
@@ -983,7 +983,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
         public ConvertItem this[int index]
         {
-            get { return ((ConvertItem)oConvertItems[index]); }
+            get { return oConvertItems[index]; }
             set { oConvertItems[index] = value; }
         }
 
@@ -1075,7 +1075,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
         public AltDoc this[int index]
         {
-            get { return ((AltDoc)oAltDocs[index]); }
+            get { return oAltDocs[index]; }
             set { oAltDocs[index] = value; }
         }
 
@@ -1137,7 +1137,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
         public RowLink this[int index]
         {
-            get { return ((RowLink)oRowLinks[index]); }
+            get { return oRowLinks[index]; }
             set { oRowLinks[index] = value; }
         }
 
@@ -1308,7 +1308,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
         public Value this[int index]
         {
-            get { return ((Value)oValues[index]); }
+            get { return oValues[index]; }
         }
 
         public List<Value> Value
@@ -1386,7 +1386,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
         public Values this[int index]
         {
-            get { return ((Values)oValues[index]); }
+            get { return oValues[index]; }
             set { oValues[index] = value; }
         }
 
@@ -1445,7 +1445,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
         public ItemTranslation this[int index]
         {
-            get { return ((ItemTranslation)oValues[index]); }
+            get { return oValues[index]; }
             set { oValues[index] = value; }
         }
 
@@ -1557,7 +1557,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
         public Tran this[int index]
         {
-            get { return ((Tran)oTrans[index]); }
+            get { return oTrans[index]; }
             set { oTrans[index] = value; }
         }
 

@@ -415,8 +415,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
             try
             {
-                int iUpdateIndex = oFile.FormatIndex;
-                oFmt = (ImportFormat)this[iUpdateIndex];
+                oFmt = (ImportFormat)this[oFile.FormatIndex];
                 oFmt.Columns.CurrentFileRow = oFile.TranStartRow;
                 oFmt.LinkMapper = null;
 

@@ -247,7 +247,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 		{
 			this.oFile = new File();
 			this.oFile.FileType = this.Format[0].FileSep;
-			this.oFile.FieldDelimiter = ((Format)this.Format[0]).FieldDelimiter;
+			this.oFile.FieldDelimiter = this.Format[0].FieldDelimiter;
 			this.oFile.FileName = sFileName;
 			this.oFile.ReadFile();
 			// Reset before matching so that a failed match leaves no stale format index behind.
@@ -268,8 +268,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 			try
 			{
 				ItemImportFormat oFormat = (ItemImportFormat)this.Format[oFile.FormatIndex];
-				int iParamIndex = oFormat.GetValueParamIndex(sTitle);
-				return oFormat.GetStrCalcResults(iParamIndex);
+				return oFormat.GetStrCalcResults(oFormat.GetValueParamIndex(sTitle));
 			}
 			catch (FormatMapperException excep)
 			{
@@ -290,7 +289,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
 		public override bool AddSpecificFormatData(ParameterParser paramParser)
 		{
-			XmlNode oFormatRoot = (XmlNode)this.oFormatDoc.SelectSingleNode("//ItemFormats/ItemFormat");
+			XmlNode oFormatRoot = this.oFormatDoc.SelectSingleNode("//ItemFormats/ItemFormat");
 			return ItemImportFormatMapReader.AddFormatData(this, oFormat, oFormatRoot, paramParser);
 		}
 

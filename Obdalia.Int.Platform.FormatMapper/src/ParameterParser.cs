@@ -216,8 +216,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                         iMyParamIdx = CreateFunctionParam(sFuncName, sFuncStr, iCalcType);
                         // The call is replaced by a placeholder that ParseDataParam reads back
                         // under the "P" prefix, so "@STRING(a,b)x" becomes "[P: n]x".
-                        string replace = "[P: " + iMyParamIdx.ToString() + "]";
-                        sEquationOut += replace;
+                        sEquationOut += "[P: " + iMyParamIdx.ToString() + "]";
                     }
                 }
                 else

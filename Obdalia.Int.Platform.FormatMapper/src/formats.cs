@@ -1748,13 +1748,11 @@ namespace Obdalia.Int.Platform.FormatMapper
         {
             // Reads from the format chosen for the current file. FormatIndex must be set, by
             // ReadFile or by SetTransactionIndex, before this is called.
-            int iF = this.oFile.FormatIndex;
-            return this[iF].GetTransactionValue(sTitle);
+            return this[this.oFile.FormatIndex].GetTransactionValue(sTitle);
         }
         public string GetTransactionValue(int iParam)
         {
-            int iF = this.oFile.FormatIndex;
-            return this[iF].GetTransactionValue(iParam);
+            return this[this.oFile.FormatIndex].GetTransactionValue(iParam);
         }
 
         #endregion

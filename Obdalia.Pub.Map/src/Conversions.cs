@@ -1113,8 +1113,7 @@ namespace Obdalia.Pub.Map
                             // The value is not rounded. Integer output shows whatever fraction the
                             // parsed double has, formatted with the current culture.
                             dbl = StrToFloat(sValue);
-                            string val = dbl.ToString();
-                            return val;
+                            return dbl.ToString();
                         case DataFormat.MoneyInteger:
                             dbl = StrToFloat(sValue);
                             // The subtype's numeric value is used as the count of fixed decimal
@@ -1464,8 +1463,7 @@ namespace Obdalia.Pub.Map
                             // The subtype's numeric value is used as a count of implied decimal
                             // places. Worked example: "12345" with a subtype of 2 gives 123.45.
                             dbl = dbl / Math.Pow(10, (int)tokenInfo.SubType);
-                            string val = dbl.ToString();
-                            return val;
+                            return dbl.ToString();
                         case DataFormat.MoneyInteger:
                             dbl = StrToFloat(sValue);
                             // The same subtype value then sets the number of fixed decimals.

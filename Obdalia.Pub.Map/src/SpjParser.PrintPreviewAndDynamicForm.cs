@@ -366,8 +366,7 @@ namespace Obdalia.Pub.Map
                                                 formula);
                                             }
 
-                                            XmlNode textboxHeight = Textbox2["Height"];
-                                            double textboxHeightValue = InchStrToDouble(textboxHeight.InnerText);
+                                            double textboxHeightValue = InchStrToDouble(Textbox2["Height"].InnerText);
                                             textboxHeightValue = CalculateCellHeight(textboxHeightValue);
                                             
                                             // On first combination, fix up many parameters.
@@ -401,8 +400,7 @@ namespace Obdalia.Pub.Map
                                                     Height.InnerText = string.Format("{0}in", HeightValue - textboxHeightValue);
 
                                                     // Fix up any siblings below.
-                                                    XmlNode loopValue2 = container["Top"];
-                                                    double loopTop = InchStrToDouble(loopValue2.InnerText);
+                                                    double loopTop = InchStrToDouble(container["Top"].InnerText);
                                                     foreach ( XmlNode ChildNode in container.ParentNode.ChildNodes )
                                                     {
                                                         XmlNode childTop = ChildNode["Top"];
@@ -587,8 +585,7 @@ namespace Obdalia.Pub.Map
                                                     formula);
                                                 }
 
-                                                XmlNode textboxHeight = otherTextBox["Height"];
-                                                double textboxHeightValue = InchStrToDouble(textboxHeight.InnerText);
+                                                double textboxHeightValue = InchStrToDouble(otherTextBox["Height"].InnerText);
                                                 textboxHeightValue = CalculateCellHeight(textboxHeightValue);
 
                                                 // At the end, remove this textbox from the textbox list.

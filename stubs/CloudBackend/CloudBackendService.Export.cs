@@ -43,7 +43,7 @@ namespace Obdalia.Stubs.CloudBackend
 					answer = PrepareExport;
 					break;
 				case TxnEvent.ExportTxnStatusUpdate:
-					answer = (data, sent, answered) => ExportStatusUpdate(data, sent, answered);
+					answer = ExportStatusUpdate;
 					break;
 				case TxnEvent.UpdateStatusForProcessedTransaction:
 					answer = (data, sent, answered) => AddExportStatus(answered, MessageType.Information, "{0} transaction(s) marked processed.",

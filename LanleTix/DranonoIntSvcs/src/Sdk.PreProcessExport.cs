@@ -107,7 +107,7 @@ namespace LanleTix
                 for (int i = dsTransactionList.BspCompanys.Count - 1; i >= 0; i--)
                 {
                     if (!scheduledCompanyIds.Contains(dsTransactionList.BspCompanys[i].BspCompanyID))
-                        dsTransactionList.BspCompanys.Delete((dts.droBspCompanys)dsTransactionList.BspCompanys[i]);
+                        dsTransactionList.BspCompanys.Delete(dsTransactionList.BspCompanys[i]);
                     else
                         dsTransactionList.BspCompanys[i].PromptOnExportDirClear = false;
                 }

@@ -147,18 +147,18 @@ namespace LanleTix
                 transactionCompCodeIds = (
                   from tpTable in dso.TradingPartners.Rows
                   join tpTxnTable in dso.TradingPartnerTransactions.Rows
-                  on (int)tpTable.TradingPartnerID equals (int)tpTxnTable.TradingPartnerID
+                  on tpTable.TradingPartnerID equals tpTxnTable.TradingPartnerID
                   where tpTxnTable.TransactionCode == EnumIntegration.enumTransactionCode.ICS315.ToString()
                          || tpTxnTable.TransactionCode == EnumIntegration.enumTransactionCode.ICS316.ToString()
-                  select (int?)tpTable.BspCompanyID)
+                  select tpTable.BspCompanyID)
                   .Distinct().Union(
                     (from tpTable in dso.TradingPartners.Rows
                      join tpTxnTable in dso.TradingPartnerTransactions.Rows
-                     on (int)tpTable.TradingPartnerID equals (int)tpTxnTable.TradingPartnerID
+                     on tpTable.TradingPartnerID equals tpTxnTable.TradingPartnerID
                      where tpTxnTable.TransactionCode == EnumIntegration.enumTransactionCode.ICS315Adjustment.ToString()
                             || tpTxnTable.TransactionCode == EnumIntegration.enumTransactionCode.ICS316Adjustment.ToString()
                             || tpTxnTable.TransactionCode == EnumIntegration.enumTransactionCode.ICSORME.ToString()
-                     select (int?)tpTable.BspCompanyID)
+                     select tpTable.BspCompanyID)
                       .Distinct()).ToList();
 
 
