@@ -4012,14 +4012,14 @@ namespace Obdalia.Int.Platform.FormatMapper
                     DateTime dt;
                     switch (iDataType)
                     {
-                        case 0:     //String    0
+                        case Column.COL_TYPE_STR:     //String    0
                             // An iMax of 0 means no limit on the length.
                             if (iMax != 0 && sValue.Length > iMax)
                                 sRet = sValue.Substring(0, iMax);
                             else
                                 sRet = sValue;
                             break;
-                        case 1:     //Date      1
+                        case Column.COL_TYPE_DATE:     //Date      1
                             // An unparsable date gives "" straight away rather than a partly
                             // formatted value.
                             dDateTime = Conversions.StrToDateY2K(sValue);
@@ -4029,83 +4029,83 @@ namespace Obdalia.Int.Platform.FormatMapper
                             } 
                             switch (iDataFormat)
                             {
-                                case 0:
+                                case Column.COL_DATE_FORMAT_WIN:
                                     dt = dDateTime.Value;
                                     dt = dt.Date;
                                     sRet = dt.ToString("d");
                                     break;
-                                case 1:
+                                case Column.COL_DATE_FORMAT_CCYYMMDD:
                                     dt = dDateTime.Value;
                                     dt = dt.Date;
                                     sRet = dt.ToString("yyyyMMdd");
                                     break;
-                                case 2:
+                                case Column.COL_DATE_FORMAT_YYMMDD:
                                     dt = dDateTime.Value;
                                     dt = dt.Date;
                                     sRet = dt.ToString("yyMMdd");
                                     break;
-                                case 3:
+                                case Column.COL_DATE_FORMAT_MM_DD_CCYY:
                                     dt = dDateTime.Value;
                                     dt = dt.Date;
                                     sRet = dt.ToString("MM/dd/yyyy");
                                     break;
-                                case 7:
+                                case Column.COL_DATE_FORMAT_MM_DD_YY:
                                     dt = dDateTime.Value;
                                     dt = dt.Date;
                                     sRet = dt.ToString("MM/dd/yy");
                                     break;
-                                case 4:
+                                case Column.COL_DATE_FORMAT_M_D_CCYY:
                                     dt = dDateTime.Value;
                                     dt = dt.Date;
                                     sRet = dt.ToString("M/d/yyyy");
                                     break;
-                                case 8:
+                                case Column.COL_DATE_FORMAT_M_D_YY:
                                     dt = dDateTime.Value;
                                     dt = dt.Date;
                                     sRet = dt.ToString("M/d/yy");
                                     break;
-                                case 5:
+                                case Column.COL_DATE_FORMAT_MMDDYY:
                                     dt = dDateTime.Value;
                                     dt = dt.Date;
                                     sRet = dt.ToString("MMddyy");
                                     break;
-                                case 6:
+                                case Column.COL_DATE_FORMAT_MMDDCCYY:
                                     dt = dDateTime.Value;
                                     dt = dt.Date;
                                     sRet = dt.ToString("MMddyyyy");
                                     break;
-                                case 9:
+                                case Column.COL_DATE_FORMAT_ISO8601:
                                     dt = dDateTime.Value;
                                     dt = dt.Date;
                                     sRet = dt.ToString("yyyy-MM-dd");
                                     break;
                             }
                             break;
-                        case 2:     //Time      2
+                        case Column.COL_TYPE_TIME:     //Time      2
                             dDate = Convert.ToDateTime(sValue);
                             sRet = dDate.TimeOfDay.ToString();
                             break;
-                        case 3:     //Integer   3
+                        case Column.COL_TYPE_INT:     //Integer   3
                             // Integer output is the value scaled by 10^format and rounded.
                             // Example: "12.34" with format 2 gives "1234". UnFormatValue case 3
                             // divides by the same power to reverse it.
                             sRet = ((int)Math.Round(Conversions.StrToFloat(sValue) * Math.Pow(10,iDataFormat))).ToString();
                             break;
-                        case 4:     //Float     4
+                        case Column.COL_TYPE_REAL:     //Float     4
                             if (iDataFormat == 0)
                                 sRet = Conversions.StrToFloat(sValue).ToString();
                             else
                                 sRet = Conversions.FormatFloat(Conversions.StrToFloat(sValue), iDataFormat, '#');
                             break;
-                        case 5:     //Float #0  5
+                        case Column.COL_TYPE_FIXED_DECIMAL:     //Float #0  5
                             sRet = Conversions.FormatFloat(Conversions.StrToFloat(sValue), iDataFormat, '0');
                             if (iDataFormat == 0)
                                 sRet += ".";
                             break;
-                        case 6:     //Money     6
+                        case Column.COL_TYPE_MONEY:     //Money     6
                             sRet = Conversions.StrToMoney(sValue, iDataFormat);
                             break;
-                        case 7:     //Percent   7
+                        case Column.COL_TYPE_PERCENT:     //Percent   7
                             if (iDataFormat == 0)
                                 sRet = Conversions.StrToFloat(sValue).ToString();
                             else
@@ -4119,7 +4119,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                             }
                             sRet += "%";
                             break;
-                        case 8:     //Sign      8
+                        case Column.COL_TYPE_COBOL_REAL:     //Sign      8
                             d1 = Conversions.StrToFloat(sValue);
                             // Sign format writes the absolute scaled value followed by the sign.
                             // Example: -12.5 with format 1 gives "125-". Zero and positive values
@@ -4130,30 +4130,30 @@ namespace Obdalia.Int.Platform.FormatMapper
                             else
                                 sRet += "-";
                             break;
-                        case 9:     //Truncate 9
+                        case Column.COL_TYPE_TRUNC_REAL:     //Truncate 9
                             j = (int)Math.Round(Math.Pow(10, iDataFormat));
                             sRet = ((Math.Truncate(Conversions.StrToFloat(sValue) * j)) / j).ToString();
                             break;
 
-                        case 12: // Boolean
+                        case Column.COL_TYPE_BOOLEAN: // Boolean
                             try
                             {
                                 bValue = Conversions.StrToBool(sValue);
                                 switch (iDataFormat)
                                 {
-                                    case 0: //1,0
+                                    case Column.COL_BOOLEAN_FORMAT_CSHARP: //1,0
                                         sRet = bValue ? "1" : "0";
                                         break;
-                                    case 1: //-1,0
+                                    case Column.COL_BOOLEAN_FORMAT_BASIC: //-1,0
                                         sRet = bValue ? "-1" : "0";
                                         break;
-                                    case 2: // TRUE,FALSE
+                                    case Column.COL_BOOLEAN_FORMAT_UPPER: // TRUE,FALSE
                                         sRet = bValue ? "TRUE" : "FALSE";
                                         break;
-                                    case 3: // true,false
+                                    case Column.COL_BOOLEAN_FORMAT_LOWER: // true,false
                                         sRet = bValue ? "true" : "false";
                                         break;
-                                    case 4: // True,False
+                                    case Column.COL_BOOLEAN_FORMAT_CAMEL_CASE: // True,False
                                         sRet = bValue ? "True" : "False";
                                         break;
                                 }
@@ -4164,65 +4164,65 @@ namespace Obdalia.Int.Platform.FormatMapper
                             }
                             break;
 
-                        case 11: // DateTimeOffset
+                        case Column.COL_TYPE_DATETIME: // DateTimeOffset
                             try
                             {
                                 dDateTime = Convert.ToDateTime(sValue);
 
                                 switch (iDataFormat)
                                 {
-                                    case 0:
+                                    case Column.COL_DATETIME_FORMAT_ISO8601:
                                         sRet = dDateTime.Value.ToString("yyyy-MM-ddTHH:mm:ssZ");
                                         break;
-                                    case 1:
+                                    case Column.COL_DATETIME_FORMAT_ISO8601_TZ:
                                         sRet = dDateTime.Value.ToString("yyyy-MM-ddTHH:mm:sszzz");
                                         break;
-                                    case 2:
+                                    case Column.COL_DATETIME_FORMAT_SHORT_DATE:
                                         sRet = dDateTime.Value.ToString("d");
                                         break;
-                                    case 3:
+                                    case Column.COL_DATETIME_FORMAT_LONG_DATE:
                                         sRet = dDateTime.Value.ToString("D");
                                         break;
-                                    case 4:
+                                    case Column.COL_DATETIME_FORMAT_FULL_DATE_SHORT_TIME:
                                         sRet = dDateTime.Value.ToString("f");
                                         break;
-                                    case 5:
+                                    case Column.COL_DATETIME_FORMAT_FULL_DATE_LONG_TIME:
                                         sRet = dDateTime.Value.ToString("F");
                                         break;
-                                    case 6:
+                                    case Column.COL_DATETIME_FORMAT_GENERAL_DATE_SHORT_TIME:
                                         sRet = dDateTime.Value.ToString("g");
                                         break;
-                                    case 7:
+                                    case Column.COL_DATETIME_FORMAT_GENERAL_DATE_LONG_TIME:
                                         sRet = dDateTime.Value.ToString("G");
                                         break;
-                                    case 8:
+                                    case Column.COL_DATETIME_FORMAT_MONTH_DAY:
                                         sRet = dDateTime.Value.ToString("m");
                                         break;
-                                    case 9:
+                                    case Column.COL_DATETIME_FORMAT_ROUND_TRIP:
                                         sRet = dDateTime.Value.ToString("o");
                                         break;
-                                    case 10:
+                                    case Column.COL_DATETIME_FORMAT_RFC1123:
                                         sRet = dDateTime.Value.ToString("r");
                                         break;
-                                    case 11:
+                                    case Column.COL_DATETIME_FORMAT_SORTABLE:
                                         sRet = dDateTime.Value.ToString("s");
                                         break;
-                                    case 12:
+                                    case Column.COL_DATETIME_FORMAT_SHORT_TIME:
                                         sRet = dDateTime.Value.ToString("t");
                                         break;
-                                    case 13:
+                                    case Column.COL_DATETIME_FORMAT_LONG_TIME:
                                         sRet = dDateTime.Value.ToString("T");
                                         break;
-                                    case 14:
+                                    case Column.COL_DATETIME_FORMAT_UNIVERSAL_SORTABLE:
                                         sRet = dDateTime.Value.ToString("u");
                                         break;
-                                    case 15:
+                                    case Column.COL_DATETIME_FORMAT_UNIVERSAL_FULL:
                                         sRet = dDateTime.Value.ToString("U");
                                         break;
-                                    case 16:
+                                    case Column.COL_DATETIME_FORMAT_YEAR_MONTH:
                                         sRet = dDateTime.Value.ToString("y");
                                         break;
-                                    case 17:
+                                    case Column.COL_DATETIME_FORMAT_DOTNET_JAVASCRIPT:
                                         dt = dDateTime.Value;
                                         // A value with no time-zone kind is treated as local, so
                                         // the "zzz" offset in case 18 reflects the local zone.
@@ -4233,7 +4233,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                                         lJsonDate = (dt.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).Ticks / TimeSpan.TicksPerMillisecond;
                                         sRet = string.Format(@"\/Date({0})\/", lJsonDate);
                                         break;
-                                    case 18:
+                                    case Column.COL_DATETIME_FORMAT_DOTNET_JSON:
                                         dt = dDateTime.Value;
                                         if (dt.Kind == DateTimeKind.Unspecified)
                                         {
@@ -4320,19 +4320,19 @@ namespace Obdalia.Int.Platform.FormatMapper
                 {
                     switch (iDataType)
                     {
-                        case 0: //String
+                        case Column.COL_TYPE_STR: //String
                             sRet = sValue;
                             break;
-                        case 1: //Date
+                        case Column.COL_TYPE_DATE: //Date
                             int i, j;
                             string sY, sM, sD;
                             switch (iDataFormat)
                             {
                                 #region formatting
-                                case 3: // MM/DD/YYYY
-                                case 4: // M/D/YYYY
-                                case 7: // MM/DD/YY
-                                case 8: // M/D/YY
+                                case Column.COL_DATE_FORMAT_MM_DD_CCYY: // MM/DD/YYYY
+                                case Column.COL_DATE_FORMAT_M_D_CCYY: // M/D/YYYY
+                                case Column.COL_DATE_FORMAT_MM_DD_YY: // MM/DD/YY
+                                case Column.COL_DATE_FORMAT_M_D_YY: // M/D/YY
                                     try
                                     {
                                         // Month and day are padded to two digits and the parts
@@ -4365,7 +4365,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                                     catch { }
                                     break;
 
-                                case 9: // YYYY-MM-DD
+                                case Column.COL_DATE_FORMAT_ISO8601: // YYYY-MM-DD
                                     try
                                     {
                                         // Each part is left-padded with zeros. Example: "2024-3-7"
@@ -4400,7 +4400,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                                     catch { }
                                     break;
 
-                                case 5: // MMDDYY
+                                case Column.COL_DATE_FORMAT_MMDDYY: // MMDDYY
                                     try
                                     {
                                         // Reorders MMDDYY to YYMMDD. Example: "030724" gives
@@ -4411,7 +4411,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                                     catch { }
                                     break;
 
-                                case 6: // MMDDYYYY
+                                case Column.COL_DATE_FORMAT_MMDDCCYY: // MMDDYYYY
                                     try
                                     {
                                         sRet = sValue.Substring(4, 4) + sValue.Substring(0, 2) + sValue.Substring(2, 2);
@@ -4424,10 +4424,10 @@ namespace Obdalia.Int.Platform.FormatMapper
                                     break;
                             }
                             break;
-                        case 2: //Time
+                        case Column.COL_TYPE_TIME: //Time
                             sRet = sValue;
                             break;
-                        case 3: //Integer
+                        case Column.COL_TYPE_INT: //Integer
                             // Reverses the Integer format by dividing by 10^format. Example:
                             // "1234" with format 2 gives 12.34. A result of 0 becomes "", so zero
                             // and unparsable input both read as empty.
@@ -4435,7 +4435,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                             if (Conversions.StrToFloat(sRet) == 0)
                                 sRet = "";
                             break;
-                        case 8: //Sign
+                        case Column.COL_TYPE_COBOL_REAL: //Sign
                             // The trailing minus written by the Sign format is read here and the
                             // value negated. Example: "125-" with format 1 becomes -12.5.
                             bValue = sValue.EndsWith("-");
@@ -4448,11 +4448,11 @@ namespace Obdalia.Int.Platform.FormatMapper
                             else
                                 sRet = d1.ToString();
                             break;
-                        case 4: //Float
-                        case 5: //Float #0
-                        case 6: //Money
-                        case 7: //Percent
-                        case 9: //Truncate
+                        case Column.COL_TYPE_REAL: //Float
+                        case Column.COL_TYPE_FIXED_DECIMAL: //Float #0
+                        case Column.COL_TYPE_MONEY: //Money
+                        case Column.COL_TYPE_PERCENT: //Percent
+                        case Column.COL_TYPE_TRUNC_REAL: //Truncate
                             sRet = sValue;
                             // A value that converts to 0 is returned empty. Zero is therefore
                             // indistinguishable from missing or non-numeric text for these types.
@@ -4461,7 +4461,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                             else
                                 sRet = sValue;
                             break;
-                        case 12: // Boolean
+                        case Column.COL_TYPE_BOOLEAN: // Boolean
                             try
                             {
                                 // Convert back to Boolean, then to 
@@ -4476,7 +4476,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                             }
                             break;
 
-                        case 11:
+                        case Column.COL_TYPE_DATETIME:
                             try
                             {
                                 // Assume we can directly convert the string to a time.
