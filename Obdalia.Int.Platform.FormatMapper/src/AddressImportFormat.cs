@@ -20,13 +20,13 @@ namespace Obdalia.Int.Platform.FormatMapper
         {
             for (var j = 0; j < Addresses.Count; j++)
             {
-                Addresses.Address[j].Value[9] = GetStrCalcResults(Addresses.Address[j].ParamIndex[9]);
-                Addresses.Address[j].Value[10] = GetStrCalcResults(Addresses.Address[j].ParamIndex[10]);
-                Addresses.Address[j].Value[11] = GetStrCalcResults(Addresses.Address[j].ParamIndex[11]);
-                Addresses.Address[j].Value[12] = GetStrCalcResults(Addresses.Address[j].ParamIndex[12]);
-                Addresses.Address[j].Value[13] = GetStrCalcResults(Addresses.Address[j].ParamIndex[13]);
-                Addresses.Address[j].Value[17] = GetStrCalcResults(Addresses.Address[j].ParamIndex[17]);
-                Addresses.Address[j].Value[18] = GetStrCalcResults(Addresses.Address[j].ParamIndex[18]);
+                Addresses.Address[j].Value[Address.ADDR_LINE1] = GetStrCalcResults(Addresses.Address[j].ParamIndex[Address.ADDR_LINE1]);
+                Addresses.Address[j].Value[Address.ADDR_LINE2] = GetStrCalcResults(Addresses.Address[j].ParamIndex[Address.ADDR_LINE2]);
+                Addresses.Address[j].Value[Address.ADDR_LINE3] = GetStrCalcResults(Addresses.Address[j].ParamIndex[Address.ADDR_LINE3]);
+                Addresses.Address[j].Value[Address.ADDR_LINE4] = GetStrCalcResults(Addresses.Address[j].ParamIndex[Address.ADDR_LINE4]);
+                Addresses.Address[j].Value[Address.ADDR_LINE5] = GetStrCalcResults(Addresses.Address[j].ParamIndex[Address.ADDR_LINE5]);
+                Addresses.Address[j].Value[Address.ADDR_LINE6] = GetStrCalcResults(Addresses.Address[j].ParamIndex[Address.ADDR_LINE6]);
+                Addresses.Address[j].Value[Address.ADDR_LINE7] = GetStrCalcResults(Addresses.Address[j].ParamIndex[Address.ADDR_LINE7]);
                 Addresses.Address[j].ConvertToParameters();
             }
         }

@@ -239,25 +239,25 @@ namespace Obdalia.Int.Platform.FormatMapper
                     switch (iIndex)
                     {
                         case 1:
-                            iAddressIndex = 9;
+                            iAddressIndex = Address.ADDR_LINE1;
                             break;
                         case 2:
-                            iAddressIndex = 10;
+                            iAddressIndex = Address.ADDR_LINE2;
                             break;
                         case 3:
-                            iAddressIndex = 11;
+                            iAddressIndex = Address.ADDR_LINE3;
                             break;
                         case 4:
-                            iAddressIndex = 12;
+                            iAddressIndex = Address.ADDR_LINE4;
                             break;
                         case 5:
-                            iAddressIndex = 13;
+                            iAddressIndex = Address.ADDR_LINE5;
                             break;
                         case 6:
-                            iAddressIndex = 17;
+                            iAddressIndex = Address.ADDR_LINE6;
                             break;
                         case 7:
-                            iAddressIndex = 18;
+                            iAddressIndex = Address.ADDR_LINE7;
                             break;
                         // An eighth or later parameter gets index -1, which is then used directly
                         // as an array index.

@@ -693,7 +693,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                     bAddressSent = false;
                     sRequest = new StringBuilder();
 
-                    for (iParam = 0; iParam < 19; iParam++)
+                    for (iParam = 0; iParam < Address.ADDR_PARAM_COUNT; iParam++)
                     {
                         try
                         {
@@ -711,7 +711,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
                     sRequest.AppendFormat("<{0} Type=\"{1}\">", "RequestAddress", Addresses[iAddress].AddressType);
 
-                    for (iParam = 0; iParam < 19; iParam++)
+                    for (iParam = 0; iParam < Address.ADDR_PARAM_COUNT; iParam++)
                     {
                         // Values 14..18 are sent only for multi-store addresses. The first 14 are
                         // always considered.
@@ -744,7 +744,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                             oXMLDoc.InnerXml = eEvents.Response;
                             XmlNode xnTemp;
 
-                            for (iParam = 0; iParam < 19; iParam++)
+                            for (iParam = 0; iParam < Address.ADDR_PARAM_COUNT; iParam++)
                             {
                                 Addresses[iAddress].Value[iParam] = "";
                                 if ((xnTemp = oXMLDoc.SelectSingleNode($"//{Addresses.ValueName[iParam].Replace(" ", "")}")) != null)

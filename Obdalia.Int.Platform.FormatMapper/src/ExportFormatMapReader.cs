@@ -188,7 +188,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                 // Address parameter slots run from index 0 to 18 inclusive, 19 in all. A missing
                 // index leaves that slot as Address created it, and duplicate Index entries
                 // resolve to the first match.
-                for (i = 0; i <= 18; i++)
+                for (i = 0; i < Address.ADDR_PARAM_COUNT; i++)
                 {
                     if ((xmlnode = addrNode.SelectSingleNode($"AddressParameters/AddressParameter[@Index='{i}']")) != null)
                     {

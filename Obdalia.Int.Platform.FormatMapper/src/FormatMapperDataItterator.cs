@@ -54,7 +54,7 @@ namespace Obdalia.Int.Platform.FormatMapper
             oFormat.osLastItemID = null;
 
             oFormat.oiOrderLoopID = Mapper.TurnaroundOrderLoopID;
-            oFormat.oiTareLoopID = Conversions.StrToInt(Mapper.GetValue(1133));
+            oFormat.oiTareLoopID = Conversions.StrToInt(Mapper.GetValue((int)LoopIdTokens.Tare));
             oFormat.oiPackLoopID = Mapper.TurnaroundPackLoopID;
             oFormat.oiItemLoopID = Mapper.TurnaroundItemLoopID;
 
@@ -162,13 +162,13 @@ namespace Obdalia.Int.Platform.FormatMapper
                 for (i = 0; i < oFormat.Values.Count; i++)
                     oFormat.Values[i].Level = oFormat.GetTokenLoopID(oFormat.Values[i].ID);
 
-                // Destination format and station terms are only recalculated when they have a
+                // The terms description and start date are only recalculated when they have a
                 // parameter slot.
-                if (oFormat.Terms.ParamIndex[9] >= 0)// DestFormat
-                    oFormat.Terms.Value[9] = oFormat.GetStrCalcResults(oFormat.Terms.ParamIndex[9]);
+                if (oFormat.Terms.ParamIndex[Term.TERMS_DESCRIPTION] >= 0)
+                    oFormat.Terms.Value[Term.TERMS_DESCRIPTION] = oFormat.GetStrCalcResults(oFormat.Terms.ParamIndex[Term.TERMS_DESCRIPTION]);
 
-                if (oFormat.Terms.ParamIndex[2] >= 0)//Station
-                    oFormat.Terms.Value[2] = oFormat.GetStrCalcResults(oFormat.Terms.ParamIndex[2]);
+                if (oFormat.Terms.ParamIndex[Term.TERMS_START_DATE] >= 0)
+                    oFormat.Terms.Value[Term.TERMS_START_DATE] = oFormat.GetStrCalcResults(oFormat.Terms.ParamIndex[Term.TERMS_START_DATE]);
 
                 oFormat.Terms.ConvertTerms();
 
@@ -224,8 +224,8 @@ namespace Obdalia.Int.Platform.FormatMapper
 
             // Unlike the row-based path, these terms are recalculated without checking for a
             // parameter slot.
-            oFormat.Terms.Value[9] = oFormat.GetStrCalcResults(oFormat.Terms.ParamIndex[9]);
-            oFormat.Terms.Value[2] = oFormat.GetStrCalcResults(oFormat.Terms.ParamIndex[2]);
+            oFormat.Terms.Value[Term.TERMS_DESCRIPTION] = oFormat.GetStrCalcResults(oFormat.Terms.ParamIndex[Term.TERMS_DESCRIPTION]);
+            oFormat.Terms.Value[Term.TERMS_START_DATE] = oFormat.GetStrCalcResults(oFormat.Terms.ParamIndex[Term.TERMS_START_DATE]);
             oFormat.Terms.ConvertTerms();
 
             OnProcessAddresses(oFormat);
@@ -362,11 +362,11 @@ namespace Obdalia.Int.Platform.FormatMapper
                 for (i = 0; i < oFormat.Values.Count; i++)
                     oFormat.Values[i].Level = oFormat.GetTokenLoopID(oFormat.Values[i].ID);
 
-                if (oFormat.Terms.ParamIndex[9] >= 0)// DestFormat
-                    oFormat.Terms.Value[9] = oFormat.GetStrCalcResults(oFormat.Terms.ParamIndex[9]);
+                if (oFormat.Terms.ParamIndex[Term.TERMS_DESCRIPTION] >= 0)
+                    oFormat.Terms.Value[Term.TERMS_DESCRIPTION] = oFormat.GetStrCalcResults(oFormat.Terms.ParamIndex[Term.TERMS_DESCRIPTION]);
 
-                if (oFormat.Terms.ParamIndex[2] >= 0)//Station
-                    oFormat.Terms.Value[2] = oFormat.GetStrCalcResults(oFormat.Terms.ParamIndex[2]);
+                if (oFormat.Terms.ParamIndex[Term.TERMS_START_DATE] >= 0)
+                    oFormat.Terms.Value[Term.TERMS_START_DATE] = oFormat.GetStrCalcResults(oFormat.Terms.ParamIndex[Term.TERMS_START_DATE]);
 
                 oFormat.Terms.ConvertTerms();
 

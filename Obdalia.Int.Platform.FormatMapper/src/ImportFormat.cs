@@ -1424,7 +1424,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                 oSB.Length = 0;
                 
                 //first get the values and conversions for each address
-                for (v = 0; v < 19; v++)
+                for (v = 0; v < Address.ADDR_PARAM_COUNT; v++)
                 {
                     oFormat.Addresses[c].Value[v] = oFormat.GetStrCalcResults(oFormat.Addresses[c].ParamIndex[v]);
                 }
@@ -1440,14 +1440,14 @@ namespace Obdalia.Int.Platform.FormatMapper
                 {
                     oSB.AppendFormat("<{0} Type=\"{1}\">", "RequestAddress", oFormat.Addresses[c].AddressType);
 
-                    sLastAddrCode = oFormat.Addresses[c].Value[0];
+                    sLastAddrCode = oFormat.Addresses[c].Value[Address.ADDR_CODE];
                     if (!string.IsNullOrEmpty(sLastAddrCode))
                     {
                         bMultiStoreRequired = true;
                         oSB.AppendFormat("<{0}>{1}</{0}>", "Code", TcXml.SerializeElement(sLastAddrCode));
                     }
 
-                    sLastAccountID = oFormat.Addresses[c].Value[14];
+                    sLastAccountID = oFormat.Addresses[c].Value[Address.ADDR_ACCOUNT_CODE];
                     if (!string.IsNullOrEmpty(sLastAccountID))
                     {
                         bMultiStoreRequired = true;
@@ -1472,7 +1472,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                         if (e.Response.Length > 0)
                         {
                             oReplaceValues.InnerXml = e.Response;
-                            for (v = 0; v < 19; v++)
+                            for (v = 0; v < Address.ADDR_PARAM_COUNT; v++)
                             {
                                 // Values from the handler fill only fields that are still empty.
                                 // Values taken from the file are never overwritten. Each field is

@@ -212,7 +212,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                 // Exactly 19 address parameter slots, indices 0 to 18, are looked up. A slot with
                 // no matching element keeps its existing column name and index. The Index
                 // attribute is compared as text, so Index='07' does not match slot 7.
-                for (var parameterIndex = 0; parameterIndex < 19; parameterIndex++)
+                for (var parameterIndex = 0; parameterIndex < Address.ADDR_PARAM_COUNT; parameterIndex++)
                 {
                     // The interpolated string builds an XPath such as
                     // AddressParameters/AddressParameter[@Index='3'].

@@ -440,11 +440,11 @@ namespace Obdalia.Int.Platform.FormatMapper
 		/// <summary>
 		/// Every array holds 19 entries, one per ADDR_ constant, matching ADDR_PARAM_COUNT.
 		/// </summary>
-		protected int[] oRowIndex = new int[19];
+		protected int[] oRowIndex = new int[ADDR_PARAM_COUNT];
 		public string AddressType = "";
-		public int[] ParamIndex = new int[19];
-		public string[] ColName = new string[19];
-		public string[] Value = new string[19];
+		public int[] ParamIndex = new int[ADDR_PARAM_COUNT];
+		public string[] ColName = new string[ADDR_PARAM_COUNT];
+		public string[] Value = new string[ADDR_PARAM_COUNT];
 		public bool ConvertLines;
 		public bool UseMultiStore;
 

@@ -109,8 +109,8 @@ namespace Obdalia.Int.Platform.FormatMapper
 						oWriter.WriteStartElement("Partners");
 						// Value index 0 is written as AccountID and index 2 as Name, the same
 						// columns TransactionHasData checks.
-						WriteXmlValue(oWriter, "AccountID", 0);
-						WriteXmlValue(oWriter, "Name", 2);
+						WriteXmlValue(oWriter, "AccountID", PARTNER_ACCOUNT_ID);
+						WriteXmlValue(oWriter, "Name", PARTNER_SHIPTO_NAME);
 						oWriter.WriteEndElement();
 					}
 				}

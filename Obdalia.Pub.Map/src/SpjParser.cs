@@ -407,7 +407,7 @@ namespace Obdalia.Pub.Map
                 // The range being checked depends on the token version. Legacy profiles check IDs
                 // 500 to 999 and NextGen profiles check 1000 to 1999. Any ID that is not numeric
                 // throws.
-                if (((!_bNextGenTokens && iTokenNumber >= 500) && (iTokenNumber < 1000)) || ((_bNextGenTokens && iTokenNumber >= 1000) && (iTokenNumber < 2000)))
+                if (((!_bNextGenTokens && iTokenNumber >= EppConst.MAPPER_LEGACY_VAR_RANGE_MIN) && (iTokenNumber <= EppConst.MAPPER_LEGACY_VAR_RANGE_MAX)) || ((_bNextGenTokens && iTokenNumber >= EppConst.MAPPER_NEXTGEN_VAR_RANGE_MIN) && (iTokenNumber <= EppConst.MAPPER_NEXTGEN_VAR_RANGE_MAX)))
                 {
                     // A value of "0" means the token is not tied to an element position.
                     if (currentNode.Attributes["ElementPos"].InnerText != "0")

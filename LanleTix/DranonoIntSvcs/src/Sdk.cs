@@ -227,7 +227,7 @@ namespace LanleTix
             TxnEventArgs companyEventArgs = new TxnEventArgs();
             companyEventArgs.TxnEvt = TxnEvent.GetCloudSchedulerIntegration;
             companyEventArgs.SdkInterface = SdkInterfaces.sdkNone; //event handled by framework
-            companyEventArgs.FormatType = 0; //do not need to use the output file type
+            companyEventArgs.FormatType = EnumPublic.FormatTypes.SetNone; //do not need to use the output file type
             companyEventArgs.EventID = txnEventArgs.EventID;
             companyEventArgs.RequestUser = request.EventData.RequestUser;
 
