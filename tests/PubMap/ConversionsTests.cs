@@ -127,24 +127,24 @@ namespace Obdalia.Tests.PubMap
             // Without a year the current year is taken.
             Assert.Equal(new DateTime(year, 3, 7).ToString("d"), Conversions.ReFormatValue(date, "0307"));
             Assert.Equal(new DateTime(year, 3, 7).ToString("d"), Conversions.UnFormatValue(date, "0307"));
-            dateTime.SubType = (SubFormat)8;
+            dateTime.SubType = SubFormat.DateTimeMMDDHHMM;
             Assert.Equal(year + "-03-07T12:30:00", Conversions.ReFormatValue(dateTime, "03071230"));
             Assert.Equal(year + "-03-07T12:30:00", Conversions.UnFormatValue(dateTime, "03071230"));
             // YYMMDDHHMM, as FormatValue writes it.
-            dateTime.SubType = (SubFormat)9;
+            dateTime.SubType = SubFormat.DateTimeYYMMDDHHMM;
             Assert.Equal("2403071230", Conversions.FormatValue(dateTime, "2024-03-07T12:30:00"));
             Assert.Equal("2024-03-07T12:30:00", Conversions.ReFormatValue(dateTime, "2403071230"));
             Assert.Equal("2024-03-25T12:30:00", Conversions.UnFormatValue(dateTime, "2403251230"));
             // CCYYMMDDTHHMM has no offset.
-            dateTime.SubType = (SubFormat)5;
+            dateTime.SubType = SubFormat.DateTimeCCYYMMDDTHHMM;
             Assert.Equal("2024-03-07T12:30:00", Conversions.UnFormatValue(dateTime, "20240307T1230"));
             // The zone sign decides the direction of the offset; the result is in UTC.
-            dateTime.SubType = (SubFormat)3;
+            dateTime.SubType = SubFormat.DateTimeCCYYMMDDHHMMSSZHHMM;
             Assert.Equal("2024-03-07 17:30:00Z", Conversions.UnFormatValue(dateTime, "20240307123000-0500"));
             Assert.Equal("2024-03-07 07:30:00Z", Conversions.UnFormatValue(dateTime, "20240307123000+0500"));
-            dateTime.SubType = (SubFormat)4;
+            dateTime.SubType = SubFormat.DateTimeCCYYMMDDHHMMZHHMM;
             Assert.Equal("2024-03-07 18:00:00Z", Conversions.UnFormatValue(dateTime, "202403071230-0530"));
-            dateTime.SubType = (SubFormat)11;
+            dateTime.SubType = SubFormat.DateTimeYYMMDDHHMMZHHMM;
             Assert.Equal("2024-03-07 17:30:00Z", Conversions.UnFormatValue(dateTime, "2403071230-0500"));
             Assert.Equal("2024-03-07 07:30:00Z", Conversions.UnFormatValue(dateTime, "2403071230+0500"));
         }

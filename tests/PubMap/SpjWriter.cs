@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using Obdalia.Pub.Map;
 
 namespace Obdalia.Tests.PubMap
 {
@@ -65,8 +66,8 @@ namespace Obdalia.Tests.PubMap
         }
 
         public SpjWriter IntProp(string name, int type, int value) { return Str(name).Int(type).Int(value); }
-        public SpjWriter StrProp(string name, string value) { return Str(name).Int(5).Str(value); }
-        public SpjWriter ClassProp(string name, byte[] data) { return Str(name).Int(7).Int(data.Length + 4).Bytes(data); }
+        public SpjWriter StrProp(string name, string value) { return Str(name).Int((int)DelphiPropertyTypes.tkString).Str(value); }
+        public SpjWriter ClassProp(string name, byte[] data) { return Str(name).Int((int)DelphiPropertyTypes.tkClass).Int(data.Length + 4).Bytes(data); }
 
         /// <summary>An SPJ map: a project header and one 810 invoice transaction with all sections, and
         /// with orderMapData a second transaction, an 850 order with those tokens.</summary>
