@@ -4518,10 +4518,10 @@ namespace Obdalia.Int.Platform.FormatMapper
                                             // A two-digit year is placed in the current century.
                                             // Example: in any year from 2000 to 2099, "240307"
                                             // becomes 2024-03-07.
-                                            int heldover = DateTime.Now.Year;
-                                            heldover = heldover - (heldover % 100);
+                                            int iCenturyStart = DateTime.Now.Year;
+                                            iCenturyStart = iCenturyStart - (iCenturyStart % 100);
                                             // Convert to .net date format
-                                            dDate = new DateTime(heldover + year, month, day, 0, 0, 0, DateTimeKind.Local);
+                                            dDate = new DateTime(iCenturyStart + year, month, day, 0, 0, 0, DateTimeKind.Local);
                                             sRet = dDate.ToString("yyyy-MM-ddTHH:mm:sszzz");
                                         }
                                     }

@@ -133,28 +133,28 @@ namespace Obdalia.Int.Platform.FormatMapper
                 oFormat._loopMgr = new LoopManager(Mapper, oFormat);
                 for (int j = SOT; j <= EOT; j++)
                 {
-                    var owr = oFormat.Owner.oFile[j];
-                    if (oFormat.ProcessNestedLoops && owr.TransactionIndex != oFormat.Owner.oFile.TransIndex)
+                    var fileRow = oFormat.Owner.oFile[j];
+                    if (oFormat.ProcessNestedLoops && fileRow.TransactionIndex != oFormat.Owner.oFile.TransIndex)
                         continue;  //skip if not a member of the current transaction
-                    var oId = owr.FormatRowIndex;
-                    if (oId < 0) continue;
+                    var iFormatRowIndex = fileRow.FormatRowIndex;
+                    if (iFormatRowIndex < 0) continue;
 
-                    if (oFormat.Rows[oId].RowType == RowTypes.Child || oFormat.Rows[oId].ChildOf != -1)
+                    if (oFormat.Rows[iFormatRowIndex].RowType == RowTypes.Child || oFormat.Rows[iFormatRowIndex].ChildOf != -1)
                     {
-                        if (oFormat.ParentRowIsMapped(oId))
+                        if (oFormat.ParentRowIsMapped(iFormatRowIndex))
                         {
                             // Child rows of a mapped parent just record their file row and are
                             // read together with that parent.
-                            oFormat.Rows[oId].CurrentFileRow = j;
+                            oFormat.Rows[iFormatRowIndex].CurrentFileRow = j;
                             continue;
                         }
                     }
-                    switch (oFormat.Rows[oId].RowType)
+                    switch (oFormat.Rows[iFormatRowIndex].RowType)
                     {
                         case RowTypes.StartOfTransaction:
                         case RowTypes.EndOfTransaction:
                         case RowTypes.SubHeader:
-                            oFormat.Rows[oId].CurrentFileRow = j;
+                            oFormat.Rows[iFormatRowIndex].CurrentFileRow = j;
                             break;
                     }
                 }
@@ -309,7 +309,7 @@ namespace Obdalia.Int.Platform.FormatMapper
         public bool UpdateTransaction_RB(int iIndex, ITokenMapper Mapper)
         {
             int i, j, SOT, EOT, l;
-            Row owr;
+            Row fileRow;
             Columns oFmt;
             bool retVal = false;
 
@@ -342,19 +342,19 @@ namespace Obdalia.Int.Platform.FormatMapper
                 oFormat._loopMgr = new LoopManager(Mapper, oFormat);
                 for (int p = SOT; p <= EOT; p++)
                 {
-                    owr = oFormat.Owner.oFile[p];
-                    if (!oFormat.bProcessNestedLoops || owr.TransactionIndex == oFormat.Owner.oFile.TransIndex)
+                    fileRow = oFormat.Owner.oFile[p];
+                    if (!oFormat.bProcessNestedLoops || fileRow.TransactionIndex == oFormat.Owner.oFile.TransIndex)
                     {
-                        if (owr.FormatRowIndex >= 0)
+                        if (fileRow.FormatRowIndex >= 0)
                         {
                             // Here only rows typed Child record their file row; rows that are just
                             // ChildOf another row do not.
-                            if ((oFormat.Rows[owr.FormatRowIndex].RowType == RowTypes.Child && oFormat.ParentRowIsMapped(owr.FormatRowIndex)))
-                                oFormat.Rows[owr.FormatRowIndex].CurrentFileRow = p;
-                            else if ((oFormat.Rows[owr.FormatRowIndex].RowType == RowTypes.StartOfTransaction) ||
-                                      (oFormat.Rows[owr.FormatRowIndex].RowType == RowTypes.EndOfTransaction) ||
-                                      (oFormat.Rows[owr.FormatRowIndex].RowType == RowTypes.SubHeader))
-                                oFormat.Rows[owr.FormatRowIndex].CurrentFileRow = p;
+                            if ((oFormat.Rows[fileRow.FormatRowIndex].RowType == RowTypes.Child && oFormat.ParentRowIsMapped(fileRow.FormatRowIndex)))
+                                oFormat.Rows[fileRow.FormatRowIndex].CurrentFileRow = p;
+                            else if ((oFormat.Rows[fileRow.FormatRowIndex].RowType == RowTypes.StartOfTransaction) ||
+                                      (oFormat.Rows[fileRow.FormatRowIndex].RowType == RowTypes.EndOfTransaction) ||
+                                      (oFormat.Rows[fileRow.FormatRowIndex].RowType == RowTypes.SubHeader))
+                                oFormat.Rows[fileRow.FormatRowIndex].CurrentFileRow = p;
                         }
                     }
                 }
@@ -502,7 +502,7 @@ namespace Obdalia.Int.Platform.FormatMapper
         {
             int j, CurRow, l;
             bool bRowLoaded;
-            Row owr;
+            Row fileRow;
             Columns oFmt;
             bool retVal = false;
 
@@ -512,23 +512,23 @@ namespace Obdalia.Int.Platform.FormatMapper
             bRowLoaded = false;
             for (CurRow = tSOT; CurRow <= tEOT; CurRow++)
             {
-                owr = oFormat.Owner.oFile[CurRow];
+                fileRow = oFormat.Owner.oFile[CurRow];
 
-                if (owr.FormatRowIndex < 0) continue;
+                if (fileRow.FormatRowIndex < 0) continue;
 
                 if (bRowLoaded)
                 {
-                    if (oFormat.Rows[owr.FormatRowIndex].RowType == RowTypes.Child)
+                    if (oFormat.Rows[fileRow.FormatRowIndex].RowType == RowTypes.Child)
                     {
                         // Child rows whose parent is not mapped are dropped.
-                        if (!oFormat.ParentRowIsMapped(owr.FormatRowIndex)) continue;
-                        oFormat.Rows[owr.FormatRowIndex].CurrentFileRow = CurRow;
+                        if (!oFormat.ParentRowIsMapped(fileRow.FormatRowIndex)) continue;
+                        oFormat.Rows[fileRow.FormatRowIndex].CurrentFileRow = CurRow;
                         continue;
                     }
 
-                    if (oFormat.Rows[owr.FormatRowIndex].RowType == RowTypes.SubLoop)
+                    if (oFormat.Rows[fileRow.FormatRowIndex].RowType == RowTypes.SubLoop)
                     {
-                        oFormat.Rows[owr.FormatRowIndex].CurrentFileRow = CurRow;
+                        oFormat.Rows[fileRow.FormatRowIndex].CurrentFileRow = CurRow;
                         continue;
                     }
 
@@ -542,18 +542,18 @@ namespace Obdalia.Int.Platform.FormatMapper
                     bRowLoaded = false;
                 }
 
-                oFmt = oFormat.Rows[owr.FormatRowIndex];
+                oFmt = oFormat.Rows[fileRow.FormatRowIndex];
                 // A loop row clears rows recorded for the previous instance before recording its
                 // own.
                 if (oFmt.RowType == RowTypes.Loop)
                 {
-                    oFormat.ResetSiblingRows(owr.FormatRowIndex);
-                    oFormat.ResetSubRows(owr.FormatRowIndex);
-                    oFormat.ResetChildRows(owr.FormatRowIndex);
-                    oFormat.Rows[owr.FormatRowIndex].CurrentFileRow = CurRow;
+                    oFormat.ResetSiblingRows(fileRow.FormatRowIndex);
+                    oFormat.ResetSubRows(fileRow.FormatRowIndex);
+                    oFormat.ResetChildRows(fileRow.FormatRowIndex);
+                    oFormat.Rows[fileRow.FormatRowIndex].CurrentFileRow = CurRow;
                     iMapLoopId = oFmt.LoopID;
                     iRowLoopId = iMapLoopId;
-                    j = owr.FormatRowIndex;
+                    j = fileRow.FormatRowIndex;
                     //Support for -99999 & update mode
                     while (iRowLoopId == -99999)
                     {
@@ -576,17 +576,17 @@ namespace Obdalia.Int.Platform.FormatMapper
                     // start a new group.
                     for (l = CurRow; l <= tEOT && j >= 0; l++)
                     {
-                        owr = oFormat.Owner.oFile[l];
-                        if (owr.FormatRowIndex >= 0 && oFormat.Rows[owr.FormatRowIndex].RowType == RowTypes.Loop)
+                        fileRow = oFormat.Owner.oFile[l];
+                        if (fileRow.FormatRowIndex >= 0 && oFormat.Rows[fileRow.FormatRowIndex].RowType == RowTypes.Loop)
                         {
-                            if (owr.FormatRowIndex > j)
+                            if (fileRow.FormatRowIndex > j)
                             {
-                                if (oFmt.ChildOf != -1 && oFmt.ChildOf == oFormat.Rows[owr.FormatRowIndex].ChildOf)
+                                if (oFmt.ChildOf != -1 && oFmt.ChildOf == oFormat.Rows[fileRow.FormatRowIndex].ChildOf)
                                     j = -1;
                                 else
                                 {
-                                    oFormat.Rows[owr.FormatRowIndex].CurrentFileRow = l;
-                                    j = owr.FormatRowIndex;
+                                    oFormat.Rows[fileRow.FormatRowIndex].CurrentFileRow = l;
+                                    j = fileRow.FormatRowIndex;
                                 }
                             }
                             else
@@ -598,7 +598,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
                     bRowLoaded = true;
                 }
-                else if ((oFormat.Rows[owr.FormatRowIndex].RowType == RowTypes.StartOfTransaction))
+                else if ((oFormat.Rows[fileRow.FormatRowIndex].RowType == RowTypes.StartOfTransaction))
                 {
                     oFormat.SetLinkMapper(false);
                 }
@@ -678,39 +678,39 @@ namespace Obdalia.Int.Platform.FormatMapper
 
             for (var CurRow = tSOT; CurRow <= tEOT; CurRow++)
             {
-                var owr = oFormat.Owner.oFile[CurRow];
-                if ((owr.TransactionIndex == oFormat.Owner.oFile.TransIndex) && (owr.FormatRowIndex >= 0))
+                var fileRow = oFormat.Owner.oFile[CurRow];
+                if ((fileRow.TransactionIndex == oFormat.Owner.oFile.TransIndex) && (fileRow.FormatRowIndex >= 0))
                 {
-                    if (oFormat.Rows[owr.FormatRowIndex].RowType == RowTypes.Loop)
+                    if (oFormat.Rows[fileRow.FormatRowIndex].RowType == RowTypes.Loop)
                     {
-                        if (!loopKeyRowStack.Contains(oFormat.Rows[owr.FormatRowIndex]) &&
-                            oFormat.Rows[owr.FormatRowIndex].LoopID == parentLoop.Id &&
-                            owr.FormatRowIndex != ParentFileRow.FormatRowIndex)
+                        if (!loopKeyRowStack.Contains(oFormat.Rows[fileRow.FormatRowIndex]) &&
+                            oFormat.Rows[fileRow.FormatRowIndex].LoopID == parentLoop.Id &&
+                            fileRow.FormatRowIndex != ParentFileRow.FormatRowIndex)
                         {
                             bFoundLoop = true;
-                            oFormat.Rows[owr.FormatRowIndex].CurrentFileRow = CurRow;
-                            oFormat.ResetSiblingRows(owr.FormatRowIndex);
-                            oFormat.ResetSubRows(owr.FormatRowIndex);
-                            oFormat.ResetChildRows(owr.FormatRowIndex);
+                            oFormat.Rows[fileRow.FormatRowIndex].CurrentFileRow = CurRow;
+                            oFormat.ResetSiblingRows(fileRow.FormatRowIndex);
+                            oFormat.ResetSubRows(fileRow.FormatRowIndex);
+                            oFormat.ResetChildRows(fileRow.FormatRowIndex);
 
-                            if (oFormat.Rows[owr.FormatRowIndex].LoopIDToken == 1130) // Ship__Loop
+                            if (oFormat.Rows[fileRow.FormatRowIndex].LoopIDToken == 1130) // Ship__Loop
                                 oFormat.SetLinkMapper(false);
 
                             // A row is processed only when its loop key matches the parent row's.
-                            if (oFormat.CheckLoopKey(ParentFileRow, owr))
+                            if (oFormat.CheckLoopKey(ParentFileRow, fileRow))
                             {
                                 oFormat.LinkSubLoopRows(CurRow);
                                 oFormat.LinkChildRows(CurRow);
                                 // Same-loop rows recurse without adding an instance, so they fill
                                 // the one already open.
-                                retVal |= ProcessLoopRow(owr, parentLoop, UpdateMode, false);
+                                retVal |= ProcessLoopRow(fileRow, parentLoop, UpdateMode, false);
                             }
                         }
                     }
                     else
                     {
-                        Format.Log.TraceInformation(string.Format("FileRow {0} is not a loop", owr.FileIndex));
-                        if ((oFormat.Rows[owr.FormatRowIndex].RowType == RowTypes.StartOfTransaction))
+                        Format.Log.TraceInformation(string.Format("FileRow {0} is not a loop", fileRow.FileIndex));
+                        if ((oFormat.Rows[fileRow.FormatRowIndex].RowType == RowTypes.StartOfTransaction))
                             oFormat.SetLinkMapper(false);
                     }
                 }
@@ -731,32 +731,32 @@ namespace Obdalia.Int.Platform.FormatMapper
 
                     for (var x = tSOT; x <= tEOT; x++)
                     {
-                        var owr = oFormat.Owner.oFile[x];
-                        if ((owr.TransactionIndex == oFormat.Owner.oFile.TransIndex) && (owr.FormatRowIndex >= 0))
+                        var fileRow = oFormat.Owner.oFile[x];
+                        if ((fileRow.TransactionIndex == oFormat.Owner.oFile.TransIndex) && (fileRow.FormatRowIndex >= 0))
                         {
-                            if (oFormat.Rows[owr.FormatRowIndex].RowType == RowTypes.Loop)
+                            if (oFormat.Rows[fileRow.FormatRowIndex].RowType == RowTypes.Loop)
                             {
-                                if (!loopKeyRowStack.Contains(oFormat.Rows[owr.FormatRowIndex]) &&
-                                    oFormat.Rows[owr.FormatRowIndex].LoopID == theLoop.Id)
+                                if (!loopKeyRowStack.Contains(oFormat.Rows[fileRow.FormatRowIndex]) &&
+                                    oFormat.Rows[fileRow.FormatRowIndex].LoopID == theLoop.Id)
                                 {
                                     bFoundLoop = true;
-                                    oFormat.Rows[owr.FormatRowIndex].CurrentFileRow = x;
-                                    oFormat.ResetSiblingRows(owr.FormatRowIndex);
-                                    oFormat.ResetSubRows(owr.FormatRowIndex);
-                                    oFormat.ResetChildRows(owr.FormatRowIndex);
-                                    if (oFormat.Rows[owr.FormatRowIndex].LoopIDToken == 1130) // Ship__Loop
+                                    oFormat.Rows[fileRow.FormatRowIndex].CurrentFileRow = x;
+                                    oFormat.ResetSiblingRows(fileRow.FormatRowIndex);
+                                    oFormat.ResetSubRows(fileRow.FormatRowIndex);
+                                    oFormat.ResetChildRows(fileRow.FormatRowIndex);
+                                    if (oFormat.Rows[fileRow.FormatRowIndex].LoopIDToken == 1130) // Ship__Loop
                                         oFormat.SetLinkMapper(false);
-                                    if (oFormat.CheckLoopKey(ParentFileRow, owr))
+                                    if (oFormat.CheckLoopKey(ParentFileRow, fileRow))
                                     {
                                         oFormat.LinkSubLoopRows(x);
                                         oFormat.LinkChildRows(x);
                                         // Rows of a sub-loop open a new instance of that loop
                                         // before filling.
-                                        retVal |= ProcessLoopRow(owr, theLoop, UpdateMode, true);
+                                        retVal |= ProcessLoopRow(fileRow, theLoop, UpdateMode, true);
                                     }
                                 }
                             }
-                            else if ((oFormat.Rows[owr.FormatRowIndex].RowType == RowTypes.StartOfTransaction))
+                            else if ((oFormat.Rows[fileRow.FormatRowIndex].RowType == RowTypes.StartOfTransaction))
                                 oFormat.SetLinkMapper(false);
                         }
                     }

@@ -111,7 +111,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                 int iIdx;
                 string sStr2;
                 bool bStarted;
-                bool bDone, bDone3;
+                bool bDone, bSlashFound;
 
 
                 if (sStr.ToUpper().Contains("PROX"))
@@ -167,14 +167,14 @@ namespace Obdalia.Int.Platform.FormatMapper
                     if ((iIdx > 0) && (sStr[iIdx - 1] >= '0') && (sStr[iIdx - 1] <= '9'))
                     {
                         bDone = false;
-                        bDone3 = false;
+                        bSlashFound = false;
                         iIdx--;
                         while (iIdx >= 0)
                         {
-                            if (!bDone3)
+                            if (!bSlashFound)
                             {
                                 if (sStr[iIdx] == '/')
-                                    bDone3 = true;
+                                    bSlashFound = true;
                                 else if (sStr[iIdx] == ' ')
                                     break;
                                 sStr2 = sStr[iIdx].ToString() + sStr2;
