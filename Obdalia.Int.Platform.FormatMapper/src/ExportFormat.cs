@@ -802,15 +802,15 @@ namespace Obdalia.Int.Platform.FormatMapper
 
             if (loopToHandleId == -1)
             {
-                loopId = Mapper.LoopIndex[100];
-                int iTotalLoop = Mapper.LoopCount[100];
+                loopId = Mapper.LoopIndex[(int)LoopLevel.Item];
+                int iTotalLoop = Mapper.LoopCount[(int)LoopLevel.Item];
                 for (int i = 0; i < iTotalLoop; i++)
                 {
-                    Mapper.LoopIndex[100] = i;
+                    Mapper.LoopIndex[(int)LoopLevel.Item] = i;
                     dRetVal += GetNumCalcResults(iParamIndex1);
                 }
 
-                Mapper.LoopIndex[100] = loopId;
+                Mapper.LoopIndex[(int)LoopLevel.Item] = loopId;
             }
             else
             {
@@ -942,15 +942,15 @@ namespace Obdalia.Int.Platform.FormatMapper
 
                 if (loopToHandleId == -1)
                 {
-                    loopId = Mapper.LoopIndex[100];
-                    Count = Mapper.LoopCount[100];
+                    loopId = Mapper.LoopIndex[(int)LoopLevel.Item];
+                    Count = Mapper.LoopCount[(int)LoopLevel.Item];
                     for (Index = 0; Index < Count; Index++)
                     {
-                        Mapper.LoopIndex[100] = Index;
+                        Mapper.LoopIndex[(int)LoopLevel.Item] = Index;
                         sRetVal += GetStrCalcResults(iParamIndex1);
                     }
 
-                    Mapper.LoopIndex[100] = loopId;
+                    Mapper.LoopIndex[(int)LoopLevel.Item] = loopId;
                     return sRetVal;
                 }
                 else
@@ -1070,7 +1070,7 @@ namespace Obdalia.Int.Platform.FormatMapper
         /// </summary>
         public override string GetRowCount()
         {
-            var iRetVal = Mapper.LoopCount[100];
+            var iRetVal = Mapper.LoopCount[(int)LoopLevel.Item];
 
             for (int i = 0; i < ConvertHeaders.Count; i++)
             {
@@ -1531,7 +1531,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
                 if (Owner.LoopID <= 0)
                 {
-                    Owner.LoopID = 101;
+                    Owner.LoopID = (int)LoopLevel.Pack;
                 }
 
                 loopInfo = Mapper.FindLoop(Owner.LoopID);
@@ -1552,13 +1552,13 @@ namespace Obdalia.Int.Platform.FormatMapper
 
                 if (loopInfo == null)
                 {
-                    Owner.LoopID = 101;
+                    Owner.LoopID = (int)LoopLevel.Pack;
                     loopInfo = Mapper.FindLoop(Owner.LoopID);
                 }
 
                 if (loopInfo == null)
                 {
-                    Owner.LoopID = 100;
+                    Owner.LoopID = (int)LoopLevel.Item;
                     loopInfo = Mapper.FindLoop(Owner.LoopID);
                 }
             }
@@ -1568,7 +1568,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
                 if (Owner.LoopID <= 0)
                 {
-                    Owner.LoopID = 100;
+                    Owner.LoopID = (int)LoopLevel.Item;
                 }
 
                 loopInfo = Mapper.FindLoop(Owner.LoopID);
@@ -2123,7 +2123,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                         bool bTranslated;
                         if (ItemLoopID <= 0)
                         {
-                            ItemLoopID = 100;
+                            ItemLoopID = (int)LoopLevel.Item;
                         }
 
                         OrderCount = Mapper.LoopCount[OrderLoopID];
@@ -2184,7 +2184,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
                         if (ItemLoopID <= 0)
                         {
-                            ItemLoopID = 100;
+                            ItemLoopID = (int)LoopLevel.Item;
                         }
 
                         ItemCount = Mapper.LoopCount[ItemLoopID];

@@ -288,7 +288,7 @@ namespace Obdalia.Int.Platform.FormatMapper
             {
                 if (FormatType == FormatType.ColumnBased)
                 {
-                    if (ltable.Id == 100)
+                    if (ltable.Id == (int)LoopLevel.Item)
                     {
                         return ltable.Id;
                     }

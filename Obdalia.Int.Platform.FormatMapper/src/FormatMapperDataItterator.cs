@@ -60,7 +60,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
             // A missing or invalid item loop ID falls back to loop 100.
             if (oFormat.oiItemLoopID <= 0)
-                oFormat.oiItemLoopID = 100;
+                oFormat.oiItemLoopID = (int)LoopLevel.Item;
             // Negative order loop IDs are clamped to zero.
             if (oFormat.oiOrderLoopID <= 0) oFormat.oiOrderLoopID = 0;
             switch (oFormat.FormatType)
@@ -275,7 +275,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
             oFormat.oiItemLoopID = Mapper.TurnaroundItemLoopID;
             // As when reading, a missing item loop ID falls back to 100.
-            if (oFormat.oiItemLoopID <= 0) oFormat.oiItemLoopID = 100;
+            if (oFormat.oiItemLoopID <= 0) oFormat.oiItemLoopID = (int)LoopLevel.Item;
             oFormat.DocIDLevel = oFormat.GetTokenLoopID(oFormat.DocIDToken);
             oFormat.RowIDLevel = oFormat.GetTokenLoopID(oFormat.RowIDToken);
 
@@ -429,7 +429,7 @@ namespace Obdalia.Int.Platform.FormatMapper
             for (int tRow = iTranStartRow; tRow <= iTranEndRow; tRow++)
             {
                 oFormat.Columns.CurrentFileRow = tRow;
-                bRetVal |= OnUpdateValuesAndConversionItems(oFormat, 100, 100);
+                bRetVal |= OnUpdateValuesAndConversionItems(oFormat, (int)LoopLevel.Item, (int)LoopLevel.Item);
             }
 
             return bRetVal;
@@ -454,7 +454,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
                 if (oFormat.Owner.oFile.Row[j].Processed) continue;
                 // Rows claimed by the item conversion handler are skipped here.
-                if (OnConvertItem(oFormat, 100, false, false)) continue;
+                if (OnConvertItem(oFormat, (int)LoopLevel.Item, false, false)) continue;
                 thisLoopKeyValues = oFormat.BuildLoopKeyList_CB(j);
 
                 foreach (ILoopTableEntry loop in oFormat.Mapper.Loops)
@@ -490,7 +490,7 @@ namespace Obdalia.Int.Platform.FormatMapper
             {
                 if (oFormat.Owner.oFile.Row[j].Processed) continue;
                 oFormat.Columns.CurrentFileRow = j;
-                OnFillValuesAndConversionItems(oFormat, 100, 100);
+                OnFillValuesAndConversionItems(oFormat, (int)LoopLevel.Item, (int)LoopLevel.Item);
             }
         }
 

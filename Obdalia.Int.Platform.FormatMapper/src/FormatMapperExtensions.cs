@@ -438,7 +438,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                     case LoopIdTokens.Item:
                         // Item loops default to id 100 unless the mapper supplies a numeric id for
                         // the token.
-                        oColumn.LoopId = 100;
+                        oColumn.LoopId = (int)LoopLevel.Item;
 
                         if (oFormat.Mapper != null && int.TryParse(oFormat.Mapper.Value[(int)oColumn.LoopIdToken], out iLoopId))
                         {

@@ -62,7 +62,7 @@ namespace Obdalia.Int.Platform.FormatMapper
         private string sConfiguration = "";
         public string MainFileName = "";
         public string DetailFileName = "";
-        public int LoopID = 100;
+        public int LoopID = (int)LoopLevel.Item;
         public string SecondFileName = "";
         public string IntegratedDocID = string.Empty;
         public bool EnableSequencing;
