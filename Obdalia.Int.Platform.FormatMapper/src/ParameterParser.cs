@@ -412,7 +412,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                         "", sFuncName, sFuncStr), true);
                 }
 
-                if (((int)this.Params[this.Params[iMyParamIdx].ParamIndex2].ParamType != 0 ||
+                if ((this.Params[this.Params[iMyParamIdx].ParamIndex2].ParamType != ParameterTypes.Constant ||
                         (this.Params[this.Params[iMyParamIdx].ParamIndex2].StrValue != "=" &&
                         this.Params[this.Params[iMyParamIdx].ParamIndex2].StrValue != "<>" &&
                         this.Params[this.Params[iMyParamIdx].ParamIndex2].StrValue != "<=" &&
@@ -447,7 +447,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                             "", sFuncName, sFuncStr), true);
                     }
 
-                    if (((int)this.Params[this.Params[iMyParamIdx].ParamIndex[idx + 1]].ParamType != 0 ||
+                    if ((this.Params[this.Params[iMyParamIdx].ParamIndex[idx + 1]].ParamType != ParameterTypes.Constant ||
                             (this.Params[this.Params[iMyParamIdx].ParamIndex[idx + 1]].StrValue != "=" &&
                             this.Params[this.Params[iMyParamIdx].ParamIndex[idx + 1]].StrValue != "<>" &&
                             this.Params[this.Params[iMyParamIdx].ParamIndex[idx + 1]].StrValue != "<=" &&
