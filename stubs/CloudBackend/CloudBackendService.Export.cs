@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
+using Obdalia.Int.Pub.Common;
 using Obdalia.Int.Pub.Common.DataObjects;
 using Obdalia.Int.Pub.Common.DataObjects.dsoExportData;
 using Obdalia.Int.Pub.Common.DataObjects.dsoPartnerCounters;
@@ -116,12 +117,12 @@ namespace Obdalia.Stubs.CloudBackend
 				string detail = string.Join("\r\n", file.Select(e => (string)e.Element("Detail")).Where(d => !string.IsNullOrEmpty(d)));
 				if (ship)
 				{
-					export.ShippingExportData.Add(new droShippingExportData { IntegrationType = framework ? 1 : 0, BspCompanyID = iCompanyID, FileGuid = guid,
+					export.ShippingExportData.Add(new droShippingExportData { IntegrationType = framework ? (int)EnumIntegration.enumPlatform.ICS : 0, BspCompanyID = iCompanyID, FileGuid = guid,
 						MainData = main, DetailData = detail, ExportFileName = (string)first.Attribute("ExportFileName"), ExportFileExt = (string)first.Attribute("ExportFileExt") });
 				}
 				else
 				{
-					export.ExportData.Add(new droExportData { IntegrationType = framework ? 1 : 0, BspCompanyID = iCompanyID, BspPlugInID = (int?)first.Attribute("BspPlugInID") ?? 0,
+					export.ExportData.Add(new droExportData { IntegrationType = framework ? (int)IntegrationType.FrameworkExportFacility : 0, BspCompanyID = iCompanyID, BspPlugInID = (int?)first.Attribute("BspPlugInID") ?? 0,
 						FileGuid = guid, MainData = main, DetailData = detail, ExportFileName = (string)first.Attribute("ExportFileName"), ExportFileExt = (string)first.Attribute("ExportFileExt"),
 						UseUniqueExportFileName = (bool?)first.Attribute("UseUniqueExportFileName") ?? false,
 						FrameworkConfig = companies.BspCompanys.Rows.Where(c => c.BspCompanyID == iCompanyID).Select(c => c.FrameworkConfig).FirstOrDefault() });
