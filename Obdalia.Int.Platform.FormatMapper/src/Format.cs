@@ -3711,16 +3711,12 @@ namespace Obdalia.Int.Platform.FormatMapper
         {
             // Loop positions are compared from the outermost level down. The innermost level is
             // always excluded, and AtParent also excludes the level above it.
-            for (var i = 0; i < loopInfos.Count - (AtParent ? 2 : 1); i++)
-            {
-                if (Mapper.GetLoopIndex(loopInfos[i].Id) != loopIndexes[i])
-                {
-                    return false;
-                }
-            }
-            return true;
+            return AtLoopLevel(loopInfos, loopIndexes, loopInfos.Count - (AtParent ? 3 : 2));
         }
 
+        /// <summary>
+        /// True when every loop from the outermost down to Level stands at its saved position.
+        /// </summary>
         private bool AtLoopLevel(List<Obdalia.Pub.Map.ILoopTableEntry> loopInfos, List<int> loopIndexes, int Level)
         {
             for (var i = 0; i <= Level; i++)
