@@ -740,7 +740,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 				// separators; a shorter remainder throws and surfaces as a FormatMapperException.
 				Value[ADDR_STATE] = sLine.Substring(j, 2);
 				// Move position past the state
-				j += 3;
+				j += 2;
 				// Skip any spaces, commas
 				for (; j < iLength && (sLine[j] == ' ' || sLine[j] == ','); ++j) ;
 
@@ -802,7 +802,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 				// and no country came from the following line.
 				if (j + 4 <= iLength)
 				{
-					for (; sLine.Substring(j, 1) == " " || sLine.Substring(j, 1) == ","; ++j) ;
+					for (; j < iLength && (sLine[j] == ' ' || sLine[j] == ','); ++j) ;
 					if (Value[ADDR_COUNTRY] == "")
 						Value[ADDR_COUNTRY] = sLine.Substring(j, iLength - j).Trim();
 				}

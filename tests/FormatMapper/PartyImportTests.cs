@@ -34,15 +34,22 @@ namespace Obdalia.Tests.FormatMapper
             AddressImportFormats lines = new AddressImportFormats();
             lines.AddFormat(MapData.Header.Replace("</Values>\n    </PartnerFormat>", "</Values><Addresses><Address AddressType=\"ST\" ConvertLines=\"True\" UseMultiStore=\"False\"><AddressParameters>"
                 + "<AddressParameter ColName=\"[R:2.2]\" ParamIndex=\"0\"/><AddressParameter ColName=\"[R:2.4]\" ParamIndex=\"0\"/></AddressParameters></Address></Addresses></PartnerFormat>"));
-            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xml");
-            System.IO.File.WriteAllText(file, MapData.Text(MapData.Test("accounting/customers.xml")).Replace("Springfield", "AUSTIN, TX 78750-1234").Replace("Shelbyville", "OTTAWA, ON K1A 0B1"));
-            lines.ReadFile(file);
-            Address address = lines[0].Addresses[0];
-            Assert.Equal(new[] { "AUSTIN TX 78750-1234", "OTTAWA ON K1A 0B1" }, new[] { 0, 1 }.Select(i =>
+            Func<string, string, string[]> read = (first, second) =>
             {
-                lines.SetPartnerIndex(i);
-                return string.Join(" ", address.Value[Address.ADDR_CITY], address.Value[Address.ADDR_STATE], address.Value[Address.ADDR_ZIP], address.Value[Address.ADDR_COUNTRY]).Trim();
-            }));
+                string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xml");
+                System.IO.File.WriteAllText(file, MapData.Text(MapData.Test("accounting/customers.xml")).Replace("Springfield", first).Replace("Shelbyville", second));
+                lines.ReadFile(file);
+                Address address = lines[0].Addresses[0];
+                return new[] { 0, 1 }.Select(i =>
+                {
+                    lines.SetPartnerIndex(i);
+                    return string.Join(" ", address.Value[Address.ADDR_CITY], address.Value[Address.ADDR_STATE], address.Value[Address.ADDR_ZIP], address.Value[Address.ADDR_COUNTRY]).Trim();
+                }).ToArray();
+            };
+            Assert.Equal(new[] { "AUSTIN TX 78750-1234", "OTTAWA ON K1A 0B1" }, read("AUSTIN, TX 78750-1234", "OTTAWA, ON K1A 0B1"));
+            // A zip right after the state, none at all, or one followed by spaces.
+            Assert.Equal(new[] { "AUSTIN TX 78750", "AUSTIN TX" }, read("AUSTIN, TX78750", "AUSTIN, TX"));
+            Assert.Equal(new[] { "AUSTIN TX 78750", "AUSTIN TX 78750" }, read("AUSTIN, TX 78750    ", "AUSTIN, TX 78750,,,,"));
         }
 
         [Fact]
