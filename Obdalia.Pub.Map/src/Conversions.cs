@@ -289,9 +289,8 @@ namespace Obdalia.Pub.Map
                 {
                     myCulture.NumberFormat.CurrencyDecimalDigits = iMinDecimalPlaces;
                 }
-                // The input is parsed with the current culture, while the output below is
-                // formatted with the US clone, so the two may read separators differently.
-                double conValue = double.Parse(sValue, NumberStyles.Any);
+                // The input is parsed and the output formatted with the same US clone.
+                double conValue = double.Parse(sValue, NumberStyles.Any, myCulture);
                 return conValue.ToString("c", myCulture);
             }
             catch (TokenMapperException tmpEx)
@@ -1670,11 +1669,11 @@ namespace Obdalia.Pub.Map
                             break;
                         case DataFormat.Integer:
                         case DataFormat.MoneyInteger:
-                            // The value is scaled up by 10 to the power of the subtype before it
-                            // is written. Worked example: "123.45" with a subtype of 2 gives
-                            // 12345. UnFormatValue applies the inverse division.
+                            // The value is scaled up by 10 to the power of the subtype and rounded
+                            // to a whole number before it is written. Worked example: "123.45" with
+                            // a subtype of 2 gives 12345. UnFormatValue applies the inverse division.
                             dbl = StrToFloat(sValue) * Math.Pow(10, (int)tokenInfo.SubType);
-                            sToken = dbl.ToString();
+                            sToken = FormatFloat(dbl, 0, '0');
                             break;
                         case DataFormat.N2:
                             // The implied two decimals are removed by multiplying by 100. Worked

@@ -50,6 +50,9 @@ namespace Obdalia.Tests.PubMap
         {
             Assert.Equal("$7.13", Conversions.StrToMoney("7.125", 0));
             Assert.Throws<TokenMapperException>(() => Conversions.StrToMoney("seven", 2));
+            // The amount is read in US notation whatever the current culture.
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            Assert.Equal("$12.500", Conversions.StrToMoney("12.5", 3));
         }
 
         [Fact]
@@ -105,6 +108,7 @@ namespace Obdalia.Tests.PubMap
         {
             // Implied decimals from the subtype, zero padding to the minimum length.
             Assert.Equal("0012345", Conversions.FormatValue(new SimpleToken { DataType = DataFormat.Integer, SubType = (SubFormat)2, MinLength = 7 }, "123.45"));
+            Assert.Equal("13", Conversions.FormatValue(new SimpleToken { DataType = DataFormat.Integer, SubType = (SubFormat)2 }, "0.125"));
             Assert.Equal("123.45", Conversions.UnFormatValue(new SimpleToken { DataType = DataFormat.MoneyInteger, SubType = (SubFormat)2 }, "12345"));
             Assert.Equal("AB   ", Conversions.FormatValue(new SimpleToken { DataType = DataFormat.String, MinLength = 5 }, "AB"));
             // Subtype zero: a forced real keeps its point, a real drops trailing zeros.
