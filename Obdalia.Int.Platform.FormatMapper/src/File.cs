@@ -900,7 +900,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                 int index;
                 if (FileName.ToUpper().EndsWith(".XML"))
                 {
-                    byte[] headerBytes = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"windows-1252\"?>");
+                    byte[] headerBytes = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
                     Array.Resize<byte>(ref oaBuffer, oaBuffer.Length + headerBytes.Length);
                     foreach (var headerByte in headerBytes)
                     {
@@ -932,7 +932,7 @@ namespace Obdalia.Int.Platform.FormatMapper
 
         private void WriteXmlHeader(FileStream OutFile)
         {
-            const string header = "<?xml version=\"1.0\" encoding=\"windows-1252\"?>";
+            const string header = "<?xml version=\"1.0\" encoding=\"utf-8\"?>";
             byte[] headerBytes = Encoding.UTF8.GetBytes(header);
             int iRowLength = headerBytes.Length;
             var data = new byte[iRowLength + 2];

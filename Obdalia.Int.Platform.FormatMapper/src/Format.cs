@@ -3123,9 +3123,8 @@ namespace Obdalia.Int.Platform.FormatMapper
                         s1 = GetStrCalcResults(Param.ParamIndex1);
                         s2 = GetStrCalcResults(Param.ParamIndex2);
 
-                        // Despite the CS name, this comparison also upper-cases both strings, so
-                        // it behaves exactly like INSTR.
-                        i = s1.ToUpper().IndexOf(s2.ToUpper()) + 1;
+                        // The case-sensitive form of INSTR: the strings are compared as they are.
+                        i = s1.IndexOf(s2) + 1;
 
                         if (Param.ParamIndex3 != -1)
                         {
@@ -3134,7 +3133,7 @@ namespace Obdalia.Int.Platform.FormatMapper
                             j--;
                             while (i != 0 && j > 0)
                             {
-                                i = s1.ToUpper().IndexOf(s2.ToUpper(), i) + 1;
+                                i = s1.IndexOf(s2, i) + 1;
                                 j--;
                             }
                         }

@@ -53,6 +53,25 @@ namespace Obdalia.Tests.FormatMapper
             System.IO.File.WriteAllText(map, MapData.Text(MapData.Example("export-map.xml")).Replace("([T:102]*[T:103])", "([T:102]/[T:102]/2-[T:103]-1)"));
             Export(map).WriteFile(file);
             Assert.Equal(new[] { "-3", "-10.5", "-3" }, System.IO.File.ReadAllLines(file).Skip(1).Select(line => line.Split('|')[3]));
+
+            // @INSTR_CS finds the customer in itself, not in its lower-case form.
+            System.IO.File.WriteAllText(map, MapData.Text(MapData.Example("export-map.xml")).Replace("([T:102]*[T:103])", "(@INSTR_CS([T:2],@LOWER_CASE([T:2]))*10+@INSTR_CS([T:2],[T:2]))"));
+            Export(map).WriteFile(file);
+            Assert.Equal(new[] { "1", "1", "1" }, System.IO.File.ReadAllLines(file).Skip(1).Select(line => line.Split('|')[3]));
+        }
+
+        [Fact]
+        public void WriteFile_XmlName_DeclaresTheUtf8ItWritesBeforeTheRows()
+        {
+            string file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".xml");
+            ExportFormats kept = Export(MapData.Example("export-map.xml"));
+
+            Export(MapData.Example("export-map.xml")).WriteFile(file);
+            kept.WriteFile("|orders.xml");
+
+            string header = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n";
+            Assert.StartsWith(header + "Order|Customer", System.IO.File.ReadAllText(file));
+            Assert.StartsWith(header + "Order|Customer", kept.MainData);
         }
 
         [Fact]
