@@ -267,6 +267,23 @@ namespace Obdalia.Tests.HelperExport
 		}
 
 		[Fact]
+		public void ShipExport_ACompanyWithoutAFolder_EndsWithAWarningBeforeTheExport()
+		{
+			// Acme Foods has no shipping folder, and a second row in the company list.
+			XElement companies = XElement.Load(Path.Combine(_root, "companies.xml"));
+			XElement acme = companies.Element("BspCompanys");
+			acme.Element("ShippingExportNetworkPath").Value = "";
+			acme.AddAfterSelf(new XElement(acme));
+			companies.Save(Path.Combine(_root, "companies.xml"));
+
+			JObject response = Post(SHIP);
+
+			Assert.Equal((int)WcfStatus.Warning, (int)response["WcfStatus"]);
+			Assert.Equal(new[] { "No export folder is set for company 'Acme Foods' (Folder accounting)." }, Messages(response));
+			Assert.Equal(new[] { "GetMitigations" }, ReceivedEvents());
+		}
+
+		[Fact]
 		public void AsyncShipExport_ClearsOldFilesAndForwardsTheExportOnly()
 		{
 			Write("ship1/OLD.shp", "an earlier shipment");

@@ -184,7 +184,7 @@ namespace LanleTix
             foreach (int iBspCompanyId in evt.ExportCompanyIDs)
             {
                 // Companies with CompanyIsAirLines_LIC set come first. Only the first row seen for
-                // a company ID gets the missing-path check.
+                // a company ID gets the missing-path check; a later row without a path is skipped.
                 foreach (dsoTransactionList.droBspCompanys company in dsTransactionList.BspCompanys.Rows
                     .Where(tl => tl.BspCompanyID == iBspCompanyId)
                     .OrderByDescending(tx => tx.CompanyIsAirLines_LIC))
@@ -227,6 +227,8 @@ namespace LanleTix
                         }
 
                         exportDirPath = exportCompany.ShippingExportNetworkPath;
+                        if (string.IsNullOrEmpty(exportDirPath))
+                            continue;
 
                         // The key joins company and path, for example "12~\\srv\out". Each folder
                         // is cleared once per company, even if several rows share it.
