@@ -64,14 +64,14 @@ namespace Obdalia.Tests.FormatMapper
         public void WriteFile_XmlName_DeclaresTheUtf8ItWritesBeforeTheRows()
         {
             string file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".xml");
-            ExportFormats kept = Export(MapData.Example("export-map.xml"));
+            ExportFormats inMemory = Export(MapData.Example("export-map.xml"));
 
             Export(MapData.Example("export-map.xml")).WriteFile(file);
-            kept.WriteFile("|orders.xml");
+            inMemory.WriteFile("|orders.xml");
 
             string header = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n";
             Assert.StartsWith(header + "Order|Customer", System.IO.File.ReadAllText(file));
-            Assert.StartsWith(header + "Order|Customer", kept.MainData);
+            Assert.StartsWith(header + "Order|Customer", inMemory.MainData);
         }
 
         [Fact]
